@@ -1,0 +1,13 @@
+using System;
+
+namespace Velnoro.Devices
+{
+    public class ConnectionException : Exception
+    {
+        public ConnectionException()
+            : base()
+        {
+
+        }
+    }
+}
