@@ -885,6 +885,13 @@ namespace Velnoro.Devices
             return charWidth;
         }
 
+        #region PLACEHOLDER Ext (being written)
+        public bool SetPropertyExt(UserProperty property, byte[] extraProperty, UserExt user, byte[] extraData) { throw new NotImplementedException(); }
+        public bool GetPropertyExt(UserProperty property, byte[] extraProperty, ref UserExt user, ref byte[] extraData) { throw new NotImplementedException(); }
+        public bool SetPropertyExt(DeviceProperty property, byte[] extraProperty, Device device, byte[] extraData) { throw new NotImplementedException(); }
+        public bool GetPropertyExt(DeviceProperty property, byte[] extraProperty, ref Device device, ref byte[] extraData) { throw new NotImplementedException(); }
+        #endregion
+
         #endregion
     }
 

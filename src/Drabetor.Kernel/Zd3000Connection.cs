@@ -1489,18 +1489,21 @@ namespace Velnoro.Devices
                 }
                 else
                 {
+                    int m = 0;
                     for (int k = 0; k < len - 4; k += m)
                     {
-                        int m = len - k - 4;
+                        m = len - k - 4;
                         if (m > 4096)
                             m = 4096;
-                        byte[] buffer = new byte[pData.Length - 4 - k];
-                        Array.Copy(pData, 4, buffer, 0, pData.Length - 4 - k);
-                        if (DeviceComm.SendData(ref buffer, buffer.Length) == 1)
+                        byte[] buffer = new byte[m];
+                        Array.Copy(pData, 4 + k, buffer, 0, m);
+                        if (DeviceComm.SendData(ref buffer, buffer.Length) != 1
+                            || DeviceComm.ReceiveAck(ref lRes, 30000) != ZdDeviceCommBase.ResAckType.ResAck)
                         {
-                            return DeviceComm.ReceiveAck(ref lRes, 30000) == ZdDeviceCommBase.ResAckType.ResAck;
+                            return false;
                         }
                     }
+                    return true;
                 }
 
                 return false;

@@ -60,6 +60,28 @@ namespace Velnoro.Devices
         F5YOA
     }
 
+    public enum EnrollType
+    {
+        Finger0,
+        Finger1,
+        Finger2,
+        Finger3,
+        Finger4,
+        Finger5,
+        Finger6,
+        Finger7,
+        Finger8,
+        Finger9,
+        Password = 10,
+        Card = 11,
+        AllFinger = 14,
+        All = 15
+    }
+    enum SB300DeviceModel
+    {
+        ZD2910 = 0x2910,
+        ZD2912 = 0x2912
+    }
     public enum CommunicationType
     {
         Serial,

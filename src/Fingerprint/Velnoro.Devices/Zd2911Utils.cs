@@ -2064,6 +2064,16 @@ namespace Velnoro.Devices
             public ushort BitsPerSample;
             public ushort CbSize;
         }
+        #region PLACEHOLDER COM members (being written)
+        public static void ConvertUserExtToUser(User target, UserExt source) { throw new NotImplementedException(); }
+        public static void ConvertUserToUserExt(UserExt target, User source) { throw new NotImplementedException(); }
+        public static void ConvertRecordToRecordExt(RecordExt target, Record source) { throw new NotImplementedException(); }
+        public static List<RecordExt> GetSLogList(byte[] buffer) { throw new NotImplementedException(); }
+        public static List<RecordExt> GetGLogList(byte[] buffer) { throw new NotImplementedException(); }
+        public static UserExt GetUserExtWithoutEnroll(byte[] buffer) { throw new NotImplementedException(); }
+        public static List<UserExt> GetAllUserExtWithoutEnroll(byte[] buffer) { throw new NotImplementedException(); }
+        #endregion
+
         #endregion
     }
 }

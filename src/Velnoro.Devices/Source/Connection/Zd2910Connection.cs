@@ -218,9 +218,9 @@ namespace Velnoro.Devices
                                     {
                                         User user1 = new User();
 
-                                        user1.DIN = (int)newInfo.dwID; //标识     
+                                        user1.DIN = newInfo.dwID; //标识     
                                         user1.Privilege = Convert.ToInt32(((int)(newInfo.data >> 28) & 7));
-                                        user1.DIN = (int)newInfo.dwID;
+                                        user1.DIN = newInfo.dwID;
                                         user1.Enable = ((newInfo.data >> 31) & 1) != 0;
                                         user1.AccessTimeZone = Convert.ToInt32(((int)(newInfo.data >> 24) & 1));
                                         user1.UserGroup = Convert.ToInt32(((int)(newInfo.data >> 25) & 1));

@@ -1,0 +1,6 @@
+namespace Velnoro.Devices
+{
+    internal class Zd2911CommUsb : Zd100CommUsb
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Velnoro.Devices
+{
+    class Zd3000CommUsb : Zd100CommUsb
+    {
+    }
+}

@@ -1,0 +1,13 @@
+// Device stand-in: placeholder, the protocol is being written.
+using System;
+
+namespace DeviceStandIn
+{
+    static class Zd2911Device
+    {
+        public static int Start(DeviceMemory memory, int port)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
