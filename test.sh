@@ -4,6 +4,8 @@
 set -u
 cd "$(dirname "$0")"
 dotnet build Velnoro.Devices.slnx -nologo -v q || exit 1
+# the RLYN060 reader driver stand-in, next to Velnoro.Devices.dll where its dllmap (Velnoro.Devices.dll.config) finds it
+gcc -shared -fPIC -Wall -o tests/Velnoro.Devices.Tests/bin/Debug/net48/libRLYN060.so stubs/RLYN060/rlyn060.c || exit 1
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=$(mktemp)
