@@ -885,11 +885,205 @@ namespace Velnoro.Devices
             return charWidth;
         }
 
-        #region PLACEHOLDER Ext (being written)
-        public bool SetPropertyExt(UserProperty property, byte[] extraProperty, UserExt user, byte[] extraData) { throw new NotImplementedException(); }
-        public bool GetPropertyExt(UserProperty property, byte[] extraProperty, ref UserExt user, ref byte[] extraData) { throw new NotImplementedException(); }
-        public bool SetPropertyExt(DeviceProperty property, byte[] extraProperty, Device device, byte[] extraData) { throw new NotImplementedException(); }
-        public bool GetPropertyExt(DeviceProperty property, byte[] extraProperty, ref Device device, ref byte[] extraData) { throw new NotImplementedException(); }
+        #region COM接口(AXD2911Library)：byte[] 参数与 SetProperty/GetProperty 对象之间的转换
+        // 数字: 小端 Int32（DIN 可为 8 字节）; 字符串: UTF-16; 时间: 6 字节(年-2000,月,日,时,分,秒);
+        // 记录: 管理记录 28 字节、考勤/异常记录 16 字节; 用户: 12 字节(DIN, EnrollType, 权限, 保留)
+        public bool SetPropertyExt(UserProperty property, byte[] extraProperty, UserExt user, byte[] extraData)
+        {
+            User u = new User();
+            Zd2911Utils.ConvertUserExtToUser(u, user);
+            object ep = extraProperty, ed = extraData;
+            switch (property)
+            {
+                case UserProperty.Enroll:
+                case UserProperty.IcCard:
+                    ed = 0 != ExtNumber(extraData);
+                    break;
+                case UserProperty.OnlineEnroll:
+                    ep = (byte)ExtNumber(extraProperty);
+                    break;
+                case UserProperty.Attendance:
+                    ed = (int)ExtNumber(extraData);
+                    break;
+                case UserProperty.UserEnroll:
+                    ep = (UserEnrollCommand)ExtNumber(extraProperty);
+                    break;
+            }
+            return SetProperty(property, ep, u, ed);
+        }
+
+        public bool GetPropertyExt(UserProperty property, byte[] extraProperty, ref UserExt user, ref byte[] extraData)
+        {
+            User u = new User();
+            Zd2911Utils.ConvertUserExtToUser(u, user);
+            object ep = extraProperty, ed = extraData;
+            if (UserProperty.UserEnroll == property)
+                ep = (UserEnrollCommand)ExtNumber(extraProperty);
+            bool result = GetProperty(property, ep, ref u, ref ed);
+            if (result)
+            {
+                Zd2911Utils.ConvertUserToUserExt(user, u);
+                extraData = ExtBytes(ed, false);
+            }
+            return result;
+        }
+
+        public bool SetPropertyExt(DeviceProperty property, byte[] extraProperty, Device device, byte[] extraData)
+        {
+            object ep = extraProperty, ed = extraData;
+            switch (property)
+            {
+                case DeviceProperty.Enable:
+                    ed = (int)ExtNumber(extraData);
+                    break;
+                case DeviceProperty.DeviceTime:
+                    ed = ExtTime(extraData);
+                    break;
+                case DeviceProperty.Bell:
+                case DeviceProperty.AccessControlSettings:
+                case DeviceProperty.WelcomeTitle:
+                case DeviceProperty.StandbyTitle:
+                case DeviceProperty.Message:
+                case DeviceProperty.PowerOnOffTime:
+                case DeviceProperty.Model:
+                case DeviceProperty.SerialNo:
+                case DeviceProperty.PassSegment:
+                case DeviceProperty.PassGroup:
+                case DeviceProperty.PassZone:
+                case DeviceProperty.MultOpenGroup:
+                case DeviceProperty.AdminPassword:
+                    ep = (int)ExtNumber(extraProperty);
+                    ed = Encoding.Unicode.GetString(extraData);
+                    break;
+                case DeviceProperty.Enrolls:
+                    ed = (ulong)ExtNumber(extraData);
+                    break;
+                case DeviceProperty.Attendance:
+                    ep = (AttendanceCommand)ExtNumber(extraProperty);
+                    break;
+                case DeviceProperty.UploadSound:
+                    ep = Zd2911Utils.GetArrayList(extraProperty, 4).ConvertAll(b => BitConverter.ToInt32(b, 0));
+                    break;
+                case DeviceProperty.Resource:
+                    ep = Zd2911Utils.GetArrayList(extraProperty, 4).ConvertAll(b => BitConverter.ToUInt32(b, 0));
+                    break;
+            }
+            return SetProperty(property, ep, device, ed);
+        }
+
+        public bool GetPropertyExt(DeviceProperty property, byte[] extraProperty, ref Device device, ref byte[] extraData)
+        {
+            object ep = extraProperty, ed = extraData;
+            switch (property)
+            {
+                case DeviceProperty.FirmwareVersion:
+                case DeviceProperty.Bell:
+                case DeviceProperty.AccessControlSettings:
+                case DeviceProperty.WelcomeTitle:
+                case DeviceProperty.StandbyTitle:
+                case DeviceProperty.Message:
+                case DeviceProperty.PowerOnOffTime:
+                case DeviceProperty.Model:
+                case DeviceProperty.SerialNo:
+                case DeviceProperty.PassSegment:
+                case DeviceProperty.PassGroup:
+                case DeviceProperty.PassZone:
+                case DeviceProperty.MultOpenGroup:
+                case DeviceProperty.AdminPassword:
+                    ed = (int)ExtNumber(extraData);
+                    break;
+                case DeviceProperty.ManagementRecords:
+                case DeviceProperty.AttRecords:
+                case DeviceProperty.AttExRecords:
+                    ep = new List<byte>(extraProperty).ConvertAll(b => 0 != b);
+                    ed = ExtTimes(extraData);
+                    break;
+                case DeviceProperty.ManagementRecordsCount:
+                case DeviceProperty.AttRecordsCount:
+                case DeviceProperty.AttExRecordsCount:
+                    ep = 0 != ExtNumber(extraProperty);
+                    ed = ExtTimes(extraData);
+                    break;
+                case DeviceProperty.BinFileRecord:
+                    ep = Encoding.Unicode.GetString(extraProperty);
+                    break;
+                case DeviceProperty.Enrolls:
+                    ep = (ulong)ExtNumber(extraProperty);
+                    break;
+                case DeviceProperty.Attendance:
+                    ep = (AttendanceCommand)ExtNumber(extraProperty);
+                    ed = (int)ExtNumber(extraData);
+                    break;
+            }
+            bool result = GetProperty(property, ep, ref device, ref ed);
+            if (result)
+                extraData = ExtBytes(ed, DeviceProperty.ManagementRecords == property);
+            return result;
+        }
+
+        // 小端字节(最多 8 个)转数字, null 为 0
+        private static long ExtNumber(byte[] bytes)
+        {
+            long number = 0;
+            for (int i = Math.Min(null == bytes ? 0 : bytes.Length, 8) - 1; i >= 0; i--)
+                number = (number << 8) | bytes[i];
+            return number;
+        }
+
+        // 6 字节时间, 无效时为当前时间
+        private static DateTime ExtTime(byte[] bytes)
+        {
+            DateTime time = DateTime.Now;
+            Zd2911Utils.GetDateTime(bytes, 0, ref time);
+            return time;
+        }
+
+        private static List<DateTime> ExtTimes(byte[] bytes)
+        {
+            return Zd2911Utils.GetArrayList(bytes ?? new byte[0], 6).ConvertAll(ExtTime);
+        }
+
+        // GetProperty 的结果转为字节
+        private static byte[] ExtBytes(object data, bool management)
+        {
+            if (data is byte[]) return (byte[])data;
+            if (data is int) return BitConverter.GetBytes((int)data);
+            if (data is string) return Encoding.Unicode.GetBytes((string)data);
+            if (data is DateTime) return Zd2911Utils.SetDateTime((DateTime)data);
+            if (data is User) data = new List<User> { (User)data };
+            List<byte> bytes = new List<byte>();
+            if (data is uint[])
+                foreach (uint number in (uint[])data)
+                    bytes.AddRange(BitConverter.GetBytes(number));
+            if (data is List<User>)
+                foreach (User user in (List<User>)data)
+                {
+                    bytes.AddRange(BitConverter.GetBytes(user.DIN));
+                    bytes.AddRange(BitConverter.GetBytes((ushort)user.Enrolls[0].EnrollType));
+                    bytes.AddRange(new byte[] { (byte)user.Privilege, 0 });
+                }
+            if (data is List<Record>)
+                foreach (Record record in (List<Record>)data)
+                {
+                    bytes.AddRange(BitConverter.GetBytes(record.DIN));
+                    DateTime t = record.Clock;
+                    if (management)
+                    {
+                        bytes.AddRange(BitConverter.GetBytes(record.MDIN));
+                        bytes.AddRange(BitConverter.GetBytes((ushort)record.DN));
+                        bytes.AddRange(new byte[] { (byte)record.Verify, (byte)record.Action });
+                        bytes.AddRange(Zd2911Utils.SetDateTime(t));
+                        bytes.AddRange(new byte[2]);
+                    }
+                    else
+                    {
+                        bytes.AddRange(Zd2911Utils.SetGLogDate(t.Year, t.Month, t.Day));
+                        bytes.AddRange(Zd2911Utils.SetGLogStatus(record.Action, record.Verify, record.JobCode));
+                        bytes.AddRange(Zd2911Utils.SetGLogTime(record.Antipassback, record.DN, t.Hour, t.Minute, t.Second));
+                    }
+                }
+            return bytes.ToArray();
+        }
         #endregion
 
         #endregion

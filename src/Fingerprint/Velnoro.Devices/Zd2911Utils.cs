@@ -2064,14 +2064,172 @@ namespace Velnoro.Devices
             public ushort BitsPerSample;
             public ushort CbSize;
         }
-        #region PLACEHOLDER COM members (being written)
-        public static void ConvertUserExtToUser(User target, UserExt source) { throw new NotImplementedException(); }
-        public static void ConvertUserToUserExt(UserExt target, User source) { throw new NotImplementedException(); }
-        public static void ConvertRecordToRecordExt(RecordExt target, Record source) { throw new NotImplementedException(); }
-        public static List<RecordExt> GetSLogList(byte[] buffer) { throw new NotImplementedException(); }
-        public static List<RecordExt> GetGLogList(byte[] buffer) { throw new NotImplementedException(); }
-        public static UserExt GetUserExtWithoutEnroll(byte[] buffer) { throw new NotImplementedException(); }
-        public static List<UserExt> GetAllUserExtWithoutEnroll(byte[] buffer) { throw new NotImplementedException(); }
+        #region AXD2911Library (COM)
+
+        public static void ConvertUserExtToUser(User target, UserExt source)
+        {
+            target.Privilege = source.Privilege;
+            target.DIN = Convert.ToUInt64(source.DIN);
+            target.UserName = source.UserName;
+            target.IDNumber = source.IDNumber;
+            target.Sex = source.Sex;
+            target.Enable = source.Enable;
+            target.Comment = source.Comment;
+            target.DeptId = source.DeptId;
+            target.AttType = source.AttType;
+            target.Birthday = source.Birthday;
+            target.AccessControl = source.AccessControl;
+            target.ValidityPeriod = source.ValidityPeriod;
+            target.UseUserGroupACTZ = source.UseUserGroupACTZ;
+            target.UseUserGroupVM = source.UseUserGroupVM;
+            target.Department = source.Department;
+            target.AccessTimeZone = source.AccessTimeZone;
+            target.ValidDate = source.ValidDate;
+            target.InvalidDate = source.InvalidDate;
+            target.UserGroup = source.UserGroup;
+            target.LockControl = source.LockControl;
+
+            target.Enrolls = new List<Enroll>();
+            foreach (EnrollExt sourceEnroll in source.Enrolls)
+            {
+                Enroll enroll = new Enroll();
+                enroll.DIN = Convert.ToUInt64(sourceEnroll.DIN);
+                enroll.EnrollType = sourceEnroll.EnrollType;
+                enroll.IsDuress = sourceEnroll.IsDuress;
+                enroll.Fingerprint = sourceEnroll.Fingerprint;
+                enroll.Password = sourceEnroll.Password;
+                enroll.CardID = sourceEnroll.CardID;
+                target.Enrolls.Add(enroll);
+            }
+        }
+
+        public static void ConvertUserToUserExt(UserExt target, User source)
+        {
+            target.Privilege = source.Privilege;
+            target.DIN = source.DIN.ToString();
+            target.UserName = source.UserName;
+            target.IDNumber = source.IDNumber;
+            target.Sex = source.Sex;
+            target.Enable = source.Enable;
+            target.Comment = source.Comment;
+            target.DeptId = source.DeptId;
+            target.AttType = source.AttType;
+            target.Birthday = source.Birthday;
+            target.AccessControl = source.AccessControl;
+            target.ValidityPeriod = source.ValidityPeriod;
+            target.UseUserGroupACTZ = source.UseUserGroupACTZ;
+            target.UseUserGroupVM = source.UseUserGroupVM;
+            target.Department = source.Department;
+            target.AccessTimeZone = source.AccessTimeZone;
+            target.ValidDate = source.ValidDate;
+            target.InvalidDate = source.InvalidDate;
+            target.UserGroup = source.UserGroup;
+            target.LockControl = source.LockControl;
+
+            EnrollExt[] enrolls = new EnrollExt[source.Enrolls.Count];
+            for (int i = 0; i < enrolls.Length; i++)
+            {
+                Enroll enroll = source.Enrolls[i];
+                enrolls[i] = new EnrollExt();
+                enrolls[i].DIN = enroll.DIN.ToString();
+                enrolls[i].EnrollType = enroll.EnrollType;
+                enrolls[i].IsDuress = enroll.IsDuress;
+                enrolls[i].Fingerprint = enroll.Fingerprint;
+                enrolls[i].Password = enroll.Password;
+                enrolls[i].CardID = enroll.CardID;
+            }
+            target.Enrolls = enrolls;
+        }
+
+        public static void ConvertRecordToRecordExt(RecordExt target, Record source)
+        {
+            target.DN = source.DN;
+            target.DIN = source.DIN.ToString();
+            target.Clock = source.Clock;
+            target.Verify = source.Verify;
+            target.Action = source.Action;
+            target.Remark = source.Remark;
+            target.MDIN = source.MDIN.ToString();
+            target.DoorStatus = source.DoorStatus;
+            target.JobCode = source.JobCode;
+            target.Antipassback = source.Antipassback;
+        }
+
+        /// <summary>
+        /// 管理记录(28字节): DIN u64, 管理员DIN u64, DN u16, Verify, Action, 年-2000,月,日,时,分,秒, 2字节保留
+        /// </summary>
+        public static List<RecordExt> GetSLogList(byte[] buffer)
+        {
+            List<RecordExt> list = new List<RecordExt>();
+            foreach (byte[] logRec in GetArrayList(buffer, MaxSLogLength))
+            {
+                RecordExt record = new RecordExt();
+                record.DIN = BitConverter.ToUInt64(logRec, 0).ToString();
+                record.MDIN = BitConverter.ToUInt64(logRec, 8).ToString();
+                record.DN = BitConverter.ToUInt16(logRec, 16);
+                record.Verify = logRec[18];
+                record.Action = logRec[19];
+                DateTime clock = DateTime.MinValue;
+                GetDateTime(logRec, 20, ref clock);
+                record.Clock = clock;
+                list.Add(record);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// 考勤/异常记录(16字节): DIN u64, 压缩的u64(日期、状态、DN、时间，见GLog region)
+        /// </summary>
+        public static List<RecordExt> GetGLogList(byte[] buffer)
+        {
+            List<RecordExt> list = new List<RecordExt>();
+            foreach (byte[] logRec in GetArrayList(buffer, MaxGLogLength))
+            {
+                RecordExt record = new RecordExt();
+                record.DIN = BitConverter.ToUInt64(logRec, 0).ToString();
+                ulong glValue = BitConverter.ToUInt64(logRec, 8);
+                record.Verify = GetGLogStatus(glValue);
+                record.Action = GetGLogAction(glValue);
+                record.JobCode = GetGLogJobCode(glValue);
+                record.Antipassback = GetGLogAntipassback(glValue);
+                record.DN = GetGLogDeviceID(glValue);
+                try
+                {
+                    record.Clock = new DateTime(GetGLogYear(glValue), GetGLogMonth(glValue), GetGLogDay(glValue),
+                                                GetGLogHour(glValue), GetGLogMinute(glValue), GetGLogSencond(glValue));
+                }
+                catch
+                {
+                    record.Clock = DateTime.MinValue;
+                }
+                list.Add(record);
+            }
+            return list;
+        }
+
+        public static UserExt GetUserExtWithoutEnroll(byte[] buffer)
+        {
+            List<UserExt> users = GetAllUserExtWithoutEnroll(buffer);
+            return 0 == users.Count ? null : users[0];
+        }
+
+        /// <summary>
+        /// 用户简要信息(12字节): DIN u64, EnrollType u16, 权限 u8, 保留
+        /// </summary>
+        public static List<UserExt> GetAllUserExtWithoutEnroll(byte[] buffer)
+        {
+            List<UserExt> users = new List<UserExt>();
+            foreach (byte[] userRec in GetArrayList(buffer, MaxSimapleUserInfoLength))
+            {
+                UserExt user = new UserExt();
+                user.DIN = BitConverter.ToUInt64(userRec, 0).ToString();
+                user.Privilege = userRec[10];
+                user.Enrolls[0].DIN = user.DIN;
+                user.Enrolls[0].EnrollType = (EnrollType)BitConverter.ToUInt16(userRec, 8);
+                users.Add(user);
+            }
+            return users;
+        }
         #endregion
 
         #endregion
