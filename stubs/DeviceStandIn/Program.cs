@@ -19,6 +19,7 @@ namespace DeviceStandIn
 
         static int Main(string[] args)
         {
+            Zd2911Push.Register();
             var memory = new DeviceMemory();
             var started = new List<string>();
             for (int i = 0; i + 1 < args.Length; i += 2)

@@ -298,7 +298,6 @@ namespace Velnoro.Devices
 			if(null!=listener)
 			{	
 				isBusy = false;
-				listener.Client.Shutdown( SocketShutdown.Send);
 				listener.Close();
 				listener=null;
 			}
