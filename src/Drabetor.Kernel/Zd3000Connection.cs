@@ -1811,7 +1811,7 @@ namespace Velnoro.Devices
                     bRec = MAX_ENROLL_COUNT;
                 int dwLength = (int)bRec * UserInfoLenght;
                 byte[] bytes = new byte[dwLength];
-
+                bRes = false;
                 if (DeviceComm.RecData(ref bytes, dwLength) == 1)
                 {
                     bRes = true;
@@ -1866,9 +1866,9 @@ namespace Velnoro.Devices
 
                     }
                 }
-                return false;
+                return bRes;
             }
-            return false;
+            return bRes;
         }
         /// <summary>
         /// 固件升级,升级将明文进行，不带数字签名

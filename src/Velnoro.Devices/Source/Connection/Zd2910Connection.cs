@@ -118,6 +118,7 @@ namespace Velnoro.Devices
                     Enroll enroll = user.Enrolls[0];
                     Byte[] buffer1 = null;
                     res = GetUserInfo(Zd3000Connection.Sb3000UserInfoType.Privilege, user.DIN, ref buffer1);
+                    if (res) user.Privilege = BitConverter.ToInt32(buffer1, 0);
                     break;
                 default:
                     res = base.GetProperty(property, extraProperty, ref user, ref extraData);

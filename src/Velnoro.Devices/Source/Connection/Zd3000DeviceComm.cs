@@ -213,10 +213,10 @@ namespace Velnoro.Devices
              MakeStaff(ref staff, StaffType.Sum);
              byte[] sum_staff = Utils.StructToBytes(staff, StaffSize);
 
-             Crypt(ref data);
-             
+             byte[] buffer = (byte[])data.Clone();
+             Crypt(ref buffer);
 
-             if (Comm.SendData(ref data, size) == size)
+             if (Comm.SendData(ref buffer, size) == size)
              {
                  Crypt(ref sum_staff);
                  if (Comm.SendData(ref sum_staff, StaffSize) == StaffSize)
