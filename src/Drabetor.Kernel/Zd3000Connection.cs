@@ -842,7 +842,7 @@ namespace Velnoro.Devices
                             break;
                         case AccessContorlCommand.TimeZone:
                             byte[] zoneData = new byte[224];
-                            bResult = GetDeviceInfo(DeviceInfoType.AccessTime, ref zoneData);
+                            bResult = GetDeviceInfo(DeviceInfoType.TIME_TZ, ref zoneData);
                             extraData = zoneData;
                             break;
                         case AccessContorlCommand.LockGroup:
@@ -1071,7 +1071,7 @@ namespace Velnoro.Devices
             {
                 if (DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck)
                 {
-                    if (DeviceComm.SendData(ref powerData, powerData.Length) == powerData.Length)
+                    if (DeviceComm.SendData(ref powerData, powerData.Length) == 1)
                     {
                         bRes = DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck;
                     }
@@ -1490,9 +1490,9 @@ namespace Velnoro.Devices
                 else
                 {
                     int m = 0;
-                    for (int k = 0; k < len - 4; k += m)
+                    for (int k = 0; k < pData.Length - 4; k += m)
                     {
-                        m = len - k - 4;
+                        m = pData.Length - k - 4;
                         if (m > 4096)
                             m = 4096;
                         byte[] buffer = new byte[m];

@@ -28,7 +28,7 @@ namespace DeviceStandIn
         // Blocks that GetDeviceInfo answers with data, by info type, and their size.
         static readonly Dictionary<int, int> InfoBlocks = new Dictionary<int, int>
         {
-            { 54, 224 }, { 55, 20 }, { 56, 720 }, { 57, 60 }, { 71, 128 }, { 72, 320 }, { 73, 224 }
+            { 55, 20 }, { 56, 720 }, { 57, 60 }, { 71, 128 }, { 72, 320 }, { 73, 224 }
         };
         static readonly string[] StatusTexts =
             { "2024-01-01", "STANDIN-{1:D4}", "Velnoro stand-in", "{0}", "{0}", "1.0", "{0} stand-in 1.0" };
@@ -124,7 +124,7 @@ namespace DeviceStandIn
                 byte[] staff = Crypt(ReadExact(12));
                 if (!IsStaff(staff, 0x55, 0xAA))
                 {
-                    Send(Staff(0xA5, 0x5A, 0));
+                    Nack();
                     return false;
                 }
                 uint command = BitConverter.ToUInt32(staff, 4);
@@ -132,18 +132,20 @@ namespace DeviceStandIn
                 {
                     Send(Staff(0xAA, 0x55, 0));
                     loggedIn = BitConverter.ToUInt32(ReadData(4), 0) == (uint)Password(memory);
-                    Send(loggedIn ? Staff(0xAA, 0x55, (uint)memory.Model) : Staff(0xA5, 0x5A, 0));
+                    if (loggedIn) Ack((uint)memory.Model);
+                    else Nack();
                     return loggedIn;
                 }
                 if (!loggedIn)
                 {
-                    Send(Staff(0xA5, 0x5A, 0));
+                    Nack();
                     return false;
                 }
-                lock (memory.Sync) return Answer(command);
+                lock (memory.Sync) Answer(command);
+                return true;
             }
 
-            bool Answer(uint command)
+            void Answer(uint command)
             {
                 switch (command)
                 {
@@ -178,7 +180,7 @@ namespace DeviceStandIn
                     case 0x811: Ack(0); PhotoList(ReadData(8)); break;
                     case 0x503:
                         byte[] init = memory.Setting("zd3000.init");
-                        if (init == null) return Nack();
+                        if (init == null) { Nack(); break; }
                         Ack(0);
                         SendBlock(init);
                         break;
@@ -198,9 +200,8 @@ namespace DeviceStandIn
                     case 0x601: Ack(0); memory.Settings["zd3000.power"] = BitConverter.GetBytes(2); break;
                     case 0x607: Firmware2910(); break;
                     case 0x609: Ack(0); memory.Settings["zd3000.init"] = ReadBlock(); Ack(0); break;
-                    default: return Nack();
+                    default: Nack(); break;
                 }
-                return true;
             }
 
             #region users
@@ -305,8 +306,7 @@ namespace DeviceStandIn
                     user.Name = Encoding.Unicode.GetString(info).TrimEnd('\u2020', '\0', ' ');
                     return;
                 }
-                int length = Math.Min((int)info[23], 22);
-                user.Name = info[22] == 2 ? Encoding.Unicode.GetString(info, 0, length) : Encoding.Default.GetString(info, 0, length);
+                user.Name = Decoded(info);
                 user.Blobs["zd2912.name"] = info;
             }
 
@@ -394,7 +394,7 @@ namespace DeviceStandIn
             {
                 int type = BitConverter.ToInt32(head, 0);
                 if (type == 2) memory.Now = Epoch.AddSeconds(BitConverter.ToUInt32(head, 4));
-                else memory.Settings["zd3000.info." + type] = Fixed(head.Skip(4).ToArray(), 4);
+                else memory.Settings["zd3000.info." + type] = head.Skip(4).ToArray();
                 Ack(0);
                 if (!InfoBlocks.ContainsKey(type)) return;
                 memory.Settings["zd3000.info." + type] = ReadBlock();
@@ -585,10 +585,9 @@ namespace DeviceStandIn
                 Send(Staff(0xAA, 0x55, data));
             }
 
-            bool Nack()
+            void Nack()
             {
                 Send(Staff(0xA5, 0x5A, 0));
-                return true;
             }
 
             void SendBlock(byte[] data)

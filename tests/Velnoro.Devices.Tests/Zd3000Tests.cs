@@ -8,14 +8,19 @@ using Xunit;
 namespace Velnoro.Devices.Tests
 {
     // ZD3000 (ConnectionModel 4) and ZD2910 (ConnectionModel 3) over TCP against the stand-in's Staff protocol.
-    // Each theory runs for a ZD3000 and for the ZD2910 family; the stand-in's --model says which the host meets.
+    // Each theory runs for a ZD3000 and a ZD2910, and for a ZD2912 where its names and records differ; the stand-in's
+    // --model says which the host meets.
     public class Zd3000Tests : IDisposable
     {
-        public static IEnumerable<object[]> Models()
+        public static IEnumerable<object[]> Families()
         {
             yield return new object[] { 4, 0 };
             yield return new object[] { 3, 0x2910 };
-            yield return new object[] { 3, 0x2912 };
+        }
+
+        public static IEnumerable<object[]> Models()
+        {
+            return Families().Concat(new[] { new object[] { 3, 0x2912 } });
         }
 
         StandIn standIn;
@@ -56,7 +61,7 @@ namespace Velnoro.Devices.Tests
             return user;
         }
 
-        [Theory, MemberData(nameof(Models))]
+        [Theory, MemberData(nameof(Families))]
         public void WrongPasswordIsRefused(int connectionModel, int model)
         {
             Open(connectionModel, model);
@@ -66,12 +71,12 @@ namespace Velnoro.Devices.Tests
             other.Close();
         }
 
-        [Theory, MemberData(nameof(Models))]
+        [Theory, MemberData(nameof(Families))]
         public void ClockIsReadAndSet(int connectionModel, int model)
         {
             Open(connectionModel, model);
             Assert.Equal("ok", standIn.Command("zd3000-clock 2020-02-29T13:14:15"));
-            Assert.Equal(new DateTime(2020, 2, 29, 13, 14, 15), ((DateTime)Get(DeviceProperty.DeviceTime)).AddSeconds(-0), new TimeComparer());
+            Assert.Equal(new DateTime(2020, 2, 29, 13, 14, 15), (DateTime)Get(DeviceProperty.DeviceTime), new TimeComparer());
             Assert.True(Set(DeviceProperty.DeviceTime, null, null));
             Assert.Equal(DateTime.Now, (DateTime)Get(DeviceProperty.DeviceTime), new TimeComparer());
         }
@@ -121,6 +126,9 @@ namespace Velnoro.Devices.Tests
             read.Enrolls[0] = new Enroll { DIN = 8, EnrollType = EnrollType.Card };
             Assert.True(connection.GetProperty(UserProperty.Enroll, null, ref read, ref none));
             Assert.Equal("123456", read.Enrolls[0].CardID);
+            read.Enrolls[0] = new Enroll { DIN = 8, EnrollType = EnrollType.Finger5 };
+            Assert.False(connection.GetProperty(UserProperty.Enroll, null, ref read, ref none));   // the device nacks
+            Assert.True(connection.SetProperty(UserProperty.UserExtInfo, null, bob, null));   // a remote enroll asked for
 
             Assert.True(connection.SetProperty(UserProperty.Enroll, false, ann, null));
             Assert.Equal(new ulong[] { 8 }, ((List<User>)Get(DeviceProperty.Enrolls)).Select(u => u.DIN));
@@ -152,6 +160,168 @@ namespace Velnoro.Devices.Tests
             Assert.True(Set(DeviceProperty.ManagementRecords, null, null));
             Assert.Empty((List<Record>)Get(DeviceProperty.AttRecords, false));
             Assert.Empty((List<Record>)Get(DeviceProperty.ManagementRecords, false));
+        }
+
+        static byte[] Bytes(int size, int seed)
+        {
+            return Enumerable.Range(0, size).Select(i => (byte)(i * seed + 1)).ToArray();
+        }
+
+        [Theory, MemberData(nameof(Families))]
+        public void DeviceInformation(int connectionModel, int model)
+        {
+            Open(connectionModel, model);
+            string name = model == 0 ? "ZD3000" : model == 0x2910 ? "ZD2910" : "ZD2912";
+            Assert.Equal(name + " stand-in 1.0", Get(DeviceProperty.FirmwareVersion));
+            byte[] serial = (byte[])Get(DeviceProperty.Status, DeviceZD3000Status.SerialNumber);
+            Assert.Equal("STANDIN-0001", Encoding.ASCII.GetString(serial).TrimEnd('\0'));
+            User user = NewUser(3, EnrollType.Card);
+            user.Enrolls[0].CardID = "99";
+            Assert.True(connection.SetProperty(UserProperty.Enroll, true, user, null));
+            Assert.Equal(BitConverter.GetBytes(1), Get(DeviceProperty.Status, DeviceZD3000Status.CardCount));
+        }
+
+        [Theory, MemberData(nameof(Families))]
+        public void SettingsAreReadBack(int connectionModel, int model)
+        {
+            Open(connectionModel, model);
+            foreach (var block in new[] { Tuple.Create(DeviceProperty.Bell, 60), Tuple.Create(DeviceProperty.Message, 720) })
+            {
+                byte[] data = Bytes(block.Item2, 3);
+                Assert.True(Set(block.Item1, null, data));
+                Assert.Equal(data, Get(block.Item1));
+            }
+            var sizes = new[] { Tuple.Create(AccessContorlCommand.GroupTime, 320), Tuple.Create(AccessContorlCommand.TimeZone, 224),
+                Tuple.Create(AccessContorlCommand.LockGroup, 20) };
+            foreach (var access in sizes)
+            {
+                byte[] data = Bytes(access.Item2, (int)access.Item1);
+                Assert.True(connection.SetProperty(DeviceProperty.AccessControlSettings, access.Item1, null, data));
+                Assert.Equal(data, Get(DeviceProperty.AccessControlSettings, access.Item1));
+            }
+            byte[] pass = Enumerable.Range(0, 128).Select(i => (byte)(i % 2 == 0 ? i % 60 : i % 24)).ToArray();
+            Assert.True(connection.SetProperty(DeviceProperty.AccessControlSettings, AccessContorlCommand.PassTime, null, pass));
+            var times = (List<DateTime>)Get(DeviceProperty.AccessControlSettings, AccessContorlCommand.PassTime);
+            Assert.Equal(new DateTime(2011, 3, 9, 7, 6, 0), times[3]);
+
+            // a ZD2910 connection handles only ReStart of the door controls
+            Assert.Equal(model == 0, Set(DeviceProperty.DoorControl, null, DoorStatus.ProgramOpen));
+            if (model == 0) Assert.Equal(DoorStatus.ProgramOpen, Get(DeviceProperty.DoorControl, DoorStatus.ProgramOpen));
+            Assert.True(Set(DeviceProperty.DoorControl, null, DoorStatus.ReStart));
+            Assert.True(Set(DeviceProperty.PowerOff, null, 0));
+            Assert.True(Set(DeviceProperty.Enable, null, 0));
+
+            byte[] init = Bytes(24, 5);   // 16 bytes of settings, then a splash image
+            Assert.True(Set(DeviceProperty.InitSettings, 16, init));
+            Device device = null;
+            object read = null;
+            Assert.Equal(model == 0, connection.GetProperty(DeviceProperty.InitSettings, 16, ref device, ref read));
+            if (model == 0) Assert.Equal(init.Take(16), (byte[])read);
+        }
+
+        [Theory, MemberData(nameof(Families))]
+        public void DataFilesPhotosAndFirmware(int connectionModel, int model)
+        {
+            Open(connectionModel, model);
+            if (model == 0)
+            {
+                // setting a data file on a ZD3000 waits 15 s (Thread.Sleep): read one the stand-in holds instead
+                string photo = "20240301080000-00000005";
+                Assert.Equal("ok", standIn.Command("zd3000-photo " + photo + " JPEG"));
+                Assert.Equal(1, Get(DeviceProperty.PhotoList, new byte[8]));
+                byte[] list = (byte[])Get(DeviceProperty.PhotoList, new byte[] { 0, 0, 0, 0, 5, 0, 0, 0 });
+                Assert.Equal(photo, Encoding.ASCII.GetString(list).TrimEnd('\0'));
+                Assert.Equal("JPEG", Encoding.ASCII.GetString((byte[])Get(DeviceProperty.DataFile, "5;" + photo)));
+                byte[] firmware = BitConverter.GetBytes(0xEA000077).Concat(Bytes(3000, 7)).ToArray();
+                Assert.True(Set(DeviceProperty.FirmwareUpgrade, null, firmware));
+            }
+            else
+            {
+                byte[] log = BitConverter.GetBytes(0x474c4f47).Concat(Bytes(9000, 3)).ToArray();
+                Assert.True(Set(DeviceProperty.DataFile, "9;GLOG", log));
+                Assert.Equal(log, Get(DeviceProperty.DataFile, "9;GLOG"));
+                byte[] firmware = BitConverter.GetBytes(0xe59ff018).Concat(Bytes(5000, 7)).ToArray();
+                Assert.True(Set(DeviceProperty.FirmwareUpgrade, null, firmware));
+            }
+        }
+
+        // The Staff rules underneath, on a wire in memory: password 1234, so the XOR key is the low bytes of 1234 + 0x4F03.
+        sealed class Wire : ZdCommBase
+        {
+            public readonly MemoryStream Sent = new MemoryStream();
+            public readonly Queue<byte> Incoming = new Queue<byte>();
+            public override void Close() { }
+            public override bool Open() { return true; }
+            public override int SendData(ref byte[] buffer, int size, int timeout)
+            {
+                Sent.Write(buffer, 0, size);
+                return size;
+            }
+            public override int RecvData(ref byte[] buffer, int size, int timeout)
+            {
+                buffer = new byte[size];
+                int n = Math.Min(size, Incoming.Count);
+                for (int i = 0; i < n; i++) buffer[i] = Incoming.Dequeue();
+                return n;
+            }
+        }
+
+        static readonly byte[] Key = BitConverter.GetBytes(1234 + 0x4F03);
+
+        static byte[] Crypt(byte[] buffer, int offset = 0, int size = -1)
+        {
+            return buffer.Skip(offset).Take(size < 0 ? buffer.Length : size).Select((b, i) => (byte)(b ^ Key[i % 4])).ToArray();
+        }
+
+        static byte[] Staff(byte head1, byte head2, int dn, uint data, int sumError = 0)
+        {
+            byte[] staff = new byte[] { head1, head2, (byte)dn, 0 }.Concat(BitConverter.GetBytes(data)).Concat(new byte[4]).ToArray();
+            BitConverter.GetBytes((ushort)(staff.Take(10).Sum(b => b) + sumError)).CopyTo(staff, 10);
+            return staff;
+        }
+
+        static Zd3000DeviceComm Comm(Wire wire)
+        {
+            var device = new Device { Password = "1234", DN = 1 };
+            wire.Device = device;
+            return new Zd3000DeviceComm { Device = device, Comm = wire };
+        }
+
+        [Fact]
+        public void StaffChecksumAndCrypt()
+        {
+            var wire = new Wire();
+            Zd3000DeviceComm comm = Comm(wire);
+            Assert.True(comm.SendAck(0x01020304));
+            Assert.Equal(Staff(0xAA, 0x55, 1, 0x01020304), Crypt(wire.Sent.ToArray()));
+            wire.Sent.SetLength(0);
+            byte[] data = { 200, 100, 50, 25, 12 };
+            Assert.Equal(1, comm.SendData(ref data, data.Length));
+            Assert.Equal(new byte[] { 200, 100, 50, 25, 12 }, data);   // the caller's data stays as it was
+            byte[] sent = wire.Sent.ToArray();
+            Assert.Equal(data, Crypt(sent, 0, 5));
+            Assert.Equal(Staff(0x5A, 0xA5, 1, 387), Crypt(sent, 5));   // each block is crypted from the key's start
+        }
+
+        [Fact]
+        public void AckNackAndBadStaffs()
+        {
+            var wire = new Wire();
+            Zd3000DeviceComm comm = Comm(wire);
+            var cases = new[]
+            {
+                Tuple.Create(Staff(0xAA, 0x55, 1, 77), ZdDeviceCommBase.ResAckType.ResAck),
+                Tuple.Create(Staff(0xA5, 0x5A, 1, 77), ZdDeviceCommBase.ResAckType.ResNAck),
+                Tuple.Create(Staff(0xAA, 0x55, 1, 77, 1), ZdDeviceCommBase.ResAckType.Undefined),
+                Tuple.Create(Staff(0xAA, 0x55, 2, 77), ZdDeviceCommBase.ResAckType.Undefined),
+                Tuple.Create(Staff(0xAA, 0x55, 1, 77).Take(11).ToArray(), ZdDeviceCommBase.ResAckType.Undefined)
+            };
+            foreach (var c in cases)
+            {
+                foreach (byte b in Crypt(c.Item1)) wire.Incoming.Enqueue(b);
+                ulong data = 0;
+                Assert.Equal(c.Item2, comm.ReceiveAck(ref data, 10));
+            }
         }
     }
 }
