@@ -1003,7 +1003,9 @@ namespace Velnoro.Devices
                 if (DeviceComm.RecExeResult(ref rtVal, ref rtPrivilege) == 1 && rtVal != 0)
                 {
                     user.Privilege = (Int32)rtPrivilege;
-                    return true;
+                    // 设备在结果之后送出注册数据，须读走
+                    byte[] enrollData = new byte[dataType == DATA_TYPE_FP ? FingerSize : 4];
+                    return (dataType == DATA_TYPE_FP ? DeviceComm.RecBigData(ref enrollData, FingerSize) : DeviceComm.RecData(ref enrollData, 4)) == 1;
                 }
             }
 
