@@ -111,6 +111,10 @@ namespace Velnoro.Devices.Tests
                 Assert.Equal("7788", user.Enrolls[0].CardID);
                 Assert.True(c.GetProperty(UserProperty.UserName, false, ref user, ref Unused));
                 Assert.Equal("Bob", user.UserName);
+                user.UserName = "Christopher";   // long names: ZD100 only
+                Assert.Equal(model == "0", c.SetProperty(UserProperty.UserName, true, user, null));
+                Assert.Equal(model == "0", c.GetProperty(UserProperty.UserName, true, ref user, ref Unused));
+                Assert.Equal("Christopher", user.UserName);
 
                 user = One(9, EnrollType.Card, 3);
                 Assert.True(c.SetProperty(UserProperty.Privilege, null, user, null));
@@ -136,6 +140,110 @@ namespace Velnoro.Devices.Tests
         }
 
         static object Unused;
+
+        [Theory]
+        [InlineData("0", "ZD100")]
+        [InlineData("0x2910", "ZD2910")]
+        public void ReadsDeviceInformation(string model, string product)
+        {
+            using (var standIn = Start(model))
+            {
+                var c = Open(standIn);
+                Assert.Equal(product, Get(c, DeviceProperty.FirmwareVersion));
+                User user = One(3, EnrollType.Card);
+                user.Enrolls[0].CardID = "12";
+                Assert.True(c.SetProperty(UserProperty.Enroll, true, user, null));
+                Assert.Equal(1, BitConverter.ToInt32((byte[])Get(c, DeviceProperty.Status, 2), 0));   // users
+                Assert.Equal(1, BitConverter.ToInt32((byte[])Get(c, DeviceProperty.Status, 7), 0));   // cards
+                Assert.Equal(0, BitConverter.ToInt32((byte[])Get(c, DeviceProperty.Status, 8), 0));   // all attendance
+                c.Close();
+            }
+        }
+
+        [Theory]
+        [InlineData("0")]
+        [InlineData("0x2910")]
+        public void KeepsSettings(string model)
+        {
+            bool plain = model == "0";
+            using (var standIn = Start(model))
+            {
+                var c = Open(standIn);
+                byte[] bell = new byte[plain ? 33 : 41];
+                bell[0] = 8;
+                bell[bell.Length - 1] = 3;
+                Assert.True(Set(c, DeviceProperty.Bell, bell));
+                Assert.Equal(bell, Get(c, DeviceProperty.Bell));
+                Assert.True(Set(c, DeviceProperty.DoorControl, DoorStatus.ForceOpen));
+                Assert.Equal(DoorStatus.ForceOpen, Get(c, DeviceProperty.DoorControl));
+                var passes = new List<DateTime>();
+                for (int i = 0; i < 64; i++) passes.Add(new DateTime(1989, 7, 10, i % 24, i % 60, 0));
+                Assert.True(Set(c, DeviceProperty.AccessControlSettings, passes, AccessContorlCommand.PassTime));
+                Assert.Equal(passes.GetRange(0, 62), ((List<DateTime>)Get(c, DeviceProperty.AccessControlSettings, AccessContorlCommand.PassTime)).GetRange(0, 62));
+                foreach (var block in new[] { new { Command = AccessContorlCommand.GroupTime, Size = 320 }, new { Command = AccessContorlCommand.TimeZone, Size = 224 },
+                    new { Command = AccessContorlCommand.DoorKey, Size = 20 }, new { Command = AccessContorlCommand.LockGroup, Size = 40 } })
+                {
+                    byte[] data = new byte[block.Size];
+                    new Random(block.Size).NextBytes(data);
+                    bool kept = plain || block.Command != AccessContorlCommand.LockGroup;   // no lock groups on V2
+                    Assert.Equal(kept, Set(c, DeviceProperty.AccessControlSettings, data, block.Command));
+                    object read = null;
+                    Device device = null;
+                    Assert.Equal(kept, c.GetProperty(DeviceProperty.AccessControlSettings, block.Command, ref device, ref read));
+                    if (kept) Assert.Equal(data, read);
+                }
+                Assert.True(Set(c, DeviceProperty.WelcomeTitle, "Velnoro"));
+                Assert.Equal(plain, Set(c, DeviceProperty.ScreenBrightness, 5));
+                Assert.True(Set(c, DeviceProperty.Enable, 0));
+                Assert.True(Set(c, DeviceProperty.Enable, 1));
+                Assert.True(Set(c, DeviceProperty.PowerOff, null));
+                c.Close();
+            }
+        }
+
+        [Fact]
+        public void WatchesTheLatestRecord()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "A 7 2024-05-06T07:08:09 1 0\n");
+            try
+            {
+                using (var standIn = Start("0", "--records " + file))
+                {
+                    var c = Open(standIn);
+                    var record = (Record)Get(c, DeviceProperty.AccessControlSettings, AccessContorlCommand.LogWatch);
+                    Assert.Equal(7UL, record.DIN);
+                    Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), record.Clock);
+                    Device device = null;
+                    object next = null;
+                    Assert.False(c.GetProperty(DeviceProperty.AccessControlSettings, AccessContorlCommand.LogWatch, ref device, ref next));
+                    c.Close();
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Theory]
+        [InlineData("0")]
+        [InlineData("0x2910")]
+        public void UploadsFirmwareAndInitSettings(string model)
+        {
+            using (var standIn = Start(model))
+            {
+                var c = Open(standIn);
+                byte[] firmware = new byte[300000];
+                new Random(9).NextBytes(firmware);
+                Assert.True(Set(c, DeviceProperty.FirmwareUpgrade, firmware));
+                byte[] settings = new byte[5000];
+                new Random(5).NextBytes(settings);
+                Assert.True(Set(c, DeviceProperty.InitSettings, settings));
+                Assert.Equal(settings, Get(c, DeviceProperty.InitSettings, settings.Length));
+                c.Close();
+            }
+        }
 
         [Theory]
         [InlineData("0")]
@@ -167,6 +275,99 @@ namespace Velnoro.Devices.Tests
             {
                 File.Delete(file);
             }
+        }
+
+        // A transport that keeps what the host sends and answers with the packets a test queued (none: a timeout).
+        class Wire : ZdCommBase
+        {
+            public readonly MemoryStream Sent = new MemoryStream();
+            readonly Queue<byte> replies = new Queue<byte>();
+
+            public override bool Open() { return true; }
+            public override void Close() { }
+            public override int SendData(ref byte[] buffer, int size, int timeout) { Sent.Write(buffer, 0, size); return size; }
+            public override int RecvData(ref byte[] buffer, int size, int timeout)
+            {
+                buffer = new byte[size];
+                int n = 0;
+                while (n < size && replies.Count > 0) buffer[n++] = replies.Dequeue();
+                return n;
+            }
+
+            // Head, DN 1, body, u16 byte sum; bad = true spoils the sum.
+            public Wire Reply(byte head1, byte head2, byte[] body, bool bad = false)
+            {
+                var packet = new List<byte> { head1, head2, 1, 0 };
+                packet.AddRange(body);
+                int sum = bad ? 1 : 0;
+                packet.ForEach(b => sum += b);
+                packet.AddRange(BitConverter.GetBytes((ushort)sum));
+                packet.ForEach(replies.Enqueue);
+                return this;
+            }
+
+            public Wire Ack(int response = 0) { return Reply(0xAA, 0x55, BitConverter.GetBytes((ushort)response)); }
+            public Wire Result(int ret, uint outParam, bool bad = false)
+            {
+                var body = new List<byte> { 0, 0, (byte)ret, 0 };
+                body.AddRange(BitConverter.GetBytes(outParam));
+                return Reply(0xA5, 0x5A, body.ToArray(), bad);
+            }
+            public Wire Data(byte[] data, bool bad = false)
+            {
+                var body = new List<byte>(BitConverter.GetBytes(data.Length));
+                body.AddRange(data);
+                return Reply(0x5A, 0xA5, body.ToArray(), bad);
+            }
+        }
+
+        static Zd100DeviceComm Comm(Wire wire)
+        {
+            return new Zd100DeviceComm { Device = new Device { DN = 1 }, Comm = wire };
+        }
+
+        [Fact]
+        public void CommandsAndResultsCarryAChecksum()
+        {
+            var wire = new Wire().Ack().Result(1, 0x12345678).Result(1, 5, true).Ack(3);
+            var comm = Comm(wire);
+            Assert.Equal(1, comm.SendCommand(ZdDeviceCommand.CMD_GLOG_GET, 0x10001, 0x100000002));   // truncated to 16 and 32 bits
+            Assert.Equal(new byte[] { 0x55, 0xAA, 1, 0, 0x07, 0x01, 1, 0, 2, 0, 0, 0, 0x0B, 0x01 }, wire.Sent.ToArray());
+            ulong ret = 0, outParam = 0;
+            Assert.Equal(1, comm.RecExeResult(ref ret, ref outParam));
+            Assert.Equal(0x12345678UL, outParam);
+            Assert.Equal(-1, comm.RecExeResult(ref ret, ref outParam));   // bad checksum
+            Assert.Equal(-1, comm.SendCommand(ZdDeviceCommand.CMD_POWER_OFF, 0, 0));   // NAK
+            Assert.Equal(0, comm.RecExeResult(ref ret, ref outParam));   // nothing comes: a timeout
+            Assert.Equal(0, comm.SendCommand(ZdDeviceCommand.CMD_POWER_OFF, 0, 0));
+            byte[] data = new byte[4];
+            Assert.Equal(0, comm.RecData(ref data, 4));
+        }
+
+        [Fact]
+        public void BigDataTravelsInAckedChunks()
+        {
+            var wire = new Wire().Ack().Ack().Ack();
+            var comm = Comm(wire);
+            byte[] data = new byte[8192];
+            Assert.Equal(1, comm.SendBigData(ref data, data.Length));   // 4096 + 4096 + an empty last frame
+            byte[] sent = wire.Sent.ToArray();
+            Assert.Equal(3 * 10 + 8192, sent.Length);
+            Assert.Equal(0, BitConverter.ToInt32(sent, 2 * 4106 + 4));
+            wire = new Wire().Data(new byte[100], true);
+            comm = Comm(wire);
+            Assert.Equal(-1, comm.RecBigData(ref data, 100));
+            Assert.Equal(new byte[] { 0xAA, 0x55, 1, 0, 1, 0, 0x01, 0x01 }, wire.Sent.ToArray());   // NAK
+        }
+
+        [Fact]
+        public void AFailedRecordDownloadFails()
+        {
+            var wire = new Wire().Ack().Result(1, 1).Data(new byte[4]).Ack().Result(1, 1).Data(new byte[8], true);
+            var connection = new Zd100Connection { DeviceComm = Comm(wire) };
+            Device device = null;
+            object records = null;
+            Assert.False(connection.GetProperty(DeviceProperty.AttRecords, false, ref device, ref records));
         }
     }
 }

@@ -719,6 +719,7 @@ namespace Velnoro.Devices
                 ulong iCount = (ulong)(newRecord ? alreadyCount - iOne + 1 : 1);
                 if (iOne != 0)
                 {
+                    retExe = false;
                     //CMD_GLOG_GET
                     if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_GLOG_GET, 0x01, iOne) == 1)
                     {
@@ -802,7 +803,6 @@ namespace Velnoro.Devices
                         records.Add(rd);
                     }
                 }
-                retExe = true;
             }
             return retExe;
         }
@@ -1300,7 +1300,7 @@ namespace Velnoro.Devices
             if (ZD29XX)
                 structSize = ZD2910 ? 24 : 50;
             if (longName)
-                structSize = LongNameLenght;
+                structSize = LongNameLenght + 2;
             if (ZDS300)
                 structSize = 26;
 
