@@ -89,8 +89,10 @@ namespace DeviceStandIn
                 {
                     while (Handle()) { }
                 }
-                catch (IOException) { }
-                catch (ObjectDisposedException) { }
+                catch (Exception e)
+                {
+                    if (!(e is IOException || e is ObjectDisposedException)) Console.Error.WriteLine("zd100: " + e.Message);
+                }
                 client.Close();
             }
 

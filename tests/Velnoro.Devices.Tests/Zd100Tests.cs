@@ -13,9 +13,9 @@ namespace Velnoro.Devices.Tests
             return new StandIn("--zd100 0 --password 42 --model " + model + " " + more);
         }
 
-        static DeviceConnection Open(StandIn standIn, string password = "42")
+        static DeviceConnection Open(StandIn standIn)
         {
-            Device device = StandIn.Device(1, standIn.Ports["zd100"], password);
+            Device device = StandIn.Device(1, standIn.Ports["zd100"], "42");
             DeviceConnection connection = DeviceConnection.CreateConnection(ref device);
             Assert.Equal(100, connection.Open());
             return connection;
@@ -33,6 +33,8 @@ namespace Velnoro.Devices.Tests
         {
             return c.SetProperty(property, extra, null, data);
         }
+
+        static object Unused;
 
         static User One(ulong din, EnrollType type, int privilege = 0)
         {
@@ -138,8 +140,6 @@ namespace Velnoro.Devices.Tests
                 c.Close();
             }
         }
-
-        static object Unused;
 
         [Theory]
         [InlineData("0", "ZD100")]

@@ -21,8 +21,10 @@ namespace Velnoro.Devices
     /// SendBigData / RecBigData(n): n bytes in Data frames of ChunkSize bytes, the last one shorter (empty when n is
     ///   a multiple of ChunkSize); the receiver answers each frame with an Ack; a NAK ends the transfer at both
     ///   ends (the host NAKs a bad frame or one that does not fit n; the device then sends no Result).
-    /// Login (StartComm): Command 0x52 InternalCheckDevicePassword with Param = low 32 bits of the password,
-    ///   Ack, then Result: Ret 1 and OutParam = model code, or Ret 0 for a wrong password.
+    /// What follows a command (Results and Data frames, in which order) is each Zd100Connection call's own sequence.
+    /// Login (StartComm): opens the transport of Device.CommunicationType (one connection from Open to Close), then
+    ///   Command 0x52 InternalCheckDevicePassword with Param = low 32 bits of the password, Ack, then Result:
+    ///   Ret 1 and OutParam = model code (StartComm returns it, 1 for 0), or Ret 0 for a wrong password (-1).
     /// Returns: 1 = done; 0 = no (or a short) answer within the timeout, -1 = a bad or refused answer.
     /// No method throws.
     /// </remarks>
