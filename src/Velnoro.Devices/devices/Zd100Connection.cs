@@ -719,6 +719,7 @@ namespace Velnoro.Devices
                 ulong iCount = (ulong)(newRecord ? alreadyCount - iOne + 1 : 1);
                 if (iOne != 0)
                 {
+                    retExe = false;
                     //CMD_GLOG_GET
                     if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_GLOG_GET, 0x01, iOne) == 1)
                     {
@@ -802,7 +803,6 @@ namespace Velnoro.Devices
                         records.Add(rd);
                     }
                 }
-                retExe = true;
             }
             return retExe;
         }
@@ -1003,7 +1003,9 @@ namespace Velnoro.Devices
                 if (DeviceComm.RecExeResult(ref rtVal, ref rtPrivilege) == 1 && rtVal != 0)
                 {
                     user.Privilege = (Int32)rtPrivilege;
-                    return true;
+                    // 设备在结果之后送出注册数据，须读走
+                    byte[] enrollData = new byte[dataType == DATA_TYPE_FP ? FingerSize : 4];
+                    return (dataType == DATA_TYPE_FP ? DeviceComm.RecBigData(ref enrollData, FingerSize) : DeviceComm.RecData(ref enrollData, 4)) == 1;
                 }
             }
 
@@ -1298,7 +1300,7 @@ namespace Velnoro.Devices
             if (ZD29XX)
                 structSize = ZD2910 ? 24 : 50;
             if (longName)
-                structSize = LongNameLenght;
+                structSize = LongNameLenght + 2;
             if (ZDS300)
                 structSize = 26;
 
