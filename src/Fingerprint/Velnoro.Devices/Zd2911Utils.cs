@@ -377,7 +377,7 @@ namespace Velnoro.Devices
                 // 强制转换 需要清空返回的字符串内容
                 case DeviceTile:
                 case DeviceStandbyTitle:
-                    value = Encoding.Unicode.GetString(data, 12, size).Trim();
+                    value = Encoding.Unicode.GetString(data, 12, size).TrimEnd('\0').Trim();
                     break;
 
                 // 强制转换 需要清空返回的字符串内容
@@ -385,7 +385,7 @@ namespace Velnoro.Devices
                 case DeviceFirmwareVersion:
                 case DeviceSerialNo:
                 case DeviceAdminPassword:
-                    value = Encoding.ASCII.GetString(data, 12, size).Trim();
+                    value = Encoding.ASCII.GetString(data, 12, size).TrimEnd('\0').Trim();
                     break;
 
                 case DeviceMessage:

@@ -83,7 +83,8 @@ namespace Velnoro.Devices
             posNeg = inValue;
             other = new byte[4];
             // UDP 的连接机制和TCP的连接机制还是有区别的，由于TCP的收发都是封装在TCP类里边的，下边的代码只是通知处理UDP类的相关需要
-            socket.IOControl((IOControlCode)SIO_UDP_CONNRESET, posNeg, other);
+            try { socket.IOControl((IOControlCode)SIO_UDP_CONNRESET, posNeg, other); }
+            catch (SocketException) { } // 仅Windows支持该选项(Mono/Linux不支持)
 
             // sets the time-out value, in milliseconds, for a synchronous send call.
             //发送超时时间10s，接受超时10s.

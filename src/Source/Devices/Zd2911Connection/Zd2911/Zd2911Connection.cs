@@ -1090,7 +1090,7 @@ namespace Velnoro.Devices
                     int data_size = ((startPos + (num * 100) + logCount % 100) - startPos + (num * 100) + 1) * 28;
 
                     byte[] bytes = new byte[data_size];
-                    res = UpLogData(logType, 1, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100), ref bytes);
+                    res = UpLogData(logType, 1, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100 - 1), ref bytes);
                     if (!res) return false;
                     Array.Copy(bytes, 0, gSLog, k * 28, bytes.Length);
                 }
@@ -1117,7 +1117,7 @@ namespace Velnoro.Devices
                     int data_size = ((startPos + (num * 100) + logCount % 100) - startPos + (num * 100) - 1) * 16;
 
                     byte[] bytes = new byte[data_size];
-                    res = UpLogData(logType, 1, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100), ref bytes);
+                    res = UpLogData(logType, 1, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100 - 1), ref bytes);
                     if (!res) return false;
                     Array.Copy(bytes, 0, gGLog, k * 16, bytes.Length);
                 }
@@ -1164,7 +1164,7 @@ namespace Velnoro.Devices
                     int data_size = ((startPos + (num * 100) + logCount % 100) - startPos + (num * 100) + 1) * 28;
 
                     byte[] bytes = new byte[data_size];
-                    res = UpLogData(logType, clearNewLog, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100), ref bytes);
+                    res = UpLogData(logType, clearNewLog, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100 - 1), ref bytes);
                     if (!res) return false;
                     Array.Copy(bytes, 0, gSLog, k * 28, bytes.Length);
                 }
@@ -1196,11 +1196,11 @@ namespace Velnoro.Devices
                     int data_size = ((startPos + (num * 100) + logCount % 100) - startPos + (num * 100) - 1) * 16;
 
                     byte[] bytes = new byte[data_size];
-                    res = UpLogData(logType, clearNewLog, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100), ref bytes);
+                    res = UpLogData(logType, clearNewLog, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100 - 1), ref bytes);
                     if (!res)
                     {
 
-                        res = UpLogData(logType, clearNewLog, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100), ref bytes);
+                        res = UpLogData(logType, clearNewLog, (uint)(startPos + (num * 100)), (uint)(startPos + (num * 100) + logCount % 100 - 1), ref bytes);
                         if (!res) return false;
                     }
                     Array.Copy(bytes, 0, gGLog, k * 16, bytes.Length);

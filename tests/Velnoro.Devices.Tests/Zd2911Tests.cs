@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Velnoro.Devices.Tests
+{
+    public class Zd2911Tests
+    {
+        const int Zd2911 = 5;
+
+        // Starts the stand-in with the ZD2911 protocol, opens a connection to it as a caller does and runs the job.
+        static void WithDevice(string arguments, Action<DeviceConnection, Device, StandIn> job)
+        {
+            using (var standIn = new StandIn("--zd2911 0 --password 0 " + arguments))
+            {
+                Device device = StandIn.Device(Zd2911, standIn.Ports["zd2911"]);
+                DeviceConnection connection = DeviceConnection.CreateConnection(ref device);
+                Assert.Equal(2911, connection.Open());
+                try
+                {
+                    job(connection, device, standIn);
+                }
+                finally
+                {
+                    connection.Close();
+                }
+            }
+        }
+
+        static T Get<T>(DeviceConnection c, Device d, DeviceProperty property, object extraProperty = null, object extraData = null)
+        {
+            Assert.True(c.GetProperty(property, extraProperty, ref d, ref extraData), property + " failed");
+            return (T)extraData;
+        }
+
+        // A user with one fingerprint (a template whose last two bytes are the sum of its first 500), a password and a card.
+        static User MakeUser(ulong din, string name, int finger, string password, string card)
+        {
+            var templates = new byte[5020];
+            ushort sum = 0;
+            for (int i = 0; i < 500; i++) sum += templates[finger * 502 + i] = (byte)(din * 3 + (ulong)i);
+            BitConverter.GetBytes(sum).CopyTo(templates, finger * 502 + 500);
+            var user = new User { DIN = din, UserName = name, Privilege = 1, Enable = true };
+            user.Enrolls.Add(new Enroll { DIN = din, EnrollType = (EnrollType)(1 << finger | 3 << 10), Fingerprint = templates, Password = password, CardID = card });
+            return user;
+        }
+
+        [Fact]
+        public void OpenRefusesAWrongPassword()
+        {
+            using (var standIn = new StandIn("--zd2911 0 --password 1234"))
+            {
+                Device wrong = StandIn.Device(Zd2911, standIn.Ports["zd2911"], "4321");
+                Assert.Equal(0, DeviceConnection.CreateConnection(ref wrong).Open());
+                Device right = StandIn.Device(Zd2911, standIn.Ports["zd2911"], "1234");
+                DeviceConnection connection = DeviceConnection.CreateConnection(ref right);
+                Assert.Equal(2911, connection.Open());
+                connection.Close();
+            }
+        }
+
+        [Fact]
+        public void ClockIsSetAndReadBack()
+        {
+            WithDevice("", (c, d, s) =>
+            {
+                var time = new DateTime(2024, 2, 29, 23, 59, 30);
+                Assert.True(c.SetProperty(DeviceProperty.DeviceTime, null, d, time));
+                Assert.InRange((Get<DateTime>(c, d, DeviceProperty.DeviceTime) - time).TotalSeconds, 0, 5);
+            });
+        }
+
+        [Fact]
+        public void UsersAreWrittenReadBackAndDeleted()
+        {
+            WithDevice("", (c, d, s) =>
+            {
+                User ann = MakeUser(7, "Ann", 3, "1234", "777"), bob = MakeUser(9, "Bob", 0, "99", "12345");
+                Assert.True(c.SetProperty(UserProperty.Enroll, null, ann, false));
+                Assert.True(c.SetProperty(UserProperty.Enroll, null, bob, false));
+                var users = Get<List<User>>(c, d, DeviceProperty.Enrolls, 0UL);
+                Assert.Equal(new ulong[] { 7, 9 }, users.Select(u => u.DIN));
+                Assert.Equal((EnrollType)(1 << 3 | 3 << 10), users[0].Enrolls[0].EnrollType);
+
+                object none = null;
+                var read = new User { DIN = 9 };
+                Assert.True(c.GetProperty(UserProperty.Enroll, null, ref read, ref none));
+                Assert.Equal(new object[] { "Bob", "99", "12345" }, new object[] { read.UserName, read.Enrolls[0].Password, read.Enrolls[0].CardID });
+                Assert.Equal(bob.Enrolls[0].Fingerprint, read.Enrolls[0].Fingerprint);
+                var finger = new User { DIN = 7 };
+                finger.Enrolls.Add(new Enroll { DIN = 7, EnrollType = (EnrollType)3, Fingerprint = new byte[502] });
+                Assert.True(c.GetProperty(UserProperty.UserEnroll, UserEnrollCommand.ReadFingerprint, ref finger, ref none));
+                Assert.Equal(ann.Enrolls[0].Fingerprint.Skip(3 * 502).Take(502), finger.Enrolls[0].Fingerprint);
+
+                // A photo travels in 1024-byte datagrams both ways.
+                var photo = new User { DIN = 7 };
+                photo.Enrolls.Add(new Enroll { DIN = 7, Fingerprint = Enumerable.Range(0, 30696).Select(i => (byte)(i / 7)).ToArray() });
+                Assert.True(c.SetProperty(UserProperty.UserEnroll, UserEnrollCommand.WritePhoto, photo, null));
+                var photoRead = new User { DIN = 7 };
+                photoRead.Enrolls.Add(new Enroll { DIN = 7, Fingerprint = new byte[30696] });
+                Assert.True(c.GetProperty(UserProperty.UserEnroll, UserEnrollCommand.ReadPhoto, ref photoRead, ref none));
+                Assert.Equal(photo.Enrolls[0].Fingerprint, photoRead.Enrolls[0].Fingerprint);
+
+                Assert.True(c.SetProperty(DeviceProperty.Enrolls, null, d, 9UL));
+                Assert.Single(Get<List<User>>(c, d, DeviceProperty.Enrolls, 0UL));
+                Assert.False(c.GetProperty(UserProperty.Enroll, null, ref read, ref none));
+            });
+        }
+
+        [Fact]
+        public void RecordsAreDownloadedAllThenOnlyNew()
+        {
+            string file = Path.GetTempFileName();
+            var lines = Enumerable.Range(0, 103).Select(i => string.Format("A {0} 2024-01-{1:D2}T08:{2:D2}:00 1 {3}", i + 1, i < 100 ? 1 : 2, i % 60, i % 2)).ToList();
+            lines.Add("M 1 2024-01-01T09:00:00 0 3 2");
+            lines.Add("E 5 2024-01-02T10:00:00 1 0");
+            File.WriteAllLines(file, lines);
+            try
+            {
+                WithDevice("--records " + file, (c, d, s) =>
+                {
+                    DateTime day1 = new DateTime(2024, 1, 1), day2 = day1.AddDays(1);
+                    Assert.Equal(103, Get<int>(c, d, DeviceProperty.AttRecordsCount, true));
+                    // 103 records come in a batch of 100 and one of 3.
+                    var all = Get<List<Record>>(c, d, DeviceProperty.AttRecords, new List<bool> { false, false }, new List<DateTime> { day1, day2 });
+                    Assert.Equal(Enumerable.Range(1, 103).Select(i => (ulong)i), all.Select(r => r.DIN));
+                    Assert.Equal(new object[] { new DateTime(2024, 1, 2, 8, 42, 0), 1, 0 }, new object[] { all[102].Clock, all[102].Verify, all[102].Action });
+                    // Reading the first day with the clear flag leaves the second day's records as the new ones.
+                    Assert.Equal(100, (Get<List<Record>>(c, d, DeviceProperty.AttRecords, new List<bool> { false, true }, new List<DateTime> { day1, day1 })).Count);
+                    var fresh = Get<List<Record>>(c, d, DeviceProperty.AttRecords, new List<bool> { true });
+                    Assert.Equal(new ulong[] { 101, 102, 103 }, fresh.Select(r => r.DIN));
+                    Assert.Equal(0, Get<int>(c, d, DeviceProperty.AttRecordsCount, true));
+
+                    var management = Get<List<Record>>(c, d, DeviceProperty.ManagementRecords, new List<bool> { true });
+                    Assert.Equal(new object[] { 1UL, 2UL, 3 }, new object[] { management[0].DIN, management[0].MDIN, management[0].Action });
+                    Assert.Equal(5UL, (Get<List<Record>>(c, d, DeviceProperty.AttExRecords, new List<bool> { true }))[0].DIN);
+                    Assert.True(c.SetProperty(DeviceProperty.AttRecords, null, d, null));
+                    Assert.Equal(0, Get<int>(c, d, DeviceProperty.AttRecordsCount, false, new List<DateTime> { day1, day2 }));
+                });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void DeviceInformationIsRead()
+        {
+            WithDevice("", (c, d, s) =>
+            {
+                Assert.Equal("StandIn-1.0", Get<string>(c, d, DeviceProperty.FirmwareVersion, null, Zd2911Utils.DeviceFirmwareVersion));
+                Assert.Equal("ZD2911", Get<string>(c, d, DeviceProperty.Model, null, Zd2911Utils.DeviceModel));
+                var mac = new byte[] { 2, 1, 2, 3, 4, 5 };
+                Assert.True(c.SetProperty(DeviceProperty.MacAddress, null, d, mac));
+                Assert.Equal(mac, Get<byte[]>(c, d, DeviceProperty.MacAddress));
+                Assert.True(c.SetProperty(UserProperty.UserName, null, new User { DIN = 4, UserName = "Eve" }, null));
+                Assert.Equal(new uint[] { 1, 0, 0, 0, 0 }, (Get<uint[]>(c, d, DeviceProperty.Status)).Take(5));
+            });
+        }
+
+        [Fact]
+        public void SettingsAreKeptAndInitCleared()
+        {
+            WithDevice("", (c, d, s) =>
+            {
+                Assert.True(c.SetProperty(DeviceProperty.WelcomeTitle, Zd2911Utils.DeviceTile, d, "Welcome"));
+                Assert.Equal("Welcome", Get<string>(c, d, DeviceProperty.WelcomeTitle, null, Zd2911Utils.DeviceTile));
+                var holidays = new byte[300];
+                for (int i = 0; i < 30; i++) holidays[i * 10] = (byte)(i + 1);
+                holidays[12] = 42;
+                Assert.True(c.SetProperty(DeviceProperty.Attendance, AttendanceCommand.Holiday, d, holidays));
+                Assert.Equal(holidays, Get<byte[]>(c, d, DeviceProperty.Attendance, AttendanceCommand.Holiday));
+                Assert.True(c.SetProperty(DeviceProperty.Enable, null, d, 0));
+                Assert.False(c.SetProperty(DeviceProperty.ScreenBrightness, null, d, 5));
+                Assert.True(c.SetProperty(DeviceProperty.InitSettings, null, d, null));
+                Assert.Equal("", Get<string>(c, d, DeviceProperty.WelcomeTitle, null, Zd2911Utils.DeviceTile));
+            });
+        }
+
+        [Fact]
+        public void SoundAndResourceAreUploaded()
+        {
+            WithDevice("", (c, d, s) =>
+            {
+                var sound = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+                Assert.True(c.SetProperty(DeviceProperty.UploadSound, new List<int> { 3, 0 }, d, sound));
+                Assert.Equal(BitConverter.ToString(sound).Replace("-", ""), s.Command("setting 2911.sound.3"));
+                var image = Enumerable.Range(0, 2000).Select(i => (byte)(i % 251)).ToArray();
+                Assert.True(c.SetProperty(DeviceProperty.Resource, new List<uint> { Zd2911Utils.Resource_IMG_QRCODE, 1, 0 }, d, image));
+                Assert.Equal(BitConverter.ToString(image).Replace("-", ""), s.Command("setting 2911.res.269.1"));
+                Assert.False(c.SetProperty(DeviceProperty.DataFile, null, d, image));
+            });
+        }
+    }
+}
