@@ -75,7 +75,7 @@ namespace DeviceStandIn
         }
 
         // Records file: one record a line, "A|M|E DIN yyyy-MM-ddTHH:mm:ss verify action [managerDIN]"
-        // (A attendance, M management, E exception); '#' starts a comment.
+        // (A attendance, M management, E exception), or a user "U DIN NAME [PASSWORD [CARD]]"; '#' starts a comment.
         public void LoadRecords(string path)
         {
             foreach (string raw in File.ReadAllLines(path))
@@ -83,6 +83,14 @@ namespace DeviceStandIn
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 string[] f = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (f[0] == "U")
+                {
+                    UserData user = User(ulong.Parse(f[1]), true);
+                    user.Name = f[2];
+                    user.Password = f.Length > 3 ? f[3] : "";
+                    user.Card = f.Length > 4 ? uint.Parse(f[4]) : 0;
+                    continue;
+                }
                 var record = new LogRecord
                 {
                     Kind = f[0] == "M" ? LogKind.Management : f[0] == "E" ? LogKind.Exception : LogKind.Attendance,

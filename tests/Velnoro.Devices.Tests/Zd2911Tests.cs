@@ -194,5 +194,120 @@ namespace Velnoro.Devices.Tests
                 Assert.False(c.SetProperty(DeviceProperty.DataFile, null, d, image));
             });
         }
+        [Fact]
+        public void LastFullBatchMarksTheNewRecordsRead()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, Enumerable.Range(0, 200).Select(i => "A " + (i + 1) + " 2024-03-01T10:00:00 1 0"));
+            try
+            {
+                WithDevice("--records " + file, (c, d, s) =>
+                {
+                    Assert.Equal(200, Get<List<Record>>(c, d, DeviceProperty.AttRecords, new List<bool> { true }).Count);
+                    Assert.Equal(0, Get<int>(c, d, DeviceProperty.AttRecordsCount, true));
+                });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        // Takes what Zd2911DeviceComm hands to its transport and plays back prepared datagrams (of the size asked or refused).
+        sealed class Wire : ZdCommBase
+        {
+            public readonly List<byte[]> Sent = new List<byte[]>();
+            public readonly Queue<byte[]> Replies = new Queue<byte[]>();
+            public override bool Open() { return true; }
+            public override void Close() { }
+            public override int SendData(ref byte[] buffer, int size, int timeout) { Sent.Add(buffer.Take(size).ToArray()); return size; }
+            public override int RecvData(ref byte[] buffer, int size, int timeout) { buffer = Replies.Dequeue(); return buffer.Length == size ? size : 0; }
+        }
+
+        static ushort Sum(byte[] b, int n)
+        {
+            ushort sum = 0;
+            for (int i = 0; i < n; i++) sum += b[i];
+            return sum;
+        }
+
+        static byte[] Framed(ushort head, ushort cmd, byte[] payload, int sumAt)
+        {
+            var f = new byte[Math.Max(sumAt, 8 + payload.Length) + 2];
+            BitConverter.GetBytes(head).CopyTo(f, 0);
+            BitConverter.GetBytes(cmd).CopyTo(f, 4);
+            BitConverter.GetBytes((ushort)payload.Length).CopyTo(f, 6);
+            payload.CopyTo(f, 8);
+            BitConverter.GetBytes(Sum(f, sumAt)).CopyTo(f, sumAt);
+            return f;
+        }
+
+        [Fact]
+        public void FramesCarryByteSumChecksums()
+        {
+            var wire = new Wire();
+            var comm = new Zd2911DeviceComm { Device = new Device { CommunicationType = CommunicationType.Tcp, DN = 1 }, Comm = wire };
+            // A command is one 28-byte datagram with the sum of bytes 0..25 at 26.
+            byte[] time = { 24, 2, 29, 23, 59, 30 }, reply = null;
+            Assert.Equal(1, comm.SendCommand(ZdDeviceCommand.CMD2911_SET_SYS_TIME_CODE, 1, 6));
+            Assert.Equal(1, comm.SendData(ref time, time.Length));
+            Assert.Equal(new byte[] { 0x55, 0xAA, 1, 0, 0x4A, 0x02, 6, 0, 24 }, wire.Sent[0].Take(9));
+            Assert.Equal(28, wire.Sent[0].Length);
+            Assert.Equal(Sum(wire.Sent[0], 26), BitConverter.ToUInt16(wire.Sent[0], 26));
+            // Its answer is taken when the sum matches, refused when a byte changed.
+            byte[] ack = Framed(0x55AA, 0x024A, new byte[2], 26);
+            wire.Replies.Enqueue(ack);
+            Assert.Equal(1, comm.RecData(ref reply, 0));
+            ack[9]++;
+            wire.Replies.Enqueue(ack);
+            Assert.Equal(-1, comm.RecData(ref reply, 0));
+
+            // Data: header and payload, the sum of bytes 0..len+7 at len+8, padded to a multiple of 4.
+            byte[] data = Enumerable.Range(0, 1501).Select(i => (byte)i).ToArray();
+            Assert.Equal(1, comm.SendCommand(ZdDeviceCommand.CMD2911_SET_RESOURCE_CODE, 0, 1501));
+            Assert.Equal(1, comm.SendBigData(ref data, data.Length));
+            Assert.Equal(1512, wire.Sent[1].Length);
+            Assert.Equal(Sum(wire.Sent[1], 1509), BitConverter.ToUInt16(wire.Sent[1], 1509));
+            // Its answer: an 8-byte header, then payload and sum in datagrams of 1024 bytes and the rest.
+            for (int tamper = 0; tamper < 2; tamper++)
+            {
+                byte[] answer = Framed(0x5AA5, 0x0310, Enumerable.Repeat((byte)tamper, 1100).ToArray(), 1108);
+                answer[500] += (byte)tamper;
+                foreach (var part in new[] { answer.Take(8), answer.Skip(8).Take(1024), answer.Skip(1032) }) wire.Replies.Enqueue(part.ToArray());
+                Assert.Equal(tamper == 0 ? 1 : -1, comm.RecBigData(ref reply, 0));
+            }
+            Assert.Equal(1110, reply.Length);
+        }
+
+        [Fact]
+        public void UserRecordsAndLogBitsPackBothWays()
+        {
+            User ann = MakeUser(7, "Ann", 3, "1234", "777"), back = new User();
+            byte[] record = Zd2911Utils.ConvertUserToBytes(ann);
+            Assert.True(Zd2911Utils.ConvertBytesToUser(record, ref back));
+            Assert.Equal(new object[] { 7UL, "Ann", "1234", "777", ann.Enrolls[0].EnrollType },
+                new object[] { back.DIN, back.UserName, back.Enrolls[0].Password, back.Enrolls[0].CardID, back.Enrolls[0].EnrollType });
+            Assert.Equal(ann.Enrolls[0].Fingerprint, back.Enrolls[0].Fingerprint);
+            record[116 + 3 * 502 + 10]++;
+            Assert.False(Zd2911Utils.ConvertBytesToUser(record, ref back));   // a template whose sum no longer matches
+
+            // A saved .bin file of 16-byte attendance records: DIN, then the packed date, status and time bits.
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, BitConverter.GetBytes(42UL).Concat(Zd2911Utils.SetGLogDate(2024, 12, 31))
+                .Concat(Zd2911Utils.SetGLogStatus(3, 17, 5)).Concat(Zd2911Utils.SetGLogTime(1, 1234, 23, 58, 59)).ToArray());
+            try
+            {
+                Device d = StandIn.Device(Zd2911, 1);
+                object records = null;
+                Assert.True(DeviceConnection.CreateConnection(ref d).GetProperty(DeviceProperty.BinFileRecord, file, ref d, ref records));
+                Record r = ((List<Record>)records).Single();
+                Assert.Equal(new object[] { 42UL, new DateTime(2024, 12, 31, 23, 58, 59), 3, 17, 5, 1, 1234 },
+                    new object[] { r.DIN, r.Clock, r.Action, r.Verify, r.JobCode, r.Antipassback, r.DN });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
