@@ -310,9 +310,7 @@ namespace DeviceStandIn
             {
                 var u = User(r, true);
                 u.Privilege = r.P[9];
-                var image = new Dictionary<string, byte[]> { { "", u.Blobs.ContainsKey("fp image") ? u.Blobs["fp image"] : None } };
-                Assemble(image, "", U16(r.P, 10), Slice(r.P, 14, U16(r.P, 12)));
-                u.Blobs["fp image"] = image[""];
+                Assemble(u.Blobs, "fp image", U16(r.P, 10), Slice(r.P, 14, U16(r.P, 12)));
                 return None;
             });
         }
