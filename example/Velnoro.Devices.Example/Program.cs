@@ -50,7 +50,8 @@ static class Program
             {
                 User user = listed;
                 connection.GetProperty(UserProperty.UserName, false, ref user, ref extra);
-                output.WriteLine("  {0,-6} {1,-12} {2}", user.DIN, user.UserName, Kinds(listed.Enrolls[0].EnrollType));
+                output.WriteLine("  {0,-6} {1,-12} {2}", user.DIN, user.UserName, device.ConnectionModel == 5
+                    ? Kinds(listed.Enrolls[0].EnrollType) : string.Join(" ", listed.Enrolls.ConvertAll(e => e.EnrollType.ToString())));
             }
 
             // All records: the ZD2911 takes {new only, mark read} and a date range, the others a "new only" flag.
@@ -68,7 +69,7 @@ static class Program
         return 0;
     }
 
-    // Enroll types: fingers 0-9, password (bit 10), card (bit 11).
+    // ZD2911 enroll types are bits: fingers 0-9, password (bit 10), card (bit 11); the other families list one type an enroll.
     static string Kinds(EnrollType type)
     {
         var kinds = new List<string>();
