@@ -111,6 +111,7 @@ namespace Velnoro.Devices
             return ReceiveAck(ref data, CommunicationTimeOut);
         }
 
+        //以下三个交换只有部分协议才有(SendAck: ZD3000; RecExeResult: ZD100; UploadSoundData: ZD2911)，其他协议返回失败
         public virtual bool SendAck(uint ack)
         {
             return false;
