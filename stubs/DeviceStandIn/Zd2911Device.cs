@@ -10,6 +10,7 @@
 // checksum at 26; "B" = an 8-byte datagram {0x5AA5, DN, cmd, L}, then L payload bytes + u16 checksum (over header
 // and payload) in 1024-byte datagrams. B payload: u16 code, for reads 2 spare bytes, then the data.
 // Datagrams of one reply are paced a few ms apart (the host reads each with one Receive into an 8 KB buffer).
+// The socket also echoes P2P connect packets (head 0x0398 at 4, command 5; see P2pServer.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -102,6 +103,11 @@ namespace DeviceStandIn
                     return;
                 }
                 List<byte> frame;
+                if (!pending.ContainsKey(remote) && P2pServer.IsP2p(datagram, 5))
+                {
+                    udp.Send(datagram, datagram.Length, remote);    // a P2P connect (P2pServer.cs): echoed
+                    continue;
+                }
                 if (!pending.TryGetValue(remote, out frame)) pending[remote] = frame = new List<byte>();
                 frame.AddRange(datagram);
                 int expected = FrameLength(frame);

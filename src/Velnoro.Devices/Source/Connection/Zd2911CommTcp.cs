@@ -129,6 +129,7 @@ namespace Velnoro.Devices
                 socket.Close();
             }
             socket = null;
+            p2p = null; // P2P的socket已随之关闭，重新打开时重新发起P2P连接
         }
 
         public override Boolean Open()
