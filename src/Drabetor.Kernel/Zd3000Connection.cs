@@ -619,12 +619,12 @@ namespace Velnoro.Devices
                             EnrollData = new byte[USER_PWD_LEN];
                             bResult = GetUserInfo(eisbType, (ulong)user.DIN, ref EnrollData);
                             if (bResult)
-                                enroll.Password = Encoding.ASCII.GetString(EnrollData, 0, 4).Replace("\0", "");
+                                enroll.Password = Encoding.ASCII.GetString(EnrollData, 0, USER_PWD_LEN).Replace("\0", "");
                             break;
                         case Sb3000UserInfoType.Card:
                             bResult = GetUserInfo(eisbType, (ulong)user.DIN, ref EnrollData);
                             if (bResult)
-                                enroll.CardID = BitConverter.ToInt32(EnrollData, 0).ToString();
+                                enroll.CardID = BitConverter.ToUInt32(EnrollData, 0).ToString();
                             break;
                         default:
                             if ((int)eisbType >= 1 && (int)eisbType <= 10)
@@ -1164,7 +1164,7 @@ namespace Velnoro.Devices
             UInt32 len = BitConverter.ToUInt32(pData, 0);
             bool bRes = false;
             if (dwInfo < DeviceInfoType.DateFormat || dwInfo > DeviceInfoType.DI_END ||
-                (dwInfo != DeviceInfoType.Time && len == 0))
+                (dwInfo != DeviceInfoType.Time && dwInfo != DeviceInfoType.AlarmStatus && len == 0))
             {
                 return bRes;
             }

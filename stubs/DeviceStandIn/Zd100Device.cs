@@ -188,7 +188,7 @@ namespace DeviceStandIn
                         break;
                     case 0x11A:
                         user = memory.User(b, false);
-                        data = user == null || !user.Blobs.ContainsKey("zd100.name") ? null : NameOf(user.Blobs["zd100.name"]);
+                        data = user == null ? null : user.Blobs.ContainsKey("zd100.name") ? NameOf(user.Blobs["zd100.name"]) : NameOf(user.Name);
                         Result(data != null, 0);
                         if (data != null) Frame(data);
                         break;
@@ -430,6 +430,20 @@ namespace DeviceStandIn
                 byte[] name = new byte[length];
                 Array.Copy(block, offset, name, 0, length);
                 return name;
+            }
+
+            // The name bytes for a user no name set reached (loaded from --records): the memory's name, single-byte on a
+            // plain ZD100 (0-ended) and a ZD2912 (the even bytes, then the length and 1), UTF-16 padded with 0x20 bytes
+            // on a ZD2910 and a ZDS300.
+            byte[] NameOf(string name)
+            {
+                if (!V2) return Fit(Fit(Encoding.ASCII.GetBytes(name), 9), 10);
+                if (Model != ZD2912) return Fit(Encoding.Unicode.GetBytes(name.PadRight(13, '\u2020')), Model == ZD2910 ? 24 : 26);
+                byte[] chars = Fit(Encoding.ASCII.GetBytes(name), 24), packed = new byte[50];
+                for (int i = 0; i < 24; i++) packed[2 * i] = chars[i];
+                packed[48] = (byte)Math.Min(name.Length, 24);
+                packed[49] = 1;
+                return packed;
             }
 
             static byte[] Access(UserData user)

@@ -132,6 +132,9 @@ namespace DeviceStandIn
                 {
                     Send(Staff(0xAA, 0x55, 0));
                     loggedIn = BitConverter.ToUInt32(ReadData(4), 0) == (uint)Password(memory);
+                    // users loaded from --records hold 0: a ZD3000 keeps 1 for an ordinary user, as for the users it creates
+                    if (loggedIn && !Is29xx)
+                        lock (memory.Sync) foreach (UserData user in memory.Users.Values) if (user.Privilege == 0) user.Privilege = 1;
                     if (loggedIn) Ack((uint)memory.Model);
                     else Nack();
                     return loggedIn;

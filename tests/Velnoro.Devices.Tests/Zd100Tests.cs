@@ -91,7 +91,7 @@ namespace Velnoro.Devices.Tests
                 user.Enrolls[0].Password = "1234";
                 Assert.True(c.SetProperty(UserProperty.Enroll, true, user, null));
                 user = One(9, EnrollType.Card);
-                user.Enrolls[0].CardID = "7788";
+                user.Enrolls[0].CardID = "3000000000";
                 Assert.True(c.SetProperty(UserProperty.Enroll, true, user, null));
                 user.UserName = "Bob";
                 Assert.True(c.SetProperty(UserProperty.UserName, false, user, null));
@@ -110,7 +110,7 @@ namespace Velnoro.Devices.Tests
                 Assert.Equal("1234", user.Enrolls[0].Password);
                 user = One(9, EnrollType.Card);
                 Assert.True(c.GetProperty(UserProperty.Enroll, null, ref user, ref Unused));
-                Assert.Equal("7788", user.Enrolls[0].CardID);
+                Assert.Equal("3000000000", user.Enrolls[0].CardID);
                 Assert.True(c.GetProperty(UserProperty.UserName, false, ref user, ref Unused));
                 Assert.Equal("Bob", user.UserName);
                 user.UserName = "Christopher";   // long names: ZD100 only
@@ -241,6 +241,12 @@ namespace Velnoro.Devices.Tests
                 new Random(5).NextBytes(settings);
                 Assert.True(Set(c, DeviceProperty.InitSettings, settings));
                 Assert.Equal(settings, Get(c, DeviceProperty.InitSettings, settings.Length));
+                User stranger = One(77, EnrollType.Card);
+                Assert.False(c.GetProperty(UserProperty.AccessControlSettings, null, ref stranger, ref Unused));   // no such user
+                Device device = null;
+                object read = null;
+                Assert.False(c.GetProperty(DeviceProperty.InitSettings, 100, ref device, ref read));   // the device holds 5000 bytes
+                Assert.IsType<DateTime>(Get(c, DeviceProperty.DeviceTime));   // the connection is still in step
                 c.Close();
             }
         }

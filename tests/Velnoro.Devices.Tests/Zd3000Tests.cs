@@ -100,9 +100,9 @@ namespace Velnoro.Devices.Tests
             Assert.True(connection.SetProperty(UserProperty.UserName, null, ann, null));
             Assert.True(connection.SetProperty(UserProperty.Privilege, null, ann, null));
             User bob = NewUser(8, EnrollType.Password);
-            bob.Enrolls[0].Password = "4711";
+            bob.Enrolls[0].Password = "314159";
             Assert.True(connection.SetProperty(UserProperty.Enroll, true, bob, null));
-            bob.Enrolls[0] = new Enroll { DIN = 8, EnrollType = EnrollType.Card, CardID = "123456" };
+            bob.Enrolls[0] = new Enroll { DIN = 8, EnrollType = EnrollType.Card, CardID = "4000000001" };
             Assert.True(connection.SetProperty(UserProperty.Enroll, true, bob, null));
 
             var users = (List<User>)Get(DeviceProperty.Enrolls);
@@ -122,10 +122,10 @@ namespace Velnoro.Devices.Tests
             Assert.Equal(1, read.Privilege);
             read = NewUser(8, EnrollType.Password);
             Assert.True(connection.GetProperty(UserProperty.Enroll, null, ref read, ref none));
-            Assert.Equal("4711", read.Enrolls[0].Password);
+            Assert.Equal("314159", read.Enrolls[0].Password);
             read.Enrolls[0] = new Enroll { DIN = 8, EnrollType = EnrollType.Card };
             Assert.True(connection.GetProperty(UserProperty.Enroll, null, ref read, ref none));
-            Assert.Equal("123456", read.Enrolls[0].CardID);
+            Assert.Equal("4000000001", read.Enrolls[0].CardID);
             read.Enrolls[0] = new Enroll { DIN = 8, EnrollType = EnrollType.Finger5 };
             Assert.False(connection.GetProperty(UserProperty.Enroll, null, ref read, ref none));   // the device nacks
             Assert.True(connection.SetProperty(UserProperty.UserExtInfo, null, bob, null));   // a remote enroll asked for
@@ -208,6 +208,7 @@ namespace Velnoro.Devices.Tests
             Assert.Equal(model == 0, Set(DeviceProperty.DoorControl, null, DoorStatus.ProgramOpen));
             if (model == 0) Assert.Equal(DoorStatus.ProgramOpen, Get(DeviceProperty.DoorControl, DoorStatus.ProgramOpen));
             Assert.True(Set(DeviceProperty.DoorControl, null, DoorStatus.ReStart));
+            Assert.Equal(model == 0, Set(DeviceProperty.DoorControl, null, DoorStatus.CancelAlarm));
             Assert.True(Set(DeviceProperty.PowerOff, null, 0));
             Assert.True(Set(DeviceProperty.Enable, null, 0));
 

@@ -1113,7 +1113,7 @@ namespace Velnoro.Devices
                             #endregion
                             else if (enroll.EnrollType == EnrollType.Card)
                             {
-                                enroll.CardID = BitConverter.ToInt32(bytData, 0).ToString();
+                                enroll.CardID = BitConverter.ToUInt32(bytData, 0).ToString();
                             }
 
                         }
@@ -2135,9 +2135,9 @@ namespace Velnoro.Devices
                             }
 
                             user.UserGroup = (int)(ctrl[12] + (uint)(ctrl[13] << 8));
-                        }
 
-                        return true;
+                            return true;
+                        }
                     }
                 }
                 else

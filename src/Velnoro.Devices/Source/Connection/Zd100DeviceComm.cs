@@ -260,8 +260,12 @@ namespace Velnoro.Devices
             byte[] head = Read(DataHeadSize, timeout);
             if (head == null) return 0;
             uint length = BitConverter.ToUInt32(head, 4);
-            if (head[0] != 0x5A || head[1] != 0xA5 || BitConverter.ToUInt16(head, 2) != (UInt16)Device.DN
-                || length < min || length > max) return -1;
+            if (head[0] != 0x5A || head[1] != 0xA5 || BitConverter.ToUInt16(head, 2) != (UInt16)Device.DN) return -1;
+            if (length < min || length > max)
+            {
+                Read((int)length + 2, timeout); //丢弃该包的其余部分，保持与设备同步
+                return -1;
+            }
             byte[] rest = Read((int)length + 2, timeout);
             if (rest == null) return 0;
             byte[] frame = new byte[DataHeadSize + rest.Length];
