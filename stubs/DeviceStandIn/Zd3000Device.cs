@@ -118,6 +118,9 @@ namespace DeviceStandIn
 
             bool Is29xx { get { return memory.Model == 0x2910 || memory.Model == 0x2912; } }
 
+            // A ZD3000 keeps 1 for an ordinary user, as for the users it creates; users loaded from --records hold 0.
+            int Privilege(UserData user) { return !Is29xx && user.Privilege == 0 ? 1 : user.Privilege; }
+
             // Reads one command staff and answers it; false ends the connection.
             public bool Step()
             {
@@ -132,9 +135,6 @@ namespace DeviceStandIn
                 {
                     Send(Staff(0xAA, 0x55, 0));
                     loggedIn = BitConverter.ToUInt32(ReadData(4), 0) == (uint)Password(memory);
-                    // users loaded from --records hold 0: a ZD3000 keeps 1 for an ordinary user, as for the users it creates
-                    if (loggedIn && !Is29xx)
-                        lock (memory.Sync) foreach (UserData user in memory.Users.Values) if (user.Privilege == 0) user.Privilege = 1;
                     if (loggedIn) Ack((uint)memory.Model);
                     else Nack();
                     return loggedIn;
@@ -220,7 +220,7 @@ namespace DeviceStandIn
                     if (user.Password.Length > 0) bits |= 1u << (Is29xx ? 10 : 20);
                     if (user.Card != 0) bits |= 1u << (Is29xx ? 11 : 22);
                     if (bits == 0) continue;
-                    bits |= (uint)(user.Privilege & 7) << 28;
+                    bits |= (uint)(Privilege(user) & 7) << 28;
                     if (user.Enable == Is29xx) bits |= 1u << 31;
                     list.AddRange(BitConverter.GetBytes((uint)user.DIN));
                     list.AddRange(BitConverter.GetBytes(bits));
@@ -247,7 +247,7 @@ namespace DeviceStandIn
                     SendBlock(Fixed(Encoding.ASCII.GetBytes(user.Password), 6));
                 }
                 else if (type == 12 && user.Card != 0) Ack(user.Card);
-                else if (type == 15) Ack((uint)user.Privilege);
+                else if (type == 15) Ack((uint)Privilege(user));
                 else if (type == 19)
                 {
                     Ack(0);
