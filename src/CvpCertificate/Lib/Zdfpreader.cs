@@ -250,7 +250,8 @@ namespace Velnoro.Devices
 
                 if (pFeature != IntPtr.Zero) Marshal.FreeHGlobal(pFeature);
                 if (pImage256 != IntPtr.Zero) Marshal.FreeHGlobal(pImage256);
-                if (pMatchData != IntPtr.Zero) Marshal.FreeHGlobal(pMatchData);
+                if (pSimilarity != IntPtr.Zero) Marshal.FreeHGlobal(pSimilarity);
+                pFeature = pImage256 = pSimilarity = pMatchData = IntPtr.Zero;   // pMatchData belongs to SFE.dll
             }
             catch
             {
@@ -390,7 +391,7 @@ namespace Velnoro.Devices
             Database.SetLength(0);
             Database.Close();
             byte[] bt = new byte[RegMax * FEATURE_SIZE];
-            Marshal.Copy(bt, 0, pMatchData, RegMax * FEATURE_SIZE);
+            Save(0, bt);   // empty DB of RegMax entries, as Open lays it, into pMatchData and fpInfos
             return 0;
         }
         /// <summary>
@@ -474,7 +475,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public int ImageEnroll(uint id, byte bn, byte manager, byte[] imageByte)
         {
-            SBSFE_BITMAP sbs = BytesToStruct<SBSFE_BITMAP>(imageByte, 0, imageByte.Length);
+            SBSFE_BITMAP sbs = BytesToStruct<SBSFE_BITMAP>(imageByte, 0, Marshal.SizeOf(typeof(SBSFE_BITMAP)));
             if (CheckFingerNum(id, bn) == 0) return -3; // finger exist
 
             EnrollStart();
