@@ -345,16 +345,16 @@ namespace Velnoro.Devices.Reader
         {
             Bitmap bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
 
-            Graphics gra = Graphics.FromImage(bmp);
+            using Graphics gra = Graphics.FromImage(bmp);
 
-            SolidBrush brush = new SolidBrush(Color.White);
+            using SolidBrush brush = new SolidBrush(Color.White);
 
             for (int i = 0; i < height; i++)
             {
                 for (int j = 0; j < width; j++)
                 {
                     int value = imageBuffer[i * width + j];
-                    brush = new SolidBrush(Color.FromArgb(value, value, value));
+                    brush.Color = Color.FromArgb(value, value, value);
                     gra.FillRectangle(brush, j, i, 1, 1);
                 }
             }
