@@ -234,6 +234,11 @@ namespace Velnoro.Devices
                     }
                     result = Zd2911Utils.GetResponseCode(buffer, 8);
                 }
+                if (!result)
+                {
+                    return false;
+                }
+                result = false;
             }
 
             len = 14 + (fp.Length % nLen);
@@ -644,7 +649,7 @@ namespace Velnoro.Devices
         {
             
             #region 解钥匙盒控制
-            if (1 == F5YOADeviceComm.FK_EnableDevice(gnCommHandleIndex, 0))
+            if (1 == F5YOADeviceComm.FK_EnableDevice(gnCommHandleIndex, (int)bEnable))
             {
                 return true;
             }
@@ -683,12 +688,13 @@ namespace Velnoro.Devices
         {
             bool result = false;
             byte[] buffer = new byte[6];
-            buffer[0] = (byte)(System.DateTime.Now.Year - 2000);
-            buffer[1] = (byte)System.DateTime.Now.Month;
-            buffer[2] = (byte)System.DateTime.Now.Day;
-            buffer[3] = (byte)System.DateTime.Now.Hour;
-            buffer[4] = (byte)System.DateTime.Now.Minute;
-            buffer[5] = (byte)System.DateTime.Now.Second;
+            System.DateTime now = System.DateTime.Now;
+            buffer[0] = (byte)(now.Year - 2000);
+            buffer[1] = (byte)now.Month;
+            buffer[2] = (byte)now.Day;
+            buffer[3] = (byte)now.Hour;
+            buffer[4] = (byte)now.Minute;
+            buffer[5] = (byte)now.Second;
             //发送指令码
             if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD2911_SET_SYS_TIME_CODE, 1, 6))
             {
@@ -1171,7 +1177,7 @@ namespace Velnoro.Devices
                 {
                     length = ((int)(startPos + i * 100 + (logCount % 100)) - (int)(startPos + i * 100) + 1) * 28;
                     buffer = new byte[length];
-                    result = UpLogData(logType, 1, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100)), ref buffer);
+                    result = UpLogData(logType, 1, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100) - 1), ref buffer);
                     if (!result)
                     {
                         return false;
@@ -1202,7 +1208,7 @@ namespace Velnoro.Devices
                 {
                     length = ((int)(startPos + i * 100 + (logCount % 100)) - (int)(startPos + i * 100) - 1) * 16;
                     buffer = new byte[length];
-                    result = UpLogData(logType, 1, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100)), ref buffer);
+                    result = UpLogData(logType, 1, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100) - 1), ref buffer);
                     if (!result)
                     {
                         return false;
@@ -1263,7 +1269,7 @@ namespace Velnoro.Devices
                 {
                     length = ((int)(startPos + i * 100 + (logCount % 100)) - (int)(startPos + i * 100) + 1) * 28;
                     buffer = new byte[length];
-                    result = UpLogData(logType, clearNewLog, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100)), ref buffer);
+                    result = UpLogData(logType, clearNewLog, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100) - 1), ref buffer);
                     if (!result)
                     {
                         return false;
@@ -1297,10 +1303,10 @@ namespace Velnoro.Devices
                 {
                     length = ((int)(startPos + i * 100 + (logCount % 100)) - (int)(startPos + i * 100) - 1) * 16;
                     buffer = new byte[length];
-                    result = UpLogData(logType, clearNewLog, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100)), ref buffer);
+                    result = UpLogData(logType, clearNewLog, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100) - 1), ref buffer);
                     if (!result)
                     {
-                        result = UpLogData(logType, clearNewLog, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100)), ref buffer);
+                        result = UpLogData(logType, clearNewLog, (uint)(startPos + i * 100), (uint)(startPos + i * 100 + (logCount % 100) - 1), ref buffer);
                         if (!result)
                             return false;
                     }
@@ -2304,7 +2310,7 @@ namespace Velnoro.Devices
                 {
                     return false;
                 }
-                Array.Copy(buffer, 12, enroll.Fingerprint, 0, 502);
+                Array.Copy(buffer, 12, enroll.Fingerprint, fpNum * 502, 502);
                 result = true;
             }
             return result;
