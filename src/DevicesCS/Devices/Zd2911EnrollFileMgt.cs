@@ -107,7 +107,7 @@ namespace Velnoro.Devices
                 if (0 != Zd2911Utils.BitCheck((int)enrollUser.EnrollType, 10))
                 {
                     byte[] bytesPwd = Encoding.ASCII.GetBytes(enrollUser.Password);
-                    Array.Copy(bytesPwd, 0, bytesPassword, 0, bytesPwd.Length);
+                    Array.Copy(bytesPwd, 0, bytesPassword, 0, Math.Min(bytesPwd.Length, bytesPassword.Length));
                 }
                 Array.Copy(bytesPassword,
                     0,
@@ -132,7 +132,7 @@ namespace Velnoro.Devices
                 if (!string.IsNullOrEmpty(user.UserName))
                 {
                     byte[] bytesName = Encoding.Unicode.GetBytes(user.UserName);
-                    Array.Copy(bytesName, 0, bytesUserName, 0, bytesName.Length);
+                    Array.Copy(bytesName, 0, bytesUserName, 0, Math.Min(bytesName.Length, bytesUserName.Length));
                 }
                 Array.Copy(bytesUserName,
                     0,
@@ -145,7 +145,7 @@ namespace Velnoro.Devices
                 if (!string.IsNullOrEmpty(user.Comment))
                 {
                     byte[] bytesComm = Encoding.Unicode.GetBytes(user.Comment);
-                    Array.Copy(bytesComm, 0, bytesComment, 0, bytesComm.Length);
+                    Array.Copy(bytesComm, 0, bytesComment, 0, Math.Min(bytesComm.Length, bytesComment.Length));
                 }
                 Array.Copy(bytesComment,
                     0,
@@ -603,7 +603,7 @@ namespace Velnoro.Devices
                     Array.Copy(bytesDin, 0, bytesUserNameData, 0, bytesDin.Length);
 
                     byte[] bytesUserName = Encoding.Unicode.GetBytes(tempUserNew.UserName);
-                    Array.Copy(bytesUserName, 0, bytesUserNameData, bytesDin.Length, bytesUserName.Length);
+                    Array.Copy(bytesUserName, 0, bytesUserNameData, bytesDin.Length, Math.Min(bytesUserName.Length, bytesUserNameData.Length - bytesDin.Length));
 
                     Array.Copy(bytesUserNameData, 0, bytesContainer, intUserNewNameSaveCount * bytesUserNameData.Length, bytesUserNameData.Length);
 

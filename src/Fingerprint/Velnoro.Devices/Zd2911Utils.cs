@@ -872,7 +872,7 @@ namespace Velnoro.Devices
             if (0 != BitCheck((int)enroll.EnrollType, 10))
             {
                 byte[] password = Encoding.ASCII.GetBytes(enroll.Password);
-                Array.Copy(password, 0, pwdBuff, 0, password.Length);
+                Array.Copy(password, 0, pwdBuff, 0, Math.Min(password.Length, pwdBuff.Length));
             }
 
             Array.Copy(pwdBuff, 0, allEnrollBuff, srcIndex, pwdBuff.Length);
@@ -894,7 +894,7 @@ namespace Velnoro.Devices
             if (!string.IsNullOrEmpty(user.UserName))
             {
                 byte[] userName = Encoding.Unicode.GetBytes(user.UserName);
-                Array.Copy(userName, 0, nmBuff, 0, userName.Length);
+                Array.Copy(userName, 0, nmBuff, 0, Math.Min(userName.Length, nmBuff.Length));
             }
 
             Array.Copy(nmBuff, 0, allEnrollBuff, srcIndex, nmBuff.Length);
@@ -905,7 +905,7 @@ namespace Velnoro.Devices
             if (!string.IsNullOrEmpty(user.Comment))
             {
                 byte[] comment = Encoding.Unicode.GetBytes(user.Comment);
-                Array.Copy(comment, 0, cmtBuff, 0, comment.Length);
+                Array.Copy(comment, 0, cmtBuff, 0, Math.Min(comment.Length, cmtBuff.Length));
             }
 
             Array.Copy(cmtBuff, 0, allEnrollBuff, srcIndex, cmtBuff.Length);
