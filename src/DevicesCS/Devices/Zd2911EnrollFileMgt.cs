@@ -280,6 +280,7 @@ namespace Velnoro.Devices
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 检查文件判断码
@@ -288,10 +289,12 @@ namespace Velnoro.Devices
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
             if (1989071004u != uintFileHead)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             if (intUserCount <= 0)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 取基本用户信息，存储到数组中
@@ -301,6 +304,7 @@ namespace Velnoro.Devices
             if (null == bytesUser ||
                 0 == bytesUser.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
@@ -452,6 +456,7 @@ namespace Velnoro.Devices
                 // 检查模版数据是否合法
                 if (!Zd2911Utils.CheckTemplate(bytesFp))
                 {
+                    binWriterUserEnrollData.Close();
                     return false;
                 }
             }
@@ -509,12 +514,14 @@ namespace Velnoro.Devices
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 检查文件判断码
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
             if (20111002u != uintFileHead)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 取基本用户信息，存储到数组中
@@ -523,12 +530,14 @@ namespace Velnoro.Devices
             if (null == bytesUser ||
                 0 == bytesUser.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
             // 将用户注册数据解析成用户注册信息
             if (!Zd2911Utils.ConvertBytesToUser(bytesUser, ref user))
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
@@ -640,16 +649,23 @@ namespace Velnoro.Devices
 
             // 第一步读取文件头信息，8字节
             byte[] bytesHead = binWriterUserEnrollData.ReadBytes(8);
+            if (bytesHead.Length < 8)
+            {
+                binWriterUserEnrollData.Close();
+                return false;
+            }
             // 检查文件判断码
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
             // 用户个数
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
             if (4143376102u != uintFileHead)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             if (intUserCount <= 0)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
