@@ -374,7 +374,7 @@ namespace Velnoro.Devices
                 intBytesUserIndex += 4;
 
                 // 解析用户名
-                if (0 != bytesUserInfo[intBytesUserIndex])
+                if (0 != BitConverter.ToUInt16(bytesUserInfo, intBytesUserIndex))
                 {
                     userSave.UserName = Encoding.Unicode.GetString(
                         bytesUserInfo,
@@ -384,7 +384,7 @@ namespace Velnoro.Devices
                 intBytesUserIndex += 24;
 
                 // 解析备注
-                if (0 != bytesUserInfo[intBytesUserIndex])
+                if (0 != BitConverter.ToUInt16(bytesUserInfo, intBytesUserIndex))
                 {
                     userSave.Comment = Encoding.Unicode.GetString(
                         bytesUserInfo,

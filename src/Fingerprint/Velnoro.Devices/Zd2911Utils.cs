@@ -1092,7 +1092,7 @@ namespace Velnoro.Devices
                 dataChunk += sizeof(uint);
 
                 // Username
-                if (0 != userBytes[dataChunk])
+                if (0 != BitConverter.ToUInt16(userBytes, dataChunk))
                 {
                     user.UserName = Encoding.Unicode.GetString(userBytes,
                                                                 dataChunk,
@@ -1101,7 +1101,7 @@ namespace Velnoro.Devices
                 dataChunk += MaxUserNameLength * 2;
 
                 // Comment
-                if (0 != userBytes[dataChunk])
+                if (0 != BitConverter.ToUInt16(userBytes, dataChunk))
                 {
                     user.Comment = Encoding.Unicode.GetString(userBytes,
                                                                 dataChunk,
