@@ -107,7 +107,7 @@ namespace Velnoro.Devices
                 if (0 != Zd2911Utils.BitCheck((int)enrollUser.EnrollType, 10))
                 {
                     byte[] bytesPwd = Encoding.ASCII.GetBytes(enrollUser.Password);
-                    Array.Copy(bytesPwd, 0, bytesPassword, 0, bytesPwd.Length);
+                    Array.Copy(bytesPwd, 0, bytesPassword, 0, Math.Min(bytesPwd.Length, bytesPassword.Length));
                 }
                 Array.Copy(bytesPassword,
                     0,
@@ -132,7 +132,7 @@ namespace Velnoro.Devices
                 if (!string.IsNullOrEmpty(user.UserName))
                 {
                     byte[] bytesName = Encoding.Unicode.GetBytes(user.UserName);
-                    Array.Copy(bytesName, 0, bytesUserName, 0, bytesName.Length);
+                    Array.Copy(bytesName, 0, bytesUserName, 0, Math.Min(bytesName.Length, bytesUserName.Length));
                 }
                 Array.Copy(bytesUserName,
                     0,
@@ -145,7 +145,7 @@ namespace Velnoro.Devices
                 if (!string.IsNullOrEmpty(user.Comment))
                 {
                     byte[] bytesComm = Encoding.Unicode.GetBytes(user.Comment);
-                    Array.Copy(bytesComm, 0, bytesComment, 0, bytesComm.Length);
+                    Array.Copy(bytesComm, 0, bytesComment, 0, Math.Min(bytesComm.Length, bytesComment.Length));
                 }
                 Array.Copy(bytesComment,
                     0,
@@ -280,6 +280,7 @@ namespace Velnoro.Devices
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 检查文件判断码
@@ -288,10 +289,12 @@ namespace Velnoro.Devices
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
             if (1989071004u != uintFileHead)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             if (intUserCount <= 0)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 取基本用户信息，存储到数组中
@@ -301,6 +304,7 @@ namespace Velnoro.Devices
             if (null == bytesUser ||
                 0 == bytesUser.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
@@ -370,7 +374,7 @@ namespace Velnoro.Devices
                 intBytesUserIndex += 4;
 
                 // 解析用户名
-                if (0 != bytesUserInfo[intBytesUserIndex])
+                if (0 != BitConverter.ToUInt16(bytesUserInfo, intBytesUserIndex))
                 {
                     userSave.UserName = Encoding.Unicode.GetString(
                         bytesUserInfo,
@@ -380,7 +384,7 @@ namespace Velnoro.Devices
                 intBytesUserIndex += 24;
 
                 // 解析备注
-                if (0 != bytesUserInfo[intBytesUserIndex])
+                if (0 != BitConverter.ToUInt16(bytesUserInfo, intBytesUserIndex))
                 {
                     userSave.Comment = Encoding.Unicode.GetString(
                         bytesUserInfo,
@@ -452,6 +456,7 @@ namespace Velnoro.Devices
                 // 检查模版数据是否合法
                 if (!Zd2911Utils.CheckTemplate(bytesFp))
                 {
+                    binWriterUserEnrollData.Close();
                     return false;
                 }
             }
@@ -509,12 +514,14 @@ namespace Velnoro.Devices
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 检查文件判断码
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
             if (20111002u != uintFileHead)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             // 取基本用户信息，存储到数组中
@@ -523,12 +530,14 @@ namespace Velnoro.Devices
             if (null == bytesUser ||
                 0 == bytesUser.Length)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
             // 将用户注册数据解析成用户注册信息
             if (!Zd2911Utils.ConvertBytesToUser(bytesUser, ref user))
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
@@ -603,7 +612,7 @@ namespace Velnoro.Devices
                     Array.Copy(bytesDin, 0, bytesUserNameData, 0, bytesDin.Length);
 
                     byte[] bytesUserName = Encoding.Unicode.GetBytes(tempUserNew.UserName);
-                    Array.Copy(bytesUserName, 0, bytesUserNameData, bytesDin.Length, bytesUserName.Length);
+                    Array.Copy(bytesUserName, 0, bytesUserNameData, bytesDin.Length, Math.Min(bytesUserName.Length, bytesUserNameData.Length - bytesDin.Length));
 
                     Array.Copy(bytesUserNameData, 0, bytesContainer, intUserNewNameSaveCount * bytesUserNameData.Length, bytesUserNameData.Length);
 
@@ -640,16 +649,23 @@ namespace Velnoro.Devices
 
             // 第一步读取文件头信息，8字节
             byte[] bytesHead = binWriterUserEnrollData.ReadBytes(8);
+            if (bytesHead.Length < 8)
+            {
+                binWriterUserEnrollData.Close();
+                return false;
+            }
             // 检查文件判断码
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
             // 用户个数
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
             if (4143376102u != uintFileHead)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
             if (intUserCount <= 0)
             {
+                binWriterUserEnrollData.Close();
                 return false;
             }
 
