@@ -53,7 +53,7 @@ namespace DeviceStandIn
         // Long parameters: index -> size (Zd2911Utils.GetSysLongParamSize); 62, 63, 67 are the device's identity.
         static readonly Dictionary<int, int> LongParams = new Dictionary<int, int>
         {
-            { 60, 64 }, { 61, 64 }, { 62, 16 }, { 63, 16 }, { 64, 840 }, { 65, 192 }, { 66, 96 }, { 67, 16 },
+            { 60, 64 }, { 61, 64 }, { 62, 16 }, { 63, 16 }, { 64, 840 }, { 65, 192 }, { 66, 48 }, { 67, 16 },
             { 68, 128 }, { 69, 320 }, { 70, 224 }, { 71, 40 }, { 72, 32 }, { 73, 8 }, { 0x30, 800 }, { 0x31, 800 }
         };
         static readonly string[] Identity = { "lp.62", "lp.63", "lp.67", "mac" };

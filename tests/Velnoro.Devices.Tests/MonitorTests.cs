@@ -68,6 +68,7 @@ namespace Velnoro.Devices.Tests
                 Zd2911Monitor monitor = Zd2911Monitor.CreateZd2911Monitor(m);
                 monitor.ReceiveHandler += (sender, e) => { lock (got) got.Add(e); };
                 Assert.True(monitor.OpenListen());
+                using (var stray = Socket()) stray.Send(new byte[3], 3, new IPEndPoint(IPAddress.Loopback, port)); // too short for a record: passed over
                 Assert.Equal("pushed 2 answers 2012071004 2012071004", device.Command("push 127.0.0.1 " + port + " 0102030405060708"));
                 monitor.CloseListen();
                 Assert.False(monitor.IsBusy);

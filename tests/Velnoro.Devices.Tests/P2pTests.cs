@@ -69,7 +69,23 @@ namespace Velnoro.Devices.Tests
         public void AutoLookupLeadsToTheServerItNames()
         {
             // The default server is a loopback address where no server listens: only the lookup's answer finds it.
-            WithP2p(s => SetAndReadClock(P2pDevice(Serial)), "127.0.0.2", "AUTO");
+            WithP2p(s =>
+            {
+                SetAndReadClock(P2pDevice(Serial));
+                // One P2pUtils asked first for a device that no lookup names, then for this one: it looks this one up too.
+                var p2p = new P2pUtils();
+                Device unknown = P2pDevice("0D0E0F"), known = P2pDevice(Serial);
+                try
+                {
+                    p2p.P2pConnectRequest(unknown, 1000);
+                    Assert.True(p2p.P2pConnectRequest(known, 1000));
+                    Assert.Equal(new object[] { "127.0.0.1", s.Ports["zd2911"] }, new object[] { known.IpAddress, known.IpPort });
+                }
+                finally
+                {
+                    p2p.P2pUdp.Close();
+                }
+            }, "127.0.0.2", "AUTO");
         }
 
         [Fact]

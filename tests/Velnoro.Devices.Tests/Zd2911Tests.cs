@@ -93,6 +93,11 @@ namespace Velnoro.Devices.Tests
                 finger.Enrolls.Add(new Enroll { DIN = 7, EnrollType = (EnrollType)3, Fingerprint = new byte[502] });
                 Assert.True(c.GetProperty(UserProperty.UserEnroll, UserEnrollCommand.ReadFingerprint, ref finger, ref none));
                 Assert.Equal(ann.Enrolls[0].Fingerprint.Skip(3 * 502).Take(502), finger.Enrolls[0].Fingerprint);
+                // Into a user's ten-template buffer the finger goes to its own slot, where a write takes it from.
+                var fingers = new User { DIN = 7 };
+                fingers.Enrolls.Add(new Enroll { DIN = 7, EnrollType = (EnrollType)3, Fingerprint = new byte[5020] });
+                Assert.True(c.GetProperty(UserProperty.UserEnroll, UserEnrollCommand.ReadFingerprint, ref fingers, ref none));
+                Assert.Equal(ann.Enrolls[0].Fingerprint, fingers.Enrolls[0].Fingerprint);
 
                 // A photo travels in 1024-byte datagrams both ways.
                 var photo = new User { DIN = 7 };
@@ -173,6 +178,12 @@ namespace Velnoro.Devices.Tests
                 holidays[12] = 42;
                 Assert.True(c.SetProperty(DeviceProperty.Attendance, AttendanceCommand.Holiday, d, holidays));
                 Assert.Equal(holidays, Get<byte[]>(c, d, DeviceProperty.Attendance, AttendanceCommand.Holiday));
+                // The power timer: 12 entries of 4 bytes.
+                var timers = new byte[48];
+                new byte[] { 8, 0, 1, 1, 18, 30, 0, 1 }.CopyTo(timers, 0);
+                string powerTimes = System.Text.Encoding.Unicode.GetString(timers);
+                Assert.True(c.SetProperty(DeviceProperty.PowerOnOffTime, Zd2911Utils.DevicePowerTimer, d, powerTimes));
+                Assert.Equal(powerTimes, Get<string>(c, d, DeviceProperty.PowerOnOffTime, null, Zd2911Utils.DevicePowerTimer));
                 Assert.True(c.SetProperty(DeviceProperty.Enable, null, d, 0));
                 Assert.False(c.SetProperty(DeviceProperty.ScreenBrightness, null, d, 5));
                 Assert.True(c.SetProperty(DeviceProperty.InitSettings, null, d, null));

@@ -361,7 +361,7 @@ namespace Velnoro.Devices
 					break;
 
                 case DevicePowerTimer:
-                    size = PowerTimeCount * BellLength;
+                    size = PowerTimeCount * PowerTimeLength;
                     break;
             }
 

@@ -352,6 +352,8 @@ namespace Velnoro.Devices
 
         private int serverPort = P2pServerPort;
         private string serverIp = P2pServerIpAddress;
+        //服务器为AUTO时每次请求都按设备查询服务器(serverIp会被查询结果覆盖)
+        private bool autoServer = P2pServerIpAddress.ToUpper() == AutoServer;
 
         private int transitServerPort = P2pTransitServerPort;
         private string transitServerIp = P2pTransitServerIpAddress;
@@ -416,7 +418,7 @@ namespace Velnoro.Devices
                 if (CheckP2pResult(device))//check the result
                     return true;
             }
-            if (serverIp.ToUpper() == AutoServer)
+            if (autoServer)
             {
                 GetServerIp(device.SerialNumber);
             }

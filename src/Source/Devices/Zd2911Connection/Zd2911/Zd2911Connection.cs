@@ -2086,7 +2086,8 @@ namespace Velnoro.Devices
                 if (1 != DeviceComm.RecBigData(ref data, data.Length))
                     return false;
 
-                Array.Copy(data, 12, enroll.Fingerprint, 0, 502);
+                // 整个用户的指纹缓冲区(10*502)按指纹号存放，与WriteFingerprintData一致；单个指纹缓冲区(502)放在开头
+                Array.Copy(data, 12, enroll.Fingerprint, enroll.Fingerprint.Length == 502 ? 0 : fpNum * 502, 502);
                 res = true;
             }
             return res;

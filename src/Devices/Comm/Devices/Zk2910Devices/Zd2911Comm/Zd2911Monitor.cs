@@ -356,6 +356,15 @@ namespace Velnoro.Devices
 			}
 			catch
 			{
+				//数据包解析出错时继续接收后续数据包(关闭监听后不再接收)
+				try
+				{
+					if(isBusy)
+						((UdpClient)ar.AsyncState).BeginReceive( new AsyncCallback(ReceiveCallback),(UdpClient)ar.AsyncState);
+				}
+				catch
+				{
+				}
 			}
 		}
 	}
