@@ -64,7 +64,8 @@ namespace Velnoro.Devices
         /// </summary>
         public void CloseListen()
         {
-            monitor.CloseListen();
+            if (monitor != null)
+                monitor.CloseListen();
             monitor = null;
         }
 

@@ -1999,7 +1999,8 @@ namespace Velnoro.Devices
             int chunkHeaderLen = 0;
             uint dataChunk;
             string errorMessage;
-            Zd2911Utils.CheckWaveFormat(soundBuffer, out dataChunk, out errorMessage);
+            if (!Zd2911Utils.CheckWaveFormat(soundBuffer, out dataChunk, out errorMessage))
+                return null;
             ChunkHeaderEty chunkHeaderEty = Zd2911Utils.CreateChunkHeaderEty(soundBuffer, dataChunk, out chunkHeaderLen);
 
             int soundDataLen = (int)chunkHeaderEty.Len + sizeof(uint);

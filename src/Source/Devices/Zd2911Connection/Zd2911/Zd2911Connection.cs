@@ -194,6 +194,8 @@ namespace Velnoro.Devices
 
                     // 分析返回结果
                     res = Zd2911Utils.GetResponseCode(data, 8);
+                    if (!res)
+                        return false;
                 }
 
             }
