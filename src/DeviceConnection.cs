@@ -552,7 +552,7 @@ namespace Velnoro.Devices
         {
             //是Unicode字符，4个英文则用中文的字体，如果是中英文混合，则都用中文字体，单字符用Calibri，要不看上去太大；
             bool containUnicodeChar = ContainUnicodeChar(info);
-            uint charOne = Convert.ToUInt32(info[0]);
+            uint charOne = info.Length > 0 ? Convert.ToUInt32(info[0]) : 0;
             FontFamily fontFamily = FontFamily.GenericSansSerif;
             InstalledFontCollection installedFont = new InstalledFontCollection();
 

@@ -193,6 +193,7 @@ namespace Velnoro.Devices.Tests
                     if (kept) Assert.Equal(data, read);
                 }
                 Assert.True(Set(c, DeviceProperty.WelcomeTitle, "Velnoro"));
+                Assert.True(Set(c, DeviceProperty.WelcomeTitle, ""));
                 Assert.Equal(plain, Set(c, DeviceProperty.ScreenBrightness, 5));
                 Assert.True(Set(c, DeviceProperty.Enable, 0));
                 Assert.True(Set(c, DeviceProperty.Enable, 1));

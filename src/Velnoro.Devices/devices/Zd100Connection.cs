@@ -1482,7 +1482,7 @@ namespace Velnoro.Devices
             PACKED_NAME_INFO_LONG nameDataLong = new PACKED_NAME_INFO_LONG();
             int structSize = Marshal.SizeOf(typeof(PACKED_NAME_INFO_LONG));
             nameDataLong.wId = (ushort)displayMode;
-            uint wId = Convert.ToUInt32(name[0]);
+            uint wId = name.Length > 0 ? Convert.ToUInt32(name[0]) : 0;
             if (displayMode == 1)
             {
                 nameDataLong.NameA = new byte[22];
