@@ -52,6 +52,12 @@ namespace DeviceStandIn
                 lock (m.Sync) m.Now = m.Now.AddSeconds(long.Parse(words[1]));
                 Console.WriteLine("ok");
             };
+            // "zd100-disable DIN" disables a user, as the device's own menu does (the user list then flags it 0x10).
+            Program.Commands["zd100-disable"] = (m, words) =>
+            {
+                lock (m.Sync) m.User(ulong.Parse(words[1]), false).Enable = false;
+                Console.WriteLine("ok");
+            };
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             var accept = new Thread(() =>
@@ -346,7 +352,7 @@ namespace DeviceStandIn
                     for (int i = 0; i < 12; i++)
                     {
                         bool has = i < 10 ? user.Fingers[i] != null : i == 10 ? user.Password != "" : user.Card != 0;
-                        if (has) entries.Add(Concat(U32((uint)user.DIN), new byte[] { 1, (byte)i, (byte)user.Privilege, (byte)(user.Enable ? 0 : 1) }));
+                        if (has) entries.Add(Concat(U32((uint)user.DIN), new byte[] { 1, (byte)i, (byte)user.Privilege, (byte)(user.Enable ? 0 : 0x10) }));
                     }
                 }
                 if (a == 0)

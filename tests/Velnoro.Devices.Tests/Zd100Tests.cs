@@ -95,9 +95,11 @@ namespace Velnoro.Devices.Tests
                 Assert.True(c.SetProperty(UserProperty.Enroll, true, user, null));
                 user.UserName = "Bob";
                 Assert.True(c.SetProperty(UserProperty.UserName, false, user, null));
+                Assert.Equal("ok", standIn.Command("zd100-disable 9"));
 
                 var users = (List<User>)Get(c, DeviceProperty.Enrolls);
                 Assert.Equal(new ulong[] { 5, 9 }, users.ConvertAll(u => u.DIN).ToArray());
+                Assert.Equal(new[] { true, false }, users.ConvertAll(u => u.Enable).ToArray());
                 Assert.Equal(new[] { EnrollType.Finger2, EnrollType.Password }, users[0].Enrolls.ConvertAll(e => e.EnrollType).ToArray());
                 Assert.Equal(1, users[0].Privilege);
 

@@ -885,7 +885,7 @@ namespace Velnoro.Devices
                                         Array.Copy(Data, i, bytes, 0, structSize);
 
                                         EnrollUserID EUserID = Utils.BytesToStruct<EnrollUserID>(bytes, 0, structSize);
-                                        EUserID.Enable = (EUserID.Enable & 0x10) != 0 ? (byte)((EUserID.Enable & 0x0F) + 1 + 0x100) : (byte)(EUserID.Enable + 1);
+                                        EUserID.Enable = (EUserID.Enable & 0x10) != 0 ? (byte)((EUserID.Enable & 0x0F) + 1 + 0x10) : (byte)(EUserID.Enable + 1);
 
                                         Enroll enrollUser = new Enroll();
 
