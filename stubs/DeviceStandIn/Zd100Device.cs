@@ -25,6 +25,7 @@ namespace DeviceStandIn
         static readonly int[] Glog = { 4, 1, 2, 3, 10, 11, 12, 13, 14, 20, 21, 15, 23, 24, 25, 26, 27, 40, 41, 42,
             43, 44, 45, 46, 47, 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 58, 59, 60, 61, 62, 63, 64 };
         static readonly int[] GlogV2 = { 15, 23, 24, 25, 27, 26, 46, 47, 1, 1 };
+        static readonly int[] Slog = { 0, 3, 3, 3, 4, 4, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13 };
         static readonly int[] SlogV2 = { 255, 255, 255, 255, 255, 9, 3, 3, 3, 255, 5, 6, 7, 8, 10, 255, 255, 255, 255,
             255, 255, 255, 255, 3, 255, 255, 255, 255 };
 
@@ -390,7 +391,7 @@ namespace DeviceStandIn
                 byte action = (byte)Index(SlogV2, r.Action);
                 if (Model == ZD2912) return Concat(time, U16((int)r.ManagerDIN), new[] { action, (byte)r.Verify }, U16((int)r.DIN), U16(0));
                 if (V2) return Concat(time, U16((int)r.ManagerDIN), new[] { action, (byte)0 }, U16((int)r.DIN), new[] { (byte)r.Verify, (byte)0 }, new byte[4]);
-                return Concat(time, U16((int)r.ManagerDIN), U16((int)r.DIN), new[] { (byte)r.Verify, (byte)r.Action }, U16(0));
+                return Concat(time, U16((int)r.ManagerDIN), U16((int)r.DIN), new[] { (byte)r.Verify, (byte)Index(Slog, r.Action) }, U16(0));
             }
 
             long Status(int a)

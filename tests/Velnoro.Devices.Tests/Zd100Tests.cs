@@ -257,6 +257,7 @@ namespace Velnoro.Devices.Tests
         [Theory]
         [InlineData("0")]
         [InlineData("0x2910")]
+        [InlineData("0x01122962")]
         public void DownloadsAllAndNewRecords(string model)
         {
             string file = Path.GetTempFileName();
@@ -275,6 +276,8 @@ namespace Velnoro.Devices.Tests
                     var management = (List<Record>)Get(c, DeviceProperty.ManagementRecords, true);
                     Assert.Equal(5UL, management[0].DIN);
                     Assert.Equal(1UL, management[0].MDIN);
+                    Assert.Equal(0, management[0].Verify);
+                    Assert.Equal(9, management[0].Action);
                     Assert.True(Set(c, DeviceProperty.AttRecords, null));
                     Assert.Equal(new byte[8], (byte[])Get(c, DeviceProperty.AttRecordsCount));
                     c.Close();

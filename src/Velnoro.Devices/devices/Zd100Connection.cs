@@ -606,7 +606,7 @@ namespace Velnoro.Devices
 
                         #region zd100 compact
 
-                        if (ZD2910)
+                        if (ZD2910 || ZDS300)
                         {
                             //zd100 compact
                             SLOG_INFO_EXT_2910 Info = Utils.BytesToStruct<SLOG_INFO_EXT_2910>(temp, 0, iStructSize);
@@ -649,6 +649,8 @@ namespace Velnoro.Devices
                             rd.DIN = Info.wId;
                             rd.Verify = Info.bySubid;
                             rd.MDIN = Info.wSid;
+                            if (Info.byAction < SuperLogActionMap.Length)
+                                rd.Action = SuperLogActionMap[Info.byAction];
                             #endregion
                         }
 
