@@ -212,8 +212,10 @@ namespace DeviceStandIn
                     case 0x503:
                         data = RecvBig();
                         if (data == null) break;
-                        memory.Settings[cmd == 0x11D ? "zd100.company" : cmd == 0x501 ? "zd100.firmware" : "zd100.init"] = data;
-                        Result(true, 0);
+                        // A firmware image or init settings that hold nothing (no byte but the erased 0xFF) are refused.
+                        bool blank = cmd != 0x11D && Array.TrueForAll(data, x => x == 0xFF);
+                        if (!blank) memory.Settings[cmd == 0x11D ? "zd100.company" : cmd == 0x501 ? "zd100.firmware" : "zd100.init"] = data;
+                        Result(!blank, 0);
                         break;
                     case 0x502:
                         if (SendBig(memory.Setting("zd100.init") ?? new byte[0])) Result(true, 0);

@@ -240,10 +240,12 @@ namespace Velnoro.Devices.Tests
                 byte[] firmware = new byte[300000];
                 new Random(9).NextBytes(firmware);
                 Assert.True(Set(c, DeviceProperty.FirmwareUpgrade, firmware));
+                Assert.False(Set(c, DeviceProperty.FirmwareUpgrade, new byte[0]));   // a blank image is refused
                 byte[] settings = new byte[5000];
                 new Random(5).NextBytes(settings);
                 Assert.True(Set(c, DeviceProperty.InitSettings, settings));
                 Assert.Equal(settings, Get(c, DeviceProperty.InitSettings, settings.Length));
+                Assert.False(Set(c, DeviceProperty.InitSettings, new byte[0]));   // empty settings are refused
                 User stranger = One(77, EnrollType.Card);
                 Assert.False(c.GetProperty(UserProperty.AccessControlSettings, null, ref stranger, ref Unused));   // no such user
                 Device device = null;

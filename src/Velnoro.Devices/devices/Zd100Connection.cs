@@ -2293,7 +2293,7 @@ namespace Velnoro.Devices
                 if (DeviceComm.SendBigData(ref data, data.Length) == 1)
                 {
                     ulong retVal = 0, rtExe = 0;
-                    bRet = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1;
+                    bRet = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1 && retVal != 0;
                 }
             }
             return bRet;
@@ -2312,7 +2312,7 @@ namespace Velnoro.Devices
                 if (success)
                 {
                     ulong retVal = 0, rtExe = 0;
-                    success = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1;
+                    success = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1 && retVal != 0;
                 }
             }
 
