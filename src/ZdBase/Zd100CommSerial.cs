@@ -8,7 +8,7 @@ namespace Velnoro.Devices
     {
         private const int SerialTimeout = 2000;
 
-        private static SerialPort _serialPort;
+        private SerialPort _serialPort;
 
         public override void Close()
         {
