@@ -629,7 +629,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         private byte[] GetImagePixe(string info, Font font, int imageWidth, int imageHieght)
         {
-            Bitmap bmpImage = new Bitmap(imageWidth, imageHieght);
+            using (Bitmap bmpImage = new Bitmap(imageWidth, imageHieght))
             using (Graphics g = Graphics.FromImage((System.Drawing.Image)bmpImage))
             {
                 Brush fontColor = Brushes.Black;
@@ -674,8 +674,7 @@ namespace Velnoro.Devices
         private int GetCharChImage(string info, ref byte[] charPixel, float single)
         {
             int charPixelLength = charPixel.Length / 2;
-            Bitmap bmpImage = new Bitmap(charPixelLength, CharImageHieght);
-
+            using (Bitmap bmpImage = new Bitmap(charPixelLength, CharImageHieght))
             using (Graphics g = Graphics.FromImage((System.Drawing.Image)bmpImage))
             {
                 MemoryStream stream = new MemoryStream();
@@ -727,6 +726,7 @@ namespace Velnoro.Devices
 
                 }
 
+                font.Dispose();
                 return validLenght;
             }
         }

@@ -1837,7 +1837,7 @@ namespace Velnoro.Devices
             ulong retTimes = 0;
             byte[] newPass = new byte[iBytes];
             int iTmpIndex = 0;
-            for (int i = 0; i < 62; i++)
+            for (int i = 0; i < iBytes / 2; i++)
             {
                 if (ZD29XX)
                 {
