@@ -552,7 +552,7 @@ namespace Velnoro.Devices
         {
             //是Unicode字符，4个英文则用中文的字体，如果是中英文混合，则都用中文字体，单字符用Calibri，要不看上去太大；
             bool containUnicodeChar = ContainUnicodeChar(info);
-            uint charOne = Convert.ToUInt32(info[0]);
+            uint charOne = info.Length > 0 ? Convert.ToUInt32(info[0]) : 0;
             FontFamily fontFamily = FontFamily.GenericSansSerif;
             InstalledFontCollection installedFont = new InstalledFontCollection();
 
@@ -629,7 +629,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         private byte[] GetImagePixe(string info, Font font, int imageWidth, int imageHieght)
         {
-            Bitmap bmpImage = new Bitmap(imageWidth, imageHieght);
+            using (Bitmap bmpImage = new Bitmap(imageWidth, imageHieght))
             using (Graphics g = Graphics.FromImage((System.Drawing.Image)bmpImage))
             {
                 Brush fontColor = Brushes.Black;
@@ -674,8 +674,7 @@ namespace Velnoro.Devices
         private int GetCharChImage(string info, ref byte[] charPixel, float single)
         {
             int charPixelLength = charPixel.Length / 2;
-            Bitmap bmpImage = new Bitmap(charPixelLength, CharImageHieght);
-
+            using (Bitmap bmpImage = new Bitmap(charPixelLength, CharImageHieght))
             using (Graphics g = Graphics.FromImage((System.Drawing.Image)bmpImage))
             {
                 MemoryStream stream = new MemoryStream();
@@ -727,6 +726,7 @@ namespace Velnoro.Devices
 
                 }
 
+                font.Dispose();
                 return validLenght;
             }
         }

@@ -25,6 +25,7 @@ namespace DeviceStandIn
         static readonly int[] Glog = { 4, 1, 2, 3, 10, 11, 12, 13, 14, 20, 21, 15, 23, 24, 25, 26, 27, 40, 41, 42,
             43, 44, 45, 46, 47, 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 58, 59, 60, 61, 62, 63, 64 };
         static readonly int[] GlogV2 = { 15, 23, 24, 25, 27, 26, 46, 47, 1, 1 };
+        static readonly int[] Slog = { 0, 3, 3, 3, 4, 4, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13 };
         static readonly int[] SlogV2 = { 255, 255, 255, 255, 255, 9, 3, 3, 3, 255, 5, 6, 7, 8, 10, 255, 255, 255, 255,
             255, 255, 255, 255, 3, 255, 255, 255, 255 };
 
@@ -50,6 +51,12 @@ namespace DeviceStandIn
             Program.Commands["zd100-clock"] = (m, words) =>
             {
                 lock (m.Sync) m.Now = m.Now.AddSeconds(long.Parse(words[1]));
+                Console.WriteLine("ok");
+            };
+            // "zd100-disable DIN" disables a user, as the device's own menu does (the user list then flags it 0x10).
+            Program.Commands["zd100-disable"] = (m, words) =>
+            {
+                lock (m.Sync) m.User(ulong.Parse(words[1]), false).Enable = false;
                 Console.WriteLine("ok");
             };
             var listener = new TcpListener(IPAddress.Loopback, port);
@@ -205,8 +212,10 @@ namespace DeviceStandIn
                     case 0x503:
                         data = RecvBig();
                         if (data == null) break;
-                        memory.Settings[cmd == 0x11D ? "zd100.company" : cmd == 0x501 ? "zd100.firmware" : "zd100.init"] = data;
-                        Result(true, 0);
+                        // A firmware image or init settings that hold nothing (no byte but the erased 0xFF) are refused.
+                        bool blank = cmd != 0x11D && Array.TrueForAll(data, x => x == 0xFF);
+                        if (!blank) memory.Settings[cmd == 0x11D ? "zd100.company" : cmd == 0x501 ? "zd100.firmware" : "zd100.init"] = data;
+                        Result(!blank, 0);
                         break;
                     case 0x502:
                         if (SendBig(memory.Setting("zd100.init") ?? new byte[0])) Result(true, 0);
@@ -346,7 +355,7 @@ namespace DeviceStandIn
                     for (int i = 0; i < 12; i++)
                     {
                         bool has = i < 10 ? user.Fingers[i] != null : i == 10 ? user.Password != "" : user.Card != 0;
-                        if (has) entries.Add(Concat(U32((uint)user.DIN), new byte[] { 1, (byte)i, (byte)user.Privilege, (byte)(user.Enable ? 0 : 1) }));
+                        if (has) entries.Add(Concat(U32((uint)user.DIN), new byte[] { 1, (byte)i, (byte)user.Privilege, (byte)(user.Enable ? 0 : 0x10) }));
                     }
                 }
                 if (a == 0)
@@ -384,7 +393,7 @@ namespace DeviceStandIn
                 byte action = (byte)Index(SlogV2, r.Action);
                 if (Model == ZD2912) return Concat(time, U16((int)r.ManagerDIN), new[] { action, (byte)r.Verify }, U16((int)r.DIN), U16(0));
                 if (V2) return Concat(time, U16((int)r.ManagerDIN), new[] { action, (byte)0 }, U16((int)r.DIN), new[] { (byte)r.Verify, (byte)0 }, new byte[4]);
-                return Concat(time, U16((int)r.ManagerDIN), U16((int)r.DIN), new[] { (byte)r.Verify, (byte)r.Action }, U16(0));
+                return Concat(time, U16((int)r.ManagerDIN), U16((int)r.DIN), new[] { (byte)r.Verify, (byte)Index(Slog, r.Action) }, U16(0));
             }
 
             long Status(int a)

@@ -95,9 +95,11 @@ namespace Velnoro.Devices.Tests
                 Assert.True(c.SetProperty(UserProperty.Enroll, true, user, null));
                 user.UserName = "Bob";
                 Assert.True(c.SetProperty(UserProperty.UserName, false, user, null));
+                Assert.Equal("ok", standIn.Command("zd100-disable 9"));
 
                 var users = (List<User>)Get(c, DeviceProperty.Enrolls);
                 Assert.Equal(new ulong[] { 5, 9 }, users.ConvertAll(u => u.DIN).ToArray());
+                Assert.Equal(new[] { true, false }, users.ConvertAll(u => u.Enable).ToArray());
                 Assert.Equal(new[] { EnrollType.Finger2, EnrollType.Password }, users[0].Enrolls.ConvertAll(e => e.EnrollType).ToArray());
                 Assert.Equal(1, users[0].Privilege);
 
@@ -193,6 +195,7 @@ namespace Velnoro.Devices.Tests
                     if (kept) Assert.Equal(data, read);
                 }
                 Assert.True(Set(c, DeviceProperty.WelcomeTitle, "Velnoro"));
+                Assert.True(Set(c, DeviceProperty.WelcomeTitle, ""));
                 Assert.Equal(plain, Set(c, DeviceProperty.ScreenBrightness, 5));
                 Assert.True(Set(c, DeviceProperty.Enable, 0));
                 Assert.True(Set(c, DeviceProperty.Enable, 1));
@@ -237,10 +240,12 @@ namespace Velnoro.Devices.Tests
                 byte[] firmware = new byte[300000];
                 new Random(9).NextBytes(firmware);
                 Assert.True(Set(c, DeviceProperty.FirmwareUpgrade, firmware));
+                Assert.False(Set(c, DeviceProperty.FirmwareUpgrade, new byte[0]));   // a blank image is refused
                 byte[] settings = new byte[5000];
                 new Random(5).NextBytes(settings);
                 Assert.True(Set(c, DeviceProperty.InitSettings, settings));
                 Assert.Equal(settings, Get(c, DeviceProperty.InitSettings, settings.Length));
+                Assert.False(Set(c, DeviceProperty.InitSettings, new byte[0]));   // empty settings are refused
                 User stranger = One(77, EnrollType.Card);
                 Assert.False(c.GetProperty(UserProperty.AccessControlSettings, null, ref stranger, ref Unused));   // no such user
                 Device device = null;
@@ -254,6 +259,7 @@ namespace Velnoro.Devices.Tests
         [Theory]
         [InlineData("0")]
         [InlineData("0x2910")]
+        [InlineData("0x01122962")]
         public void DownloadsAllAndNewRecords(string model)
         {
             string file = Path.GetTempFileName();
@@ -272,6 +278,8 @@ namespace Velnoro.Devices.Tests
                     var management = (List<Record>)Get(c, DeviceProperty.ManagementRecords, true);
                     Assert.Equal(5UL, management[0].DIN);
                     Assert.Equal(1UL, management[0].MDIN);
+                    Assert.Equal(0, management[0].Verify);
+                    Assert.Equal(9, management[0].Action);
                     Assert.True(Set(c, DeviceProperty.AttRecords, null));
                     Assert.Equal(new byte[8], (byte[])Get(c, DeviceProperty.AttRecordsCount));
                     c.Close();

@@ -606,7 +606,7 @@ namespace Velnoro.Devices
 
                         #region zd100 compact
 
-                        if (ZD2910)
+                        if (ZD2910 || ZDS300)
                         {
                             //zd100 compact
                             SLOG_INFO_EXT_2910 Info = Utils.BytesToStruct<SLOG_INFO_EXT_2910>(temp, 0, iStructSize);
@@ -649,6 +649,8 @@ namespace Velnoro.Devices
                             rd.DIN = Info.wId;
                             rd.Verify = Info.bySubid;
                             rd.MDIN = Info.wSid;
+                            if (Info.byAction < SuperLogActionMap.Length)
+                                rd.Action = SuperLogActionMap[Info.byAction];
                             #endregion
                         }
 
@@ -885,7 +887,7 @@ namespace Velnoro.Devices
                                         Array.Copy(Data, i, bytes, 0, structSize);
 
                                         EnrollUserID EUserID = Utils.BytesToStruct<EnrollUserID>(bytes, 0, structSize);
-                                        EUserID.Enable = (EUserID.Enable & 0x10) != 0 ? (byte)((EUserID.Enable & 0x0F) + 1 + 0x100) : (byte)(EUserID.Enable + 1);
+                                        EUserID.Enable = (EUserID.Enable & 0x10) != 0 ? (byte)((EUserID.Enable & 0x0F) + 1 + 0x10) : (byte)(EUserID.Enable + 1);
 
                                         Enroll enrollUser = new Enroll();
 
@@ -1482,7 +1484,7 @@ namespace Velnoro.Devices
             PACKED_NAME_INFO_LONG nameDataLong = new PACKED_NAME_INFO_LONG();
             int structSize = Marshal.SizeOf(typeof(PACKED_NAME_INFO_LONG));
             nameDataLong.wId = (ushort)displayMode;
-            uint wId = Convert.ToUInt32(name[0]);
+            uint wId = name.Length > 0 ? Convert.ToUInt32(name[0]) : 0;
             if (displayMode == 1)
             {
                 nameDataLong.NameA = new byte[22];
@@ -1835,7 +1837,7 @@ namespace Velnoro.Devices
             ulong retTimes = 0;
             byte[] newPass = new byte[iBytes];
             int iTmpIndex = 0;
-            for (int i = 0; i < 62; i++)
+            for (int i = 0; i < iBytes / 2; i++)
             {
                 if (ZD29XX)
                 {
@@ -2291,7 +2293,7 @@ namespace Velnoro.Devices
                 if (DeviceComm.SendBigData(ref data, data.Length) == 1)
                 {
                     ulong retVal = 0, rtExe = 0;
-                    bRet = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1;
+                    bRet = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1 && retVal != 0;
                 }
             }
             return bRet;
@@ -2310,7 +2312,7 @@ namespace Velnoro.Devices
                 if (success)
                 {
                     ulong retVal = 0, rtExe = 0;
-                    success = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1;
+                    success = DeviceComm.RecExeResult(ref retVal, ref rtExe) == 1 && retVal != 0;
                 }
             }
 
