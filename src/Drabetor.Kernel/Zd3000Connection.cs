@@ -648,7 +648,7 @@ namespace Velnoro.Devices
                     if (bResult)
                     {
                         int n = BitConverter.ToInt32(priBuffer, 0);
-                        user.Privilege = (n == 1) ? 0 : n - 5;
+                        user.Privilege = ZD29XX ? n : (n == 1) ? 0 : n - 5;
                     }
                     break;
             }
@@ -1602,6 +1602,7 @@ namespace Velnoro.Devices
             ulong bRec = 0;
             //请求管理记录
             ulong lReturnCode = 0;
+            res = false;
             if (DeviceComm.SendCommand(ZdDeviceCommand.GetManagementLog))
             {
                 if (DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck)
@@ -1707,6 +1708,7 @@ namespace Velnoro.Devices
             ulong bRec = 0;
             //请求考勤记录
             ulong lReturnCode = 0;
+            res = false;
             if (DeviceComm.SendCommand(ZdDeviceCommand.GetRecordLog))
             {
                 if (DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck)

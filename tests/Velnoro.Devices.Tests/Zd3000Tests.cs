@@ -120,6 +120,16 @@ namespace Velnoro.Devices.Tests
             Assert.Equal("Ann Lee", read.UserName);
             Assert.True(connection.GetProperty(UserProperty.Privilege, null, ref read, ref none));
             Assert.Equal(1, read.Privilege);
+            if (model != 0)
+            {
+                // a ZD29xx opened as ConnectionModel 4 reads the privilege as it writes and lists it: unmapped
+                Device device = StandIn.Device(4, standIn.Ports["zd3000"], "1234");
+                DeviceConnection other = DeviceConnection.CreateConnection(ref device);
+                Assert.Equal(2910, other.Open());
+                Assert.True(other.GetProperty(UserProperty.Privilege, null, ref read, ref none));
+                Assert.Equal(1, read.Privilege);
+                other.Close();
+            }
             read = NewUser(8, EnrollType.Password);
             Assert.True(connection.GetProperty(UserProperty.Enroll, null, ref read, ref none));
             Assert.Equal("314159", read.Enrolls[0].Password);
@@ -251,10 +261,12 @@ namespace Velnoro.Devices.Tests
         {
             public readonly MemoryStream Sent = new MemoryStream();
             public readonly Queue<byte> Incoming = new Queue<byte>();
+            public int Refused;   // how many sends, from the next, the link refuses
             public override void Close() { }
             public override bool Open() { return true; }
             public override int SendData(ref byte[] buffer, int size, int timeout)
             {
+                if (Refused > 0) { Refused--; return 0; }
                 Sent.Write(buffer, 0, size);
                 return size;
             }
@@ -302,6 +314,8 @@ namespace Velnoro.Devices.Tests
             byte[] sent = wire.Sent.ToArray();
             Assert.Equal(data, Crypt(sent, 0, 5));
             Assert.Equal(Staff(0x5A, 0xA5, 1, 387), Crypt(sent, 5));   // each block is crypted from the key's start
+            wire.Refused = 1;
+            Assert.False(comm.SendAck(1));   // the ack never went out, whatever follows it
         }
 
         [Fact]
@@ -323,6 +337,31 @@ namespace Velnoro.Devices.Tests
                 ulong data = 0;
                 Assert.Equal(c.Item2, comm.ReceiveAck(ref data, 10));
             }
+            Action<byte[]> answer = bytes => { foreach (byte b in Crypt(bytes)) wire.Incoming.Enqueue(b); };
+            byte[] block = { 9, 8, 7, 6 };
+            answer(block);
+            answer(Staff(0x5A, 0xA5, 1, 30));
+            byte[] got = null;
+            Assert.Equal(1, comm.RecData(ref got, 4));
+            Assert.Equal(block, got);
+            answer(new byte[] { 9, 8, 7, 7 });   // a byte changed on the way
+            answer(Staff(0x5A, 0xA5, 1, 30));
+            Assert.Equal(-1, comm.RecData(ref got, 4));
+
+            // a ZD2910 that counts one record, then nacks the request for it: the download fails
+            var device = new Device { ConnectionModel = 3, Password = "1234", DN = 1 };
+            DeviceConnection records = DeviceConnection.CreateConnection(ref device);
+            records.DeviceComm.Device = device;
+            records.DeviceComm.Comm = wire;
+            foreach (byte[] staff in new[] { Staff(0xAA, 0x55, 1, 0), Staff(0xAA, 0x55, 1, 0x2910), Staff(0xAA, 0x55, 1, 0) })
+                answer(staff);
+            answer(new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });
+            answer(Staff(0x5A, 0xA5, 1, 1));
+            foreach (byte[] staff in new[] { Staff(0xAA, 0x55, 1, 0), Staff(0xAA, 0x55, 1, 0x2910), Staff(0xA5, 0x5A, 1, 0) })
+                answer(staff);
+            Device none = null;
+            object list = null;
+            Assert.False(records.GetProperty(DeviceProperty.AttRecords, false, ref none, ref list));
         }
     }
 }

@@ -257,6 +257,7 @@ namespace Velnoro.Devices
             //*** 通讯流程开始 ***
             UInt64 ret = 0;
             UInt64 count = 0;
+            res = false;
             // *** 通讯流程开始 ***
             if (DeviceComm.SendCommand(ZdDeviceCommand.GetRecordLog))
             {

@@ -237,10 +237,11 @@ namespace Velnoro.Devices
             byte[] sum_staff = Utils.StructToBytes(staff, StaffSize);
 
 
-            Crypt(ref data);
+            byte[] buffer = (byte[])data.Clone();
+            Crypt(ref buffer);
 
 
-            if (Comm.SendData(ref data, size) != size)
+            if (Comm.SendData(ref buffer, size) != size)
             {
                 Crypt(ref sum_staff);
                 if (Comm.SendData(ref sum_staff, StaffSize) != StaffSize)
@@ -249,7 +250,7 @@ namespace Velnoro.Devices
                 }
                 else
                 {
-                    return 1;
+                    return -1;
                 }
             }
             else
@@ -274,7 +275,11 @@ namespace Velnoro.Devices
                 Crypt(ref data);
                 byte[] byy = new byte[12];
                 Comm.RecvData(ref byy, 12, 500);
-                return 1;
+                Crypt(ref byy);
+                Staff sumStaff = Utils.BytesToStruct<Staff>(byy, 0, StaffSize);
+                if (CheckStaff(ref sumStaff, StaffType.Sum) && sumStaff.data == SumData(data, size))
+                    return 1;
+                return -1;
             }
             else
                 return -1;
@@ -436,7 +441,7 @@ namespace Velnoro.Devices
                 // 设置当前设备的波特率
                 this.Device.Baudrate = baudrates[i];
                 this.Device.CommunicationType = CommunicationType.Serial;  //此处赋值，启用“设置为原来需要的通讯方式”函数，只是为了能重新调用“打开段口”而已
-                if (Comm.Open())
+                if (StartComm() > 0)
                 {
                     return true;
                 }

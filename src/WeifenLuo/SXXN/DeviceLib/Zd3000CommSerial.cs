@@ -100,7 +100,15 @@ namespace Velnoro.Devices
            
             while (iBytesRemaining != 0 && (DateTime.Now - lastTime).TotalMilliseconds < timeout)
             {
-                int X = _serialPort.Read(bData, iBuffOffset, iBytesRemaining);//接收数据
+                int X = 0;
+                try
+                {
+                    X = _serialPort.Read(bData, iBuffOffset, iBytesRemaining);//接收数据
+                }
+                catch (TimeoutException)
+                {
+                    //串口500ms内无数据，继续等待到调用者的超时时间
+                }
                 iBuffOffset += X;
                 iBytesRemaining -= X;
                 iBytesReceived += X;
