@@ -1183,7 +1183,7 @@ namespace Velnoro.Devices
                     }
                 }
             }
-            if (pData.Length > 4)
+            if (bRes && pData.Length > 4)
             {
                 bRes = false;
                 if (DeviceComm.SendData(ref pData, pData.Length) == 1)
@@ -1477,6 +1477,8 @@ namespace Velnoro.Devices
                 if (!res)
                     return false;
                 int len = Get2910DataFileLenght(dwfiletype, pfilename, pData.Length, false);
+                if (len < 0)
+                    return false;
                 if (dwfiletype == DataFileType.EnrollData)
                 {
                     byte[] buffer = new byte[pData.Length - 4];
@@ -1992,6 +1994,7 @@ namespace Velnoro.Devices
                     }
                 }
                 if (!bSpanres) settings = null;
+                bRes = bSpanres;
             }
             return bRes;
         }
