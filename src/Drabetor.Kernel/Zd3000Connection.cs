@@ -648,7 +648,7 @@ namespace Velnoro.Devices
                     if (bResult)
                     {
                         int n = BitConverter.ToInt32(priBuffer, 0);
-                        user.Privilege = (n == 1) ? 0 : n - 5;
+                        user.Privilege = ZD29XX ? n : (n == 1) ? 0 : n - 5;
                     }
                     break;
             }
@@ -1183,7 +1183,7 @@ namespace Velnoro.Devices
                     }
                 }
             }
-            if (pData.Length > 4)
+            if (bRes && pData.Length > 4)
             {
                 bRes = false;
                 if (DeviceComm.SendData(ref pData, pData.Length) == 1)
@@ -1477,6 +1477,8 @@ namespace Velnoro.Devices
                 if (!res)
                     return false;
                 int len = Get2910DataFileLenght(dwfiletype, pfilename, pData.Length, false);
+                if (len < 0)
+                    return false;
                 if (dwfiletype == DataFileType.EnrollData)
                 {
                     byte[] buffer = new byte[pData.Length - 4];
@@ -1602,6 +1604,7 @@ namespace Velnoro.Devices
             ulong bRec = 0;
             //请求管理记录
             ulong lReturnCode = 0;
+            res = false;
             if (DeviceComm.SendCommand(ZdDeviceCommand.GetManagementLog))
             {
                 if (DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck)
@@ -1707,6 +1710,7 @@ namespace Velnoro.Devices
             ulong bRec = 0;
             //请求考勤记录
             ulong lReturnCode = 0;
+            res = false;
             if (DeviceComm.SendCommand(ZdDeviceCommand.GetRecordLog))
             {
                 if (DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck)
@@ -1990,6 +1994,7 @@ namespace Velnoro.Devices
                     }
                 }
                 if (!bSpanres) settings = null;
+                bRes = bSpanres;
             }
             return bRes;
         }
