@@ -2326,7 +2326,7 @@ namespace Velnoro.Devices
             data[8] = (byte)12;
             data[9] = (byte)userRole;
             Array.Copy(enroll.Fingerprint, 0, data, 10, 4168);
-            if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD_SB_FIRMWARE_WRITE, 0, (ulong)length))
+            if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD4900_SET_USER_FACE_CODE, 0, (ulong)length))
             {
                 if (1 != DeviceComm.SendBigData(ref data, data.Length))
                     return false;
@@ -2590,7 +2590,7 @@ namespace Velnoro.Devices
             byte[] data = new byte[length];
             Array.Copy(DIN, 0, data, 0, DIN.Length);
             data[DIN.Length] = (byte)12;
-            if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD_SB_INIT_GET, 1, (ulong)length))
+            if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD4900_CLEAR_USER_FACE_CODE, 1, (ulong)length))
             {
                 if (1 != DeviceComm.SendData(ref data, data.Length))
                     return false;
