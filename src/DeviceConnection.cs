@@ -274,8 +274,8 @@ namespace Velnoro.Devices
         /// <returns>是否转换成功</returns>  
         internal bool SecondByteToDateTime(byte[] secondValue, ref DateTime time)
         {
-            ulong second = (ulong)(secondValue[3] << NAME_MAX_LEN
-                                 | secondValue[2] << CharImageHieght
+            ulong second = (ulong)(secondValue[3] << 24
+                                 | secondValue[2] << 16
                                  | secondValue[1] << 8
                                  | secondValue[0]);
 
@@ -770,12 +770,12 @@ namespace Velnoro.Devices
                             if (charType > 150)
                                 charType = 255 - charType;
 
-                            codeLenght = (charType & SingleCharNumber);
+                            codeLenght = (charType & 0x7F);
                             doChange = true;
                         }
                         else
                         {
-                            codeLenght = ((charType & SingleCharNumber) << 1);//如果为双字节则自己处理
+                            codeLenght = ((charType & 0x7F) << 1);//如果为双字节则自己处理
                         }
 
                         unChangeLenght = validData.Length - codeLenght;
@@ -839,7 +839,7 @@ namespace Velnoro.Devices
             {
                 for (int i = 0; i < lenght; i++)
                 {
-                    nameInfo[i] = i < codeLen ? validData[i] : (byte)GEN_STR_LEN;      //填充空格字符,使之与最大个数相同  
+                    nameInfo[i] = i < codeLen ? validData[i] : (byte)' ';      //填充空格字符,使之与最大个数相同  
                 }
 
                 float single = 8f;
@@ -878,7 +878,7 @@ namespace Velnoro.Devices
             {
                 for (int i = 0; i < lenght; i++)
                 {
-                    nameData[i] = (byte)(i < codeLen ? validData[i] : GEN_STR_LEN);//填充空格字符,使之与最大个数相同  
+                    nameData[i] = i < codeLen ? validData[i] : (byte)' ';//填充空格字符,使之与最大个数相同  
                 }
             }
 
