@@ -630,7 +630,7 @@ namespace Velnoro.Devices
         private byte[] GetImagePixe(string info, Font font, int imageWidth, int imageHieght)
         {
             using (Bitmap bmpImage = new Bitmap(imageWidth, imageHieght))
-            using (Graphics g = Graphics.FromImage((System.Drawing.Image)bmpImage))
+            using (Graphics g = Graphics.FromImage(bmpImage))
             {
                 Brush fontColor = Brushes.Black;
                 MemoryStream stream = new MemoryStream();
@@ -675,7 +675,7 @@ namespace Velnoro.Devices
         {
             int charPixelLength = charPixel.Length / 2;
             using (Bitmap bmpImage = new Bitmap(charPixelLength, CharImageHieght))
-            using (Graphics g = Graphics.FromImage((System.Drawing.Image)bmpImage))
+            using (Graphics g = Graphics.FromImage(bmpImage))
             {
                 MemoryStream stream = new MemoryStream();
 
