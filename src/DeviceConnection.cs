@@ -17,7 +17,7 @@ namespace Velnoro.Devices
         internal const int GEN_STR_LEN = 32;    //定义普通字符长度
 
         internal const int FpTypeLShift = 28;      //定义指纹定义类型左移位数
-        internal const int PrivilegeLShit = 4;      //定义指纹权限左移位数
+        internal const int PrivilegeLShift = 4;      //定义指纹权限左移位数
 
         internal const uint FLASH_SECTOR_SIZE_2910 = 4096;  //2910有4K大小的FLASH扇区
         internal const uint FLASH_SIZE_2910 = 4194304;  //2910的flash大小是4MB
