@@ -86,11 +86,11 @@ namespace Velnoro.Devices
 			checkFlag=(1==inParam)?true:false ;
 			byte []bt;
 
-			bt=checkFlag?BitConverter.GetBytes((ushort)0xAA55):BitConverter.GetBytes((ushort)0xA55A);
+			bt=checkFlag?BitConverter.GetBytes((ushort)ZdDeviceCommand.CMD2911_PREFIX_CODE):BitConverter.GetBytes((ushort)ZdDeviceCommand.CMD2911_DATA_PREFIX_CODE);
 			Array.Copy(bt,0,gPacket,0,bt.Length);
 			bt=BitConverter.GetBytes((ushort)Device.DN);
 			Array.Copy(bt,0,gPacket,2,bt.Length);
-			bt=BitConverter.GetBytes((ushort)(int)cmd);
+			bt=BitConverter.GetBytes((ushort)cmd);
 			Array.Copy(bt,0,gPacket,4,bt.Length);
 			bt=BitConverter.GetBytes((ushort)transSize);
 			Array.Copy(bt,0,gPacket,6,bt.Length);
@@ -159,7 +159,7 @@ namespace Velnoro.Devices
 					break;
 			}
 
-			ulong head=0x55AA;
+			ulong head=(ulong)ZdDeviceCommand.RCM2911_PREFIX_CODE;
 			if(ResAckType.Undefined == ReceiveAck(ref head,(int)command)) {
 				return  -1;
 			}
@@ -219,7 +219,7 @@ namespace Velnoro.Devices
 					break;
 			}
 			 
-			ulong head=0x5AA5;
+			ulong head=(ulong)ZdDeviceCommand.RCM2911_DATA_PREFIX_CODE;
 
 
 			if(ResAckType.Undefined == ReceiveAck(ref head,(int)command)) {
@@ -247,11 +247,11 @@ namespace Velnoro.Devices
 				return ResAckType.Undefined;
 
             dataPacketLen=BitConverter.ToUInt16(gPacket,6)+8;
-			if((ushort)data!=0x55AA && dataPacketLen+2>gPacket.Length)
+			if((ushort)data!=(ushort)ZdDeviceCommand.RCM2911_PREFIX_CODE && dataPacketLen+2>gPacket.Length)
 				return ResAckType.Undefined;
-			ushort len=(ushort)(((ushort)data==0x55AA)?cmdPacketLen:dataPacketLen ); 
+			ushort len=(ushort)(((ushort)data==(ushort)ZdDeviceCommand.RCM2911_PREFIX_CODE)?cmdPacketLen:dataPacketLen ); 
 			ushort CheckSum=BitConverter.ToUInt16(gPacket,len);
-			if(CheckSum!=GetCheckSum((ushort)data==0x55AA))
+			if(CheckSum!=GetCheckSum((ushort)data==(ushort)ZdDeviceCommand.RCM2911_PREFIX_CODE))
 				return ResAckType.Undefined;
 			return ResAckType.ResAck;
 		}
@@ -564,7 +564,7 @@ namespace Velnoro.Devices
 		bool ReceiveDataPacket(int IndexTimeout)
 		{
 			int len=1024;
-			int count=0;
+			int head=0;
 			int i=0;
 			gPacket = new byte[BLOCKSIZE];
 			byte []bt=new byte[8];
@@ -586,15 +586,15 @@ namespace Velnoro.Devices
 			Array.Copy(bt,0,gPacket,0,bt.Length);
 		
 			commandDataLen=BitConverter.ToUInt16(gPacket,6);
-			count=BitConverter.ToUInt16(gPacket,0);
+			head=BitConverter.ToUInt16(gPacket,0);
 
 			Console.WriteLine("----------->to read big data:"+commandDataLen+"+2");
 
 			int pCount=(commandDataLen+ 2)/len;
-			if(count!=0x5AA5)
+			if(head!=(int)ZdDeviceCommand.RCM2911_DATA_PREFIX_CODE)
 			{
 				pCount=50;
-				Console.WriteLine("----------->head error:"+count);
+				Console.WriteLine("----------->head error:"+head);
 			}
 
 			if (8+pCount*len+(commandDataLen+ 2)%len>gPacket.Length)
