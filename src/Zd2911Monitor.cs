@@ -71,27 +71,27 @@ namespace Velnoro.Devices
 		{
 			add
 			{
-				ReceiveHandler localZd2911OnReceive;
-				ReceiveHandler localZd2911OnReceive2 = this.onReceive;
+				ReceiveHandler expected;
+				ReceiveHandler current = this.onReceive;
 				do
 				{
-					localZd2911OnReceive = localZd2911OnReceive2;
-					ReceiveHandler localZd2911OnReceive3 = (ReceiveHandler)System.Delegate.Combine(localZd2911OnReceive, value);
-					localZd2911OnReceive2 = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, localZd2911OnReceive3, localZd2911OnReceive);
+					expected = current;
+					ReceiveHandler updated = (ReceiveHandler)System.Delegate.Combine(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, updated, expected);
 				}
-				while ((object)localZd2911OnReceive2 != (object)localZd2911OnReceive);
+				while ((object)current != (object)expected);
 			}
 			remove
 			{
-				ReceiveHandler localZd2911OnReceive;
-				ReceiveHandler localZd2911OnReceive2 = this.onReceive;
+				ReceiveHandler expected;
+				ReceiveHandler current = this.onReceive;
 				do
 				{
-					localZd2911OnReceive = localZd2911OnReceive2;
-					ReceiveHandler localZd2911OnReceive3 = (ReceiveHandler)System.Delegate.Remove(localZd2911OnReceive, value);
-					localZd2911OnReceive2 = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, localZd2911OnReceive3, localZd2911OnReceive);
+					expected = current;
+					ReceiveHandler updated = (ReceiveHandler)System.Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, updated, expected);
 				}
-				while ((object)localZd2911OnReceive2 != (object)localZd2911OnReceive);
+				while ((object)current != (object)expected);
 			}
 		}
 
@@ -248,27 +248,27 @@ namespace Velnoro.Devices
 		{
 			add
 			{
-				ReceiveHandler localZd2911OnReceive;
-				ReceiveHandler localZd2911OnReceive2 = this.onReceive;
+				ReceiveHandler expected;
+				ReceiveHandler current = this.onReceive;
 				do
 				{
-					localZd2911OnReceive = localZd2911OnReceive2;
-					ReceiveHandler localZd2911OnReceive3 = (ReceiveHandler)System.Delegate.Combine(localZd2911OnReceive, value);
-					localZd2911OnReceive2 = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, localZd2911OnReceive3, localZd2911OnReceive);
+					expected = current;
+					ReceiveHandler updated = (ReceiveHandler)System.Delegate.Combine(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, updated, expected);
 				}
-				while ((object)localZd2911OnReceive2 != (object)localZd2911OnReceive);
+				while ((object)current != (object)expected);
 			}
 			remove
 			{
-				ReceiveHandler localZd2911OnReceive;
-				ReceiveHandler localZd2911OnReceive2 = this.onReceive;
+				ReceiveHandler expected;
+				ReceiveHandler current = this.onReceive;
 				do
 				{
-					localZd2911OnReceive = localZd2911OnReceive2;
-					ReceiveHandler localZd2911OnReceive3 = (ReceiveHandler)System.Delegate.Remove(localZd2911OnReceive, value);
-					localZd2911OnReceive2 = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, localZd2911OnReceive3, localZd2911OnReceive);
+					expected = current;
+					ReceiveHandler updated = (ReceiveHandler)System.Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<ReceiveHandler>(ref this.onReceive, updated, expected);
 				}
-				while ((object)localZd2911OnReceive2 != (object)localZd2911OnReceive);
+				while ((object)current != (object)expected);
 			}
 		}
 
