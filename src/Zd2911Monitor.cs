@@ -146,7 +146,7 @@ namespace Velnoro.Devices
 				serialPort.Read (read,0,read.Length);
 
 				//检测校验
-				if (1==ReceiveAck(42330,0x257,read))
+				if (1==ReceiveAck((ushort)ZdDeviceCommand.CMD2911_DATA_PREFIX_CODE,(ushort)ZdDeviceCommand.CMD2911_SEND_RS485_REALTIME_LOG_CODE,read))
 				{
 					//检测数据
 					if (IsRtGLogCorrect(read))
@@ -213,11 +213,11 @@ namespace Velnoro.Devices
 			From = BitConverter.ToUInt32(data,8);
 			CheckSum = BitConverter.ToUInt32(data,12);
 			int iSum=0;
-			if ( (uint)2012071004 != From)
+			if ( Zd2911Utils.GLogPrefix != From)
 			{
 				return false;
 			}
-			for (int i=0;i<16;i++)
+			for (int i=0;i<Zd2911Utils.MaxGLogLength;i++)
 			{
 				iSum+=data[i+16];
 			}
