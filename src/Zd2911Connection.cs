@@ -159,7 +159,7 @@ namespace Velnoro.Devices
                 fpPackLen = 1024;
 
             // 包指纹数据总长度
-            int total = 64372;
+            int total = Zd2911Utils.ImageFpDataLength;
 
             //指纹数据包个数
             int fpPackNum = total / fpPackLen;
@@ -521,7 +521,7 @@ namespace Velnoro.Devices
                     if (0 == userID)
                     {
                         List<User> users = new List<User>();
-                        result = GetUserEnrollInfo(65535, ref users);
+                        result = GetUserEnrollInfo(Zd2911Utils.MaxUserCount, ref users);
                         extraData = users;
                     }
                     else
@@ -717,7 +717,7 @@ namespace Velnoro.Devices
         {
             bool res = false;
             int okCount = 0;
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < Zd2911Utils.GroupTimeCount; i++)
             {
                 byte[] isGet = new byte[10];
                 isGet[0] = (byte)(i + 1);
@@ -739,7 +739,7 @@ namespace Velnoro.Devices
                     okCount++;
                 }
             }
-            if (okCount == 30)
+            if (okCount == Zd2911Utils.GroupTimeCount)
                 res = true;
             return res;
         }
@@ -780,9 +780,9 @@ namespace Velnoro.Devices
         {
             bool res = false;
             int okCount = 0;
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < Zd2911Utils.TimeZoneCount; i++)
             {
-                for (int j = 0; j < 7; j++)
+                for (int j = 0; j < Zd2911Utils.TimeZoneWeekCount; j++)
                 {
                     byte[] isGet = new byte[6];
                     isGet[0] = (byte)(i + 1);
@@ -807,7 +807,7 @@ namespace Velnoro.Devices
                     }
                 }
             }
-            if (okCount == 30 * 7)
+            if (okCount == Zd2911Utils.TimeZoneCount * Zd2911Utils.TimeZoneWeekCount)
                 res = true;
             return res;
         }
@@ -1717,7 +1717,7 @@ namespace Velnoro.Devices
             bool res = false;
             int okCount = 0;
             //发送获取考勤时间段命令 发送2个字节 1-3号考勤时间段
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Zd2911Utils.MaxAttendTimeZoneCount; i++)
             {
                 //时间段号从1开始
                 byte[] bytes = BitConverter.GetBytes((ushort)(i + 1));
@@ -1745,7 +1745,7 @@ namespace Velnoro.Devices
                     okCount++;
                 }
             }
-            if (okCount == 3)
+            if (okCount == Zd2911Utils.MaxAttendTimeZoneCount)
                 res = true;
             return res;
         }
@@ -1782,7 +1782,7 @@ namespace Velnoro.Devices
         {
             bool res = false;
             int okCount = 0;
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < Zd2911Utils.MaxHolidayCount; i++)
             {
                 byte[] hoday = new byte[2];
                 hoday[0] = (byte)(i + 1);
@@ -1804,7 +1804,7 @@ namespace Velnoro.Devices
                     okCount++;
                 }
             }
-            if (okCount == 30)
+            if (okCount == Zd2911Utils.MaxHolidayCount)
                 res = true;
             return res;
         }
@@ -1841,7 +1841,7 @@ namespace Velnoro.Devices
         {
             bool res = false;
             int okCount = 0;
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < Zd2911Utils.MaxValidAttendTimeCount; i++)
             {
                 byte[] vt = new byte[2];
                 vt[0] = (byte)type;
@@ -1865,7 +1865,7 @@ namespace Velnoro.Devices
                     okCount++;
                 }
             }
-            if (okCount == 24)
+            if (okCount == Zd2911Utils.MaxValidAttendTimeCount)
                 res = true;
             return res;
         }
@@ -2089,7 +2089,7 @@ namespace Velnoro.Devices
                     return false;
 
                 // 整个用户的指纹缓冲区(10*502)按指纹号存放，与WriteFingerprintData一致；单个指纹缓冲区(502)放在开头
-                Array.Copy(data, 12, enroll.Fingerprint, enroll.Fingerprint.Length == 502 ? 0 : fpNum * 502, 502);
+                Array.Copy(data, 12, enroll.Fingerprint, enroll.Fingerprint.Length == Zd2911Utils.MaxFingerprintLength ? 0 : fpNum * Zd2911Utils.MaxFingerprintLength, Zd2911Utils.MaxFingerprintLength);
                 res = true;
             }
             return res;
@@ -2113,7 +2113,7 @@ namespace Velnoro.Devices
                 if (1 != DeviceComm.RecBigData(ref data, data.Length))
                     return false;
 
-                Array.Copy(data, 12, enroll.Fingerprint, 0, 4168);
+                Array.Copy(data, 12, enroll.Fingerprint, 0, Zd2911Utils.MaxFaceLength);
                 res = true;
             }
             return res;
@@ -2138,7 +2138,7 @@ namespace Velnoro.Devices
                 if (1 != DeviceComm.RecBigData(ref data, data.Length))
                     return false;
 
-                Array.Copy(data, 12, enroll.Fingerprint, 0, 30696);
+                Array.Copy(data, 12, enroll.Fingerprint, 0, Zd2911Utils.MaxPhotoLength);
                 res = true;
             }
             return res;
@@ -2208,7 +2208,7 @@ namespace Velnoro.Devices
                 if (1 != DeviceComm.RecBigData(ref data, data.Length))
                     return false;
 
-                byte[] temp = new byte[5136];
+                byte[] temp = new byte[Zd2911Utils.MaxUserEnrollLength];
                 Array.Copy(data, 12, temp, 0, temp.Length);
                 if (!Zd2911Utils.ConvertBytesToUser(temp, ref user))
                     return false;
@@ -2237,7 +2237,7 @@ namespace Velnoro.Devices
                     return false;
 
                 #region 数据处理
-                byte[] temp = new byte[5136];
+                byte[] temp = new byte[Zd2911Utils.MaxUserEnrollLength];
                 Array.Copy(data, 12, temp, 0, 8);
                 Array.Copy(data, 20, temp, 28, 88);
                 if (!Zd2911Utils.ConvertBytesToUser(temp, ref user))
@@ -2300,7 +2300,7 @@ namespace Velnoro.Devices
             Array.Copy(DIN, 0, data, 0, DIN.Length);
             data[8] = (byte)fpNum;
             data[9] = (byte)userRole;
-            Array.Copy(enroll.Fingerprint, (fpNum * 502), data, 10, 502);
+            Array.Copy(enroll.Fingerprint, (fpNum * Zd2911Utils.MaxFingerprintLength), data, 10, Zd2911Utils.MaxFingerprintLength);
             if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD2911_WRITE_FP_DATA_CODE, 0, (ulong)length))
             {
                 if (1 != DeviceComm.SendBigData(ref data, data.Length))
@@ -2325,7 +2325,7 @@ namespace Velnoro.Devices
             Array.Copy(DIN, 0, data, 0, DIN.Length);
             data[8] = (byte)12;
             data[9] = (byte)userRole;
-            Array.Copy(enroll.Fingerprint, 0, data, 10, 4168);
+            Array.Copy(enroll.Fingerprint, 0, data, 10, Zd2911Utils.MaxFaceLength);
             if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD4900_SET_USER_FACE_CODE, 0, (ulong)length))
             {
                 if (1 != DeviceComm.SendBigData(ref data, data.Length))
@@ -2350,7 +2350,7 @@ namespace Velnoro.Devices
             Array.Copy(DIN, 0, data, 0, DIN.Length);
             data[8] = (byte)13;
             data[9] = (byte)userRole;
-            Array.Copy(enroll.Fingerprint, 0, data, 10, 30696);
+            Array.Copy(enroll.Fingerprint, 0, data, 10, Zd2911Utils.MaxPhotoLength);
             if (1 == DeviceComm.SendCommand(ZdDeviceCommand.CMD4900_SET_USER_PHOTO_CODE, 0, (ulong)length))
             {
                 if (1 != DeviceComm.SendBigData(ref data, data.Length))
