@@ -273,14 +273,14 @@ namespace Velnoro.Devices
 
             // 打开文件
             FileStream fsSaveUserEnrollData = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            BinaryReader binWriterUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
+            BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
 
             // 第一步读取文件头信息，20字节
-            byte[] bytesHead = binWriterUserEnrollData.ReadBytes(20);
+            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(20);
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
             // 检查文件判断码
@@ -289,22 +289,22 @@ namespace Velnoro.Devices
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
             if (1989071004u != uintFileHead)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
             if (intUserCount <= 0)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
             // 取基本用户信息，存储到数组中
-            byte[] bytesUser = binWriterUserEnrollData.ReadBytes(
+            byte[] bytesUser = binReaderUserEnrollData.ReadBytes(
                 GetReadableLength(fsSaveUserEnrollData, (long)intUserCount * 116));
 
             if (null == bytesUser ||
                 0 == bytesUser.Length)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
 
@@ -315,8 +315,8 @@ namespace Velnoro.Devices
             {
                 // 初始化转换变量
                 int intBytesUserIndex = 0;
-                // 计算模版数量
-                int intFpTCount = 0;
+                // 注册类型，按位标记指纹、密码和卡号
+                int intEnrollType = 0;
 
                 // 初步解析用户基本信息，用户唯一标识DIN
                 User userSave = new User();
@@ -340,7 +340,7 @@ namespace Velnoro.Devices
                         // 如果采集到模版，则认为更新模版量+1
                         intTotalFpT++;
                         // 设置成1，表示采集到该模版
-                        intFpTCount = Zd2911Utils.SetBit(intFpTCount, i);
+                        intEnrollType = Zd2911Utils.SetBit(intEnrollType, i);
                     }
                 }
 
@@ -358,7 +358,7 @@ namespace Velnoro.Devices
                         intBytesUserIndex,
                         8).Replace("\0", "");
                     // 设置对应的bit位，表示用户使用密码
-                    intFpTCount = Zd2911Utils.SetBit(intFpTCount, 10);
+                    intEnrollType = Zd2911Utils.SetBit(intEnrollType, 10);
                 }
                 intBytesUserIndex += 8;
 
@@ -368,9 +368,9 @@ namespace Velnoro.Devices
                 {
                     enrollUser.CardID = uintCardId.ToString();
                     // 设置对应的bit位，表示用户使用卡号
-                    intFpTCount = Zd2911Utils.SetBit(intFpTCount, 11);
+                    intEnrollType = Zd2911Utils.SetBit(intEnrollType, 11);
                 }
-                enrollUser.EnrollType = (EnrollType)intFpTCount;
+                enrollUser.EnrollType = (EnrollType)intEnrollType;
                 intBytesUserIndex += 4;
 
                 // 解析用户名
@@ -447,7 +447,7 @@ namespace Velnoro.Devices
                 dictUserFpPos.Add(userSave, intFpPos);
             }
 
-            byte[] bytesFingerprint = binWriterUserEnrollData.ReadBytes(
+            byte[] bytesFingerprint = binReaderUserEnrollData.ReadBytes(
                 GetReadableLength(fsSaveUserEnrollData, (long)intTotalFpT * 502));
             // 将读取到的数组，转换成用户信息
             List<byte[]> lstBytesFp = Zd2911Utils.GetArrayList(bytesFingerprint, 502);
@@ -456,7 +456,7 @@ namespace Velnoro.Devices
                 // 检查模版数据是否合法
                 if (!Zd2911Utils.CheckTemplate(bytesFp))
                 {
-                    binWriterUserEnrollData.Close();
+                    binReaderUserEnrollData.Close();
                     return false;
                 }
             }
@@ -487,7 +487,7 @@ namespace Velnoro.Devices
             }
 
             // 关闭文件
-            binWriterUserEnrollData.Close();
+            binReaderUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
             blnSuccess = true;
@@ -507,42 +507,42 @@ namespace Velnoro.Devices
 
             // 打开文件
             FileStream fsSaveUserEnrollData = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            BinaryReader binWriterUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
+            BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
 
             // 第一步读取文件头信息，4字节
-            byte[] bytesHead = binWriterUserEnrollData.ReadBytes(4);
+            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(4);
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
             // 检查文件判断码
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
             if (20111002u != uintFileHead)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
             // 取基本用户信息，存储到数组中
             byte[] bytesUser =
-                binWriterUserEnrollData.ReadBytes(5136);
+                binReaderUserEnrollData.ReadBytes(5136);
             if (null == bytesUser ||
                 0 == bytesUser.Length)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
 
             // 将用户注册数据解析成用户注册信息
             if (!Zd2911Utils.ConvertBytesToUser(bytesUser, ref user))
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
 
             // 关闭文件
-            binWriterUserEnrollData.Close();
+            binReaderUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
             blnSuccess = true;
@@ -645,13 +645,13 @@ namespace Velnoro.Devices
 
             // 打开文件
             FileStream fsSaveUserEnrollData = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            BinaryReader binWriterUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
+            BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
 
             // 第一步读取文件头信息，8字节
-            byte[] bytesHead = binWriterUserEnrollData.ReadBytes(8);
+            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(8);
             if (bytesHead.Length < 8)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
             // 检查文件判断码
@@ -660,17 +660,17 @@ namespace Velnoro.Devices
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
             if (4143376102u != uintFileHead)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
             if (intUserCount <= 0)
             {
-                binWriterUserEnrollData.Close();
+                binReaderUserEnrollData.Close();
                 return false;
             }
 
             // 取基本用户名信息，存储到数组中
-            byte[] bytesUser = binWriterUserEnrollData.ReadBytes(
+            byte[] bytesUser = binReaderUserEnrollData.ReadBytes(
                 GetReadableLength(fsSaveUserEnrollData, (long)intUserCount * 32));
 
             // 将读取到的数组，转换成用户信息
@@ -688,7 +688,7 @@ namespace Velnoro.Devices
             }
 
             // 关闭文件
-            binWriterUserEnrollData.Close();
+            binReaderUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
             blnSuccess = true;
