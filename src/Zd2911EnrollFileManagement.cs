@@ -46,15 +46,15 @@ namespace Velnoro.Devices
             binWriterUserEnrollData.Seek(0, SeekOrigin.Begin);
 
             // 填充文件头，包括文件判断码和用户个数信息
-            byte[] bytesHead = new byte[20];
-            byte[] bytesCheckCode = BitConverter.GetBytes(1989071004u);
+            byte[] bytesHead = new byte[Zd2911Utils.MaxAllEnrollDataHeaderLength];
+            byte[] bytesCheckCode = BitConverter.GetBytes(Zd2911Utils.AllEnrollDataHeader);
             Array.Copy(bytesCheckCode, 0, bytesHead, 0, bytesCheckCode.Length);
             byte[] bytesUserCount = BitConverter.GetBytes(userList.Count);
             Array.Copy(bytesUserCount, 0, bytesHead, bytesCheckCode.Length, bytesUserCount.Length);
             binWriterUserEnrollData.Write(bytesHead);
 
             // 创建字节数组，存储所有要存储的用户基本注册信息
-            byte[] bytesContainer = new byte[116 * userList.Count];
+            byte[] bytesContainer = new byte[Zd2911Utils.MaxExportUserLength * userList.Count];
 
             // 指纹数据数组，按分析到的模版个数动态变化
             List<byte[]> bytesFpList = new List<byte[]>();
@@ -64,7 +64,7 @@ namespace Velnoro.Devices
             foreach (User user in userList)
             {
                 // 填充用户的密码、管理级别、考勤类型等基本信息
-                byte[] bytesUser = new byte[116];
+                byte[] bytesUser = new byte[Zd2911Utils.MaxExportUserLength];
                 byte[] bytesUserDIN = BitConverter.GetBytes(user.DIN);
                 Array.Copy(bytesUserDIN, 0, bytesUser, 0, bytesUserDIN.Length);
 
@@ -74,7 +74,7 @@ namespace Velnoro.Devices
                 // 指纹模版的引用位置数组
                 byte[] bytesFpPos = new byte[20];
                 // 检查模版个数
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < Zd2911Utils.MaxFingerprintCount; i++)
                 {
                     // 按位检查是否包含指纹模版
                     if (0 != Zd2911Utils.BitCheck((int)enrollUser.EnrollType, i))
@@ -85,12 +85,12 @@ namespace Velnoro.Devices
                         Array.Copy(bytesFpP, 0, bytesFpPos, i * 2, bytesFpP.Length);
 
                         // 取出模版指纹
-                        byte[] bytesFpT = new byte[502];
+                        byte[] bytesFpT = new byte[Zd2911Utils.MaxFingerprintLength];
                         Array.Copy(enrollUser.Fingerprint,
-                            i * 502,
+                            i * Zd2911Utils.MaxFingerprintLength,
                             bytesFpT,
                             0,
-                            502);
+                            Zd2911Utils.MaxFingerprintLength);
                         // 将指纹模版放入用户模版列表中，以备写入DB文件
                         bytesFpList.Add(bytesFpT);
 
@@ -103,7 +103,7 @@ namespace Velnoro.Devices
                 Array.Copy(bytesFpPos, 0, bytesUser, bytesUserDIN.Length, bytesFpPos.Length);
 
                 // 用户密码信息放入用户基本信息数组
-                byte[] bytesPassword = new byte[8];
+                byte[] bytesPassword = new byte[Zd2911Utils.PasswordLength];
                 if (0 != Zd2911Utils.BitCheck((int)enrollUser.EnrollType, 10))
                 {
                     byte[] bytesPwd = Encoding.ASCII.GetBytes(enrollUser.Password);
@@ -154,7 +154,7 @@ namespace Velnoro.Devices
                     bytesComment.Length);
 
                 // 有效期信息放入用户基本信息数组
-                byte[] bytesValidDate = new byte[12];
+                byte[] bytesValidDate = new byte[Zd2911Utils.UserInfoLength];
                 // 打包成bit位，返回一个包含两个字节的信息数组
                 byte[] bytesBasicInfo1 = Zd2911Utils.SetUserInnerInfo(user.Enable ? 1 : 0, user.Privilege, user.UserGroup);
                 // 将用户信息放入有效期数组
@@ -208,10 +208,10 @@ namespace Velnoro.Devices
             binWriterUserEnrollData.Write(bytesContainer);
 
             int intFpSaveCount = 0;
-            byte[] contFp = new byte[502 * bytesFpList.Count];
+            byte[] contFp = new byte[Zd2911Utils.MaxFingerprintLength * bytesFpList.Count];
             foreach (byte[] bytesFp in bytesFpList)
             {
-                Array.Copy(bytesFp, 0, contFp, intFpSaveCount * 502, bytesFp.Length);
+                Array.Copy(bytesFp, 0, contFp, intFpSaveCount * Zd2911Utils.MaxFingerprintLength, bytesFp.Length);
                 intFpSaveCount++;
             }
             binWriterUserEnrollData.Write(contFp);
@@ -243,7 +243,7 @@ namespace Velnoro.Devices
             binWriterUserEnrollData.Seek(0, SeekOrigin.Begin);
 
             // 将文件判断码写入文件
-            byte[] bytesCheckCode = BitConverter.GetBytes(20111002u);
+            byte[] bytesCheckCode = BitConverter.GetBytes(Zd2911Utils.OneEnrollDataHeader);
             binWriterUserEnrollData.Write(bytesCheckCode);
 
             // 将用户注册信息写入文件
@@ -276,7 +276,7 @@ namespace Velnoro.Devices
             BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
 
             // 第一步读取文件头信息，20字节
-            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(20);
+            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(Zd2911Utils.MaxAllEnrollDataHeaderLength);
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
@@ -287,7 +287,7 @@ namespace Velnoro.Devices
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
             // 用户个数
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
-            if (1989071004u != uintFileHead)
+            if (Zd2911Utils.AllEnrollDataHeader != uintFileHead)
             {
                 binReaderUserEnrollData.Close();
                 return false;
@@ -299,7 +299,7 @@ namespace Velnoro.Devices
             }
             // 取基本用户信息，存储到数组中
             byte[] bytesUser = binReaderUserEnrollData.ReadBytes(
-                GetReadableLength(fsSaveUserEnrollData, (long)intUserCount * 116));
+                GetReadableLength(fsSaveUserEnrollData, (long)intUserCount * Zd2911Utils.MaxExportUserLength));
 
             if (null == bytesUser ||
                 0 == bytesUser.Length)
@@ -310,7 +310,7 @@ namespace Velnoro.Devices
 
             int intTotalFpT = 0;
             // 将读取到的数组，转换成用户信息
-            List<byte[]> lstBytesUser = Zd2911Utils.GetArrayList(bytesUser, 116);
+            List<byte[]> lstBytesUser = Zd2911Utils.GetArrayList(bytesUser, Zd2911Utils.MaxExportUserLength);
             foreach (byte[] bytesUserInfo in lstBytesUser)
             {
                 // 初始化转换变量
@@ -328,9 +328,9 @@ namespace Velnoro.Devices
                 byte[] bytesPos = new byte[20];
                 Array.Copy(bytesUserInfo, intBytesUserIndex, bytesPos, 0, bytesPos.Length);
                 // 创建模版引用数组
-                UInt16[] intFpPos = new UInt16[10];
+                UInt16[] intFpPos = new UInt16[Zd2911Utils.MaxFingerprintCount];
                 // 解析用户使用的模版数量，并将其在模版文件中的位置保存到内存
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < Zd2911Utils.MaxFingerprintCount; i++)
                 {
                     UInt16 intFpTemp = BitConverter.ToUInt16(bytesPos, i * 2);
                     intFpPos[i] = intFpTemp;
@@ -356,11 +356,11 @@ namespace Velnoro.Devices
                     enrollUser.Password = Encoding.ASCII.GetString(
                         bytesUserInfo,
                         intBytesUserIndex,
-                        8).Replace("\0", "");
+                        Zd2911Utils.PasswordLength).Replace("\0", "");
                     // 设置对应的bit位，表示用户使用密码
                     intEnrollType = Zd2911Utils.SetBit(intEnrollType, 10);
                 }
-                intBytesUserIndex += 8;
+                intBytesUserIndex += Zd2911Utils.PasswordLength;
 
                 // 解析卡号
                 UInt32 uintCardId = BitConverter.ToUInt32(bytesUserInfo, intBytesUserIndex);
@@ -394,7 +394,7 @@ namespace Velnoro.Devices
                 intBytesUserIndex += 36;
 
                 // 解析有效期、部门、是否启用等信息
-                Byte[] bArrValidDate = new Byte[12];
+                Byte[] bArrValidDate = new Byte[Zd2911Utils.UserInfoLength];
                 Array.Copy(bytesUserInfo, intBytesUserIndex, bArrValidDate, 0, bArrValidDate.Length);
 
                 // 用户启用、管理级别、用户组信息解析
@@ -448,9 +448,9 @@ namespace Velnoro.Devices
             }
 
             byte[] bytesFingerprint = binReaderUserEnrollData.ReadBytes(
-                GetReadableLength(fsSaveUserEnrollData, (long)intTotalFpT * 502));
+                GetReadableLength(fsSaveUserEnrollData, (long)intTotalFpT * Zd2911Utils.MaxFingerprintLength));
             // 将读取到的数组，转换成用户信息
-            List<byte[]> lstBytesFp = Zd2911Utils.GetArrayList(bytesFingerprint, 502);
+            List<byte[]> lstBytesFp = Zd2911Utils.GetArrayList(bytesFingerprint, Zd2911Utils.MaxFingerprintLength);
             foreach (byte[] bytesFp in lstBytesFp)
             {
                 // 检查模版数据是否合法
@@ -469,15 +469,15 @@ namespace Velnoro.Devices
             {
                 lstTempTp = new List<byte[]>();
                 tempEnrollUser = keyValuePair.Key.Enrolls[0];
-                bytesTp = new byte[10 * 502];
-                for (int i = 0; i < 10; i++)
+                bytesTp = new byte[Zd2911Utils.MaxFingerprintCount * Zd2911Utils.MaxFingerprintLength];
+                for (int i = 0; i < Zd2911Utils.MaxFingerprintCount; i++)
                 {
                     UInt16 intTe = keyValuePair.Value[i];
                     if (0 != intTe)
                     {
                         try
                         {
-                            Array.Copy(lstBytesFp[intTe - 1], 0, bytesTp, i * 502, 502);
+                            Array.Copy(lstBytesFp[intTe - 1], 0, bytesTp, i * Zd2911Utils.MaxFingerprintLength, Zd2911Utils.MaxFingerprintLength);
                         }
                         catch { }
                     }
@@ -510,7 +510,7 @@ namespace Velnoro.Devices
             BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
 
             // 第一步读取文件头信息，4字节
-            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(4);
+            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(Zd2911Utils.MaxEnrollDataHeaderLength);
             if (null == bytesHead ||
                 0 == bytesHead.Length)
             {
@@ -519,14 +519,14 @@ namespace Velnoro.Devices
             }
             // 检查文件判断码
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
-            if (20111002u != uintFileHead)
+            if (Zd2911Utils.OneEnrollDataHeader != uintFileHead)
             {
                 binReaderUserEnrollData.Close();
                 return false;
             }
             // 取基本用户信息，存储到数组中
             byte[] bytesUser =
-                binReaderUserEnrollData.ReadBytes(5136);
+                binReaderUserEnrollData.ReadBytes(Zd2911Utils.MaxUserEnrollLength);
             if (null == bytesUser ||
                 0 == bytesUser.Length)
             {
@@ -591,9 +591,9 @@ namespace Velnoro.Devices
             binWriterUserEnrollData.Seek(0, SeekOrigin.Begin);
 
             // 填充文件头，包括文件判断码和用户个数信息
-            byte[] bytesCheckCode = BitConverter.GetBytes(4143376102u);
+            byte[] bytesCheckCode = BitConverter.GetBytes(Zd2911Utils.UserNameDataHeader);
             byte[] bytesUserCount = BitConverter.GetBytes(intUserNewNameCount);
-            byte[] bytesHead = new byte[8];
+            byte[] bytesHead = new byte[Zd2911Utils.MaxUserNameDataHeaderLength];
             Array.Copy(bytesCheckCode, 0, bytesHead, 0, bytesCheckCode.Length);
             Array.Copy(bytesUserCount, 0, bytesHead, bytesCheckCode.Length, bytesUserCount.Length);
             binWriterUserEnrollData.Write(bytesHead, 0, bytesHead.Length);
@@ -648,8 +648,8 @@ namespace Velnoro.Devices
             BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
 
             // 第一步读取文件头信息，8字节
-            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(8);
-            if (bytesHead.Length < 8)
+            byte[] bytesHead = binReaderUserEnrollData.ReadBytes(Zd2911Utils.MaxUserNameDataHeaderLength);
+            if (bytesHead.Length < Zd2911Utils.MaxUserNameDataHeaderLength)
             {
                 binReaderUserEnrollData.Close();
                 return false;
@@ -658,7 +658,7 @@ namespace Velnoro.Devices
             UInt32 uintFileHead = BitConverter.ToUInt32(bytesHead, 0);
             // 用户个数
             Int32 intUserCount = BitConverter.ToInt32(bytesHead, 4);
-            if (4143376102u != uintFileHead)
+            if (Zd2911Utils.UserNameDataHeader != uintFileHead)
             {
                 binReaderUserEnrollData.Close();
                 return false;
