@@ -28,7 +28,6 @@ namespace Velnoro.Devices
         public bool SaveAllUserEnrollDataAsDB(string fileName, List<User> userList)
         {
             // 初始化文件变量
-            bool blnSuccess = false;
             FileStream fsSaveUserEnrollData;
             BinaryWriter binWriterUserEnrollData;
 
@@ -220,8 +219,7 @@ namespace Velnoro.Devices
             binWriterUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
-            blnSuccess = true;
-            return blnSuccess;
+            return true;
         }
 
         /// <summary>
@@ -233,7 +231,6 @@ namespace Velnoro.Devices
         public bool SaveUserEnrollDataAsDB(string fileName, User user)
         {
             // 初始化文件变量
-            bool blnSuccess = false;
             FileStream fsSaveUserEnrollData;
             BinaryWriter binWriterUserEnrollData;
 
@@ -255,8 +252,7 @@ namespace Velnoro.Devices
             binWriterUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
-            blnSuccess = true;
-            return blnSuccess;
+            return true;
         }
 
         /// <summary>
@@ -268,7 +264,6 @@ namespace Velnoro.Devices
         public bool LoadAllUserEnrollDataFromDB(string fileName, ref List<User> userList)
         {
             // 初始化文件变量
-            bool blnSuccess = false;
             Dictionary<User, UInt16[]> dictUserFpPos = new Dictionary<User, UInt16[]>();
 
             // 打开文件
@@ -462,12 +457,10 @@ namespace Velnoro.Devices
             }
 
             // 对每个用户进行指纹模版对应
-            List<byte[]> lstTempTp;
             Enroll tempEnrollUser;
             byte[] bytesTp;
             foreach (KeyValuePair<User, UInt16[]> keyValuePair in dictUserFpPos)
             {
-                lstTempTp = new List<byte[]>();
                 tempEnrollUser = keyValuePair.Key.Enrolls[0];
                 bytesTp = new byte[Zd2911Utils.MaxFingerprintCount * Zd2911Utils.MaxFingerprintLength];
                 for (int i = 0; i < Zd2911Utils.MaxFingerprintCount; i++)
@@ -490,8 +483,7 @@ namespace Velnoro.Devices
             binReaderUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
-            blnSuccess = true;
-            return blnSuccess;
+            return true;
         }
 
         /// <summary>
@@ -502,9 +494,6 @@ namespace Velnoro.Devices
         /// <returns>是否成功</returns>
         public bool LoadUserEnrollDataFromDB(string fileName, ref User user)
         {
-            // 初始化文件变量
-            bool blnSuccess = false;
-
             // 打开文件
             FileStream fsSaveUserEnrollData = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
@@ -545,8 +534,7 @@ namespace Velnoro.Devices
             binReaderUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
-            blnSuccess = true;
-            return blnSuccess;
+            return true;
         }
 
         /// <summary>
@@ -558,7 +546,6 @@ namespace Velnoro.Devices
         public bool SaveUserNameData(string fileName, List<User> userList)
         {
             // 初始化文件变量
-            bool blnSuccess = false;
             FileStream fsSaveUserName;
             BinaryWriter binWriterUserEnrollData;
 
@@ -628,8 +615,7 @@ namespace Velnoro.Devices
             binWriterUserEnrollData.Close();
             fsSaveUserName.Close();
 
-            blnSuccess = true;
-            return blnSuccess;
+            return true;
         }
 
         /// <summary>
@@ -640,9 +626,6 @@ namespace Velnoro.Devices
         /// <returns>是否成功</returns>
         public bool LoadUserNameData(string fileName, ref List<User> userList)
         {
-            // 初始化文件变量
-            bool blnSuccess = false;
-
             // 打开文件
             FileStream fsSaveUserEnrollData = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             BinaryReader binReaderUserEnrollData = new BinaryReader(fsSaveUserEnrollData);
@@ -691,8 +674,7 @@ namespace Velnoro.Devices
             binReaderUserEnrollData.Close();
             fsSaveUserEnrollData.Close();
 
-            blnSuccess = true;
-            return blnSuccess;
+            return true;
         }
 
         /// <summary>
