@@ -1558,13 +1558,13 @@ namespace Velnoro.Devices
             }
 
 
-            byte[] templates = new byte[Zd2911Utils.resideBytes.Length + Zd2911Utils.swapBytes.Length];
-            Array.Copy(Zd2911Utils.resideBytes, 0, templates, 0, Zd2911Utils.resideBytes.Length);
-            Array.Copy(Zd2911Utils.swapBytes, 0, templates, Zd2911Utils.resideBytes.Length, Zd2911Utils.swapBytes.Length);
+            byte[] firmware = new byte[Zd2911Utils.resideBytes.Length + Zd2911Utils.swapBytes.Length];
+            Array.Copy(Zd2911Utils.resideBytes, 0, firmware, 0, Zd2911Utils.resideBytes.Length);
+            Array.Copy(Zd2911Utils.swapBytes, 0, firmware, Zd2911Utils.resideBytes.Length, Zd2911Utils.swapBytes.Length);
 
-            if ((position + 960) > templates.Length)
+            if ((position + 960) > firmware.Length)
             {
-                length = (uint)(templates.Length - position);
+                length = (uint)(firmware.Length - position);
                 flag = 1;
             }
 
@@ -1573,7 +1573,7 @@ namespace Velnoro.Devices
             Array.Copy(BitConverter.GetBytes((uint)Zd2911Utils.swapBytes.Length), 0, fBuffer, 12, 4);
             Array.Copy(BitConverter.GetBytes(position), 0, fBuffer, 16, 4);
             Array.Copy(BitConverter.GetBytes(length), 0, fBuffer, 20, 4);
-            Array.Copy(templates, (int)position, fBuffer, 24, (int)length);
+            Array.Copy(firmware, (int)position, fBuffer, 24, (int)length);
 
             // head header length cmd cmdHead
             uint sum = 0;
@@ -1624,11 +1624,11 @@ namespace Velnoro.Devices
                 Zd2911Utils.fw2906Bytes = File.ReadAllBytes(fw2906);
             }
 
-            byte[] templates = Zd2911Utils.fw2906Bytes;
+            byte[] firmware = Zd2911Utils.fw2906Bytes;
 
-            if ((position + 960) > templates.Length)
+            if ((position + 960) > firmware.Length)
             {
-                length = (uint)(templates.Length - position);
+                length = (uint)(firmware.Length - position);
                 flag = 1;
             }
 
@@ -1636,7 +1636,7 @@ namespace Velnoro.Devices
             Array.Copy(BitConverter.GetBytes((uint)Zd2911Utils.fw2906Bytes.Length), 0, fBuffer, 8, 4);
             Array.Copy(BitConverter.GetBytes(position), 0, fBuffer, 16, 4);
             Array.Copy(BitConverter.GetBytes(length), 0, fBuffer, 20, 4);
-            Array.Copy(templates, (int)position,fBuffer, 24, (int)length);
+            Array.Copy(firmware, (int)position,fBuffer, 24, (int)length);
 
             // head header length cmd cmdHead
             uint sum = 0;
