@@ -498,11 +498,11 @@ namespace Velnoro.Devices
             try
             {
                 dt = new DateTime(data[startIndex] + BeginYear,
-                                        (int)data[startIndex + 1],
-                                        (int)data[startIndex + 2],
-                                        (int)data[startIndex + 3],
-                                        (int)data[startIndex + 4],
-                                        (int)data[startIndex + 5]);
+                                        data[startIndex + 1],
+                                        data[startIndex + 2],
+                                        data[startIndex + 3],
+                                        data[startIndex + 4],
+                                        data[startIndex + 5]);
                 rtn = true;
             }
             catch
@@ -914,7 +914,7 @@ namespace Velnoro.Devices
             byte[] userInfoBuff = new byte[UserInfoLength];
             byte[] innerInfo = SetUserInnerInfo(
                     (user.Enable ? 1 : 0),
-                    (int)user.Privilege,
+                    user.Privilege,
                     user.UserGroup);
 
             Array.Copy(innerInfo, 0, userInfoBuff, 0, innerInfo.Length);
@@ -976,7 +976,7 @@ namespace Velnoro.Devices
             byte[] userInfoBuff = new byte[UserInfoLength];
             byte[] innerInfo = SetUserInnerInfo(
                     user.Enable ? 1 : 0,
-                    (int)user.Privilege,
+                    user.Privilege,
                     user.UserGroup);
 
             Array.Copy(innerInfo, 0, userInfoBuff, 0, innerInfo.Length);
@@ -1808,7 +1808,7 @@ namespace Velnoro.Devices
                 {
                     rsum += data[i + 8];
                 }
-                if (rsum != (long)sum)
+                if (rsum != sum)
                 {
                     return false;
                 }
