@@ -556,7 +556,7 @@ namespace Velnoro.Devices
 
         public static int SetBit(int num, int index)
         {
-            return num = (num | (1 << index));
+            return num | (1 << index);
         }
         #endregion
 
@@ -1267,8 +1267,7 @@ namespace Velnoro.Devices
             }
 
             uint rtn = SimGen(sum, key);
-            bool result = (rtn == checkcode);
-            return result;
+            return rtn == checkcode;
         }
 
         internal static uint EncodeData(byte[] data, ushort cmd, uint key, out uint sum)
@@ -1281,8 +1280,7 @@ namespace Velnoro.Devices
                 sum = sum + data[8 + i];
             }
 
-            uint rtn = SimGen(sum, key);
-            return rtn;
+            return SimGen(sum, key);
         }
 
         public static void SendMessageToDevice(string message,
@@ -1725,25 +1723,21 @@ namespace Velnoro.Devices
 
         public static string GetEnrollRequestPIN(byte[] buffer)
         {
-            string rtn = string.Empty;
-            rtn = Encoding.Unicode.GetString(buffer, 8 + 6, 36).Replace("\0", "");
-            return rtn;
+            return Encoding.Unicode.GetString(buffer, 8 + 6, 36).Replace("\0", "");
         }
 
         public static string GetEnrollRequestMAC(byte[] buffer)
         {
             byte[] temp = new byte[6];
             Array.Copy(buffer, 8, temp, 0, 6);
-            string rtn = ConvertByteToHex(temp);
-            return rtn;
+            return ConvertByteToHex(temp);
         }
 
         public static string GetNotifyDeviceMAC(byte[] buffer)
         {
             byte[] temp = new byte[6];
             Array.Copy(buffer, 8, temp, 0, 6);
-            string rtn = ConvertByteToHex(temp);
-            return rtn;
+            return ConvertByteToHex(temp);
         }
 
         public static ushort GetNotifyDeviceDN(byte[] buffer)
