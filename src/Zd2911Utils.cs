@@ -498,11 +498,11 @@ namespace Velnoro.Devices
             try
             {
                 dt = new DateTime(data[startIndex] + BeginYear,
-                                        (int)data[startIndex + 1],
-                                        (int)data[startIndex + 2],
-                                        (int)data[startIndex + 3],
-                                        (int)data[startIndex + 4],
-                                        (int)data[startIndex + 5]);
+                                        data[startIndex + 1],
+                                        data[startIndex + 2],
+                                        data[startIndex + 3],
+                                        data[startIndex + 4],
+                                        data[startIndex + 5]);
                 rtn = true;
             }
             catch
@@ -556,7 +556,7 @@ namespace Velnoro.Devices
 
         public static int SetBit(int num, int index)
         {
-            return num = (num | (1 << index));
+            return num | (1 << index);
         }
         #endregion
 
@@ -914,7 +914,7 @@ namespace Velnoro.Devices
             byte[] userInfoBuff = new byte[UserInfoLength];
             byte[] innerInfo = SetUserInnerInfo(
                     (user.Enable ? 1 : 0),
-                    (int)user.Privilege,
+                    user.Privilege,
                     user.UserGroup);
 
             Array.Copy(innerInfo, 0, userInfoBuff, 0, innerInfo.Length);
@@ -976,7 +976,7 @@ namespace Velnoro.Devices
             byte[] userInfoBuff = new byte[UserInfoLength];
             byte[] innerInfo = SetUserInnerInfo(
                     user.Enable ? 1 : 0,
-                    (int)user.Privilege,
+                    user.Privilege,
                     user.UserGroup);
 
             Array.Copy(innerInfo, 0, userInfoBuff, 0, innerInfo.Length);
@@ -1267,8 +1267,7 @@ namespace Velnoro.Devices
             }
 
             uint rtn = SimGen(sum, key);
-            bool result = (rtn == checkcode);
-            return result;
+            return rtn == checkcode;
         }
 
         internal static uint EncodeData(byte[] data, ushort cmd, uint key, out uint sum)
@@ -1281,8 +1280,7 @@ namespace Velnoro.Devices
                 sum = sum + data[8 + i];
             }
 
-            uint rtn = SimGen(sum, key);
-            return rtn;
+            return SimGen(sum, key);
         }
 
         public static void SendMessageToDevice(string message,
@@ -1558,13 +1556,13 @@ namespace Velnoro.Devices
             }
 
 
-            byte[] templates = new byte[Zd2911Utils.resideBytes.Length + Zd2911Utils.swapBytes.Length];
-            Array.Copy(Zd2911Utils.resideBytes, 0, templates, 0, Zd2911Utils.resideBytes.Length);
-            Array.Copy(Zd2911Utils.swapBytes, 0, templates, Zd2911Utils.resideBytes.Length, Zd2911Utils.swapBytes.Length);
+            byte[] firmware = new byte[Zd2911Utils.resideBytes.Length + Zd2911Utils.swapBytes.Length];
+            Array.Copy(Zd2911Utils.resideBytes, 0, firmware, 0, Zd2911Utils.resideBytes.Length);
+            Array.Copy(Zd2911Utils.swapBytes, 0, firmware, Zd2911Utils.resideBytes.Length, Zd2911Utils.swapBytes.Length);
 
-            if ((position + 960) > templates.Length)
+            if ((position + 960) > firmware.Length)
             {
-                length = (uint)(templates.Length - position);
+                length = (uint)(firmware.Length - position);
                 flag = 1;
             }
 
@@ -1573,7 +1571,7 @@ namespace Velnoro.Devices
             Array.Copy(BitConverter.GetBytes((uint)Zd2911Utils.swapBytes.Length), 0, fBuffer, 12, 4);
             Array.Copy(BitConverter.GetBytes(position), 0, fBuffer, 16, 4);
             Array.Copy(BitConverter.GetBytes(length), 0, fBuffer, 20, 4);
-            Array.Copy(templates, (int)position, fBuffer, 24, (int)length);
+            Array.Copy(firmware, (int)position, fBuffer, 24, (int)length);
 
             // head header length cmd cmdHead
             uint sum = 0;
@@ -1624,11 +1622,11 @@ namespace Velnoro.Devices
                 Zd2911Utils.fw2906Bytes = File.ReadAllBytes(fw2906);
             }
 
-            byte[] templates = Zd2911Utils.fw2906Bytes;
+            byte[] firmware = Zd2911Utils.fw2906Bytes;
 
-            if ((position + 960) > templates.Length)
+            if ((position + 960) > firmware.Length)
             {
-                length = (uint)(templates.Length - position);
+                length = (uint)(firmware.Length - position);
                 flag = 1;
             }
 
@@ -1636,7 +1634,7 @@ namespace Velnoro.Devices
             Array.Copy(BitConverter.GetBytes((uint)Zd2911Utils.fw2906Bytes.Length), 0, fBuffer, 8, 4);
             Array.Copy(BitConverter.GetBytes(position), 0, fBuffer, 16, 4);
             Array.Copy(BitConverter.GetBytes(length), 0, fBuffer, 20, 4);
-            Array.Copy(templates, (int)position,fBuffer, 24, (int)length);
+            Array.Copy(firmware, (int)position,fBuffer, 24, (int)length);
 
             // head header length cmd cmdHead
             uint sum = 0;
@@ -1725,25 +1723,21 @@ namespace Velnoro.Devices
 
         public static string GetEnrollRequestPIN(byte[] buffer)
         {
-            string rtn = string.Empty;
-            rtn = Encoding.Unicode.GetString(buffer, 8 + 6, 36).Replace("\0", "");
-            return rtn;
+            return Encoding.Unicode.GetString(buffer, 8 + 6, 36).Replace("\0", "");
         }
 
         public static string GetEnrollRequestMAC(byte[] buffer)
         {
             byte[] temp = new byte[6];
             Array.Copy(buffer, 8, temp, 0, 6);
-            string rtn = ConvertByteToHex(temp);
-            return rtn;
+            return ConvertByteToHex(temp);
         }
 
         public static string GetNotifyDeviceMAC(byte[] buffer)
         {
             byte[] temp = new byte[6];
             Array.Copy(buffer, 8, temp, 0, 6);
-            string rtn = ConvertByteToHex(temp);
-            return rtn;
+            return ConvertByteToHex(temp);
         }
 
         public static ushort GetNotifyDeviceDN(byte[] buffer)
@@ -1808,7 +1802,7 @@ namespace Velnoro.Devices
                 {
                     rsum += data[i + 8];
                 }
-                if (rsum != (long)sum)
+                if (rsum != sum)
                 {
                     return false;
                 }
