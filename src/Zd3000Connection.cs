@@ -239,7 +239,7 @@ namespace Velnoro.Devices
             
             DI_END = 74,
         }
-        private enum Sb300InintalCommand    //系统初始化 命令类型
+        private enum Sb300InitialCommand    //系统初始化 命令类型
         {
             CMD_DOWN_DOWNLOADER_WRITE = 0x0501,
             CMD_DOWN_RESTART = 0x0502,
@@ -1952,7 +1952,7 @@ namespace Velnoro.Devices
             bool bRes = false;
             ulong lReturnCode;
             byte[] byDat = null;
-            if (DeviceComm.SendCommand((ZdDeviceCommand)(setInit ? Sb300InintalCommand.CMD_DOWN_INIT_SET : Sb300InintalCommand.CMD_DOWN_INIT_GET)))
+            if (DeviceComm.SendCommand((ZdDeviceCommand)(setInit ? Sb300InitialCommand.CMD_DOWN_INIT_SET : Sb300InitialCommand.CMD_DOWN_INIT_GET)))
             {
                 lReturnCode = 0;
                 if (DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck)
