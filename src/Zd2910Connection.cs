@@ -355,9 +355,9 @@ namespace Velnoro.Devices
         /// </summary>
         /// <param name="settings">初始化设置</param>
         /// <param name="setInit">设置还是获取</param>
-        /// <param name="spanData">传递参数(此处无任何意义)</param>
+        /// <param name="splashData">传递参数(此处无任何意义)</param>
         /// <returns>成功返回true，失败返回false</returns>
-        protected override bool InitSettings(ref byte[] settings, bool setInit, byte[] spanData)
+        protected override bool InitSettings(ref byte[] settings, bool setInit, byte[] splashData)
         {
             if (setInit)
             {

@@ -1947,7 +1947,7 @@ namespace Velnoro.Devices
         /// </summary>
         /// <param name="settings"></param>
         /// <returns></returns>
-        protected virtual bool InitSettings(ref byte[] settings, bool setInit, byte[] spanshData)
+        protected virtual bool InitSettings(ref byte[] settings, bool setInit, byte[] splashData)
         {
             bool bRes = false;
             ulong lReturnCode;
@@ -1971,7 +1971,7 @@ namespace Velnoro.Devices
                     }
                 }
             }
-            if (bRes && spanshData != null)
+            if (bRes && splashData != null)
             {
                 bool bSpanres = false;
                 if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_SB_GET_IMAGE_ORG))
@@ -1979,13 +1979,13 @@ namespace Velnoro.Devices
                     lReturnCode = 0;
                     if (DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck)
                     {
-                        byDat = BitConverter.GetBytes(spanshData.Length);
+                        byDat = BitConverter.GetBytes(splashData.Length);
                         if (DeviceComm.SendData(ref byDat, 4) == 1)
                         {
 
                             if (DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck)
                             {
-                                if (DeviceComm.SendData(ref spanshData, spanshData.Length) == 1)
+                                if (DeviceComm.SendData(ref splashData, splashData.Length) == 1)
                                 {
                                     bSpanres = DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck;
                                 }
