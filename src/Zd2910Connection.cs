@@ -11,7 +11,7 @@ namespace Velnoro.Devices
     internal class Zd2910Connection : Zd3000Connection
     {
         #region 连接类指令命令字
-        private const Int32 CMD_DOWN_ROW_WRITE = 1543;
+        private const Int32 CMD_DOWN_ROM_WRITE = 1543;
         private const Int32 CMD_DOWN_RESTART = 1537;
         private const Int32 CMD_DOWN_MAC_WRITE = 1545;
 
@@ -324,7 +324,7 @@ namespace Velnoro.Devices
             UInt64 res = 0;
             bool returnRes = false;
             // *** 通讯流程开始 ***
-            if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_USER_CTRL_SET))
+            if (DeviceComm.SendCommand((ZdDeviceCommand)CMD_DOWN_ROM_WRITE))
                 if (DeviceComm.ReceiveAck(ref res) == ZdDeviceCommBase.ResAckType.ResAck)
                 {
                     byte[] buffer = BitConverter.GetBytes((UInt32)nSize);
@@ -377,7 +377,7 @@ namespace Velnoro.Devices
         protected bool DeviceRestar()
         {
             UInt64 res = 0;
-            if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_PASS_TIME_SET))
+            if (DeviceComm.SendCommand((ZdDeviceCommand)CMD_DOWN_RESTART))
                 return DeviceComm.ReceiveAck(ref res) == ZdDeviceCommBase.ResAckType.ResAck;
             else
                 return false;

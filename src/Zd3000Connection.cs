@@ -1974,7 +1974,7 @@ namespace Velnoro.Devices
             if (bRes && splashData != null)
             {
                 bool bSpanres = false;
-                if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_SB_GET_IMAGE_ORG))
+                if (DeviceComm.SendCommand((ZdDeviceCommand)Sb300InitialCommand.CMD_DOWN_BOOTSPLASH))
                 {
                     lReturnCode = 0;
                     if (DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck)
