@@ -141,7 +141,7 @@ namespace Velnoro.Devices
                 case DeviceProperty.DoorControl:
                     DoorStatus doorStatus = (DoorStatus)extraData;
                     if (doorStatus == DoorStatus.ReStart)
-                        res = DeviceRestar();
+                        res = DeviceRestart();
                     break;
                 default:
                     res = base.SetProperty(property, extraProperty, device, extraData);
@@ -374,7 +374,7 @@ namespace Velnoro.Devices
             return false;
         }
 
-        protected bool DeviceRestar()
+        protected bool DeviceRestart()
         {
             UInt64 res = 0;
             if (DeviceComm.SendCommand((ZdDeviceCommand)CMD_DOWN_RESTART))
