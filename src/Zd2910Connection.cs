@@ -185,10 +185,10 @@ namespace Velnoro.Devices
 
             if (res && count != 0)
             {
-                if (count > 10000)  //ZD2000系列一个设备的用户数肯定是小于6400的
-                    count = 10000;  //如果count大于10000则图像显示会造成很大的时延，影响操作，应限制 
+                if (count > MAX_ENROLL_COUNT)  //ZD2000系列一个设备的用户数肯定是小于6400的
+                    count = MAX_ENROLL_COUNT;  //如果count大于10000则图像显示会造成很大的时延，影响操作，应限制 
 
-                Int32 recBuffer_len = 8 * (Int32)count;
+                Int32 recBuffer_len = UserInfoLenght * (Int32)count;
                 byte[] recBuffer = new byte[recBuffer_len];
 
                 if (DeviceComm.RecData(ref recBuffer, recBuffer_len) == 1)
@@ -197,11 +197,11 @@ namespace Velnoro.Devices
                     for (Int32 i = 0; i < recBuffer_len; i++)
                     {
                         //2912
-                        if (i % 8 == 0)
+                        if (i % UserInfoLenght == 0)
                         {
-                            byte[] userInfoArray = new byte[8];
-                            Array.Copy(recBuffer, i, userInfoArray, 0, 8);
-                            Zd3000Connection.USER_INFO_EXT newInfo = Utils.BytesToStruct<Zd3000Connection.USER_INFO_EXT>(userInfoArray, 0, 8);
+                            byte[] userInfoArray = new byte[UserInfoLenght];
+                            Array.Copy(recBuffer, i, userInfoArray, 0, UserInfoLenght);
+                            Zd3000Connection.USER_INFO_EXT newInfo = Utils.BytesToStruct<Zd3000Connection.USER_INFO_EXT>(userInfoArray, 0, UserInfoLenght);
                             for (Int32 j = 0; j < 24; j++)
                                 if ((newInfo.data & (1 << (Int32)j)) != 0)
                                 {
@@ -273,7 +273,7 @@ namespace Velnoro.Devices
             {
                 res = false;
                 // 每个记录的字节大小8byte
-                Int32 lineSize = 8;
+                Int32 lineSize = G2910logLenght;
                 Int32 recBuffer_len = lineSize * (Int32)count;
                 byte[] recBuffer = new byte[recBuffer_len];
                 if (DeviceComm.RecData(ref recBuffer, recBuffer_len) == 1)

@@ -1618,7 +1618,7 @@ namespace Velnoro.Devices
             if (res && lReturnCode != 0) //请求成功后并有数据时,接收数据
             {
                 res = false;
-                int size = (ZD29XX ? 12 : 24);
+                int size = (ZD29XX ? M2910logLenght : MlogLenght);
                 int Total = size * (int)lReturnCode;
                 byte[] bytes = new byte[Total];
                 if (DeviceComm.RecData(ref bytes, Total) == 1)
@@ -1724,7 +1724,7 @@ namespace Velnoro.Devices
             if (res && lReturnCode != 0) //请求成功后并有数据时,接收数据
             {
                 res = false;
-                int size = ZD29XX ? 8 : 16;
+                int size = ZD29XX ? G2910logLenght : GlogLenght;
                 int Total = size * (int)lReturnCode;
                 byte[] bytes = new byte[Total];
                 if (DeviceComm.RecData(ref bytes, Total) == 1)
@@ -1778,7 +1778,7 @@ namespace Velnoro.Devices
         {
             ulong bRec = 0;
             //清空记录命令
-            byte[] byType = BitConverter.GetBytes((int)dwDataKind & (int)0x07);
+            byte[] byType = BitConverter.GetBytes((int)dwDataKind & DATA_MASK_ALL);
             if (DeviceComm.SendCommand(ZdDeviceCommand.EmptyData))
             {
                 if (DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck)

@@ -106,7 +106,7 @@ namespace Velnoro.Devices
             int Len = buffer.Length; //加解密的数据长度
 
             //与密钥异或
-            UInt64 nPos = (nPwd + 0x4F03);
+            UInt64 nPos = (nPwd + CommunicationCompanyMark);
             byte[] pnPos = BitConverter.GetBytes(nPos);
             for (int i = 0; i < Len; i++)
                 buffer[i] ^= pnPos[i % 4];
@@ -273,8 +273,8 @@ namespace Velnoro.Devices
             if (Comm.RecvData(ref data, size, CommunicationTimeOut) == size)
             {
                 Crypt(ref data);
-                byte[] byy = new byte[12];
-                Comm.RecvData(ref byy, 12, 500);
+                byte[] byy = new byte[StaffSize];
+                Comm.RecvData(ref byy, StaffSize, 500);
                 Crypt(ref byy);
                 Staff sumStaff = Utils.BytesToStruct<Staff>(byy, 0, StaffSize);
                 if (CheckStaff(ref sumStaff, StaffType.Sum) && sumStaff.data == SumData(data, size))
