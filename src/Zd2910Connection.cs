@@ -100,11 +100,11 @@ namespace Velnoro.Devices
                                 halfFlag++;
                             }
                         }
-                        byte nameLen = (byte)(res2[res2.Length - 2] & (byte)0xFF);
+                        byte nameLen = (byte)(res2[res2.Length - 2] & 0xFF);
                         int flag = res2[res2.Length - 1];
 
-                        byte[] names = new byte[(int)nameLen];
-                        Array.Copy(names_org, names, (int)nameLen);
+                        byte[] names = new byte[nameLen];
+                        Array.Copy(names_org, names, nameLen);
 
                         user.UserName = GetDecodeName(names, flag);
                     }
@@ -203,7 +203,7 @@ namespace Velnoro.Devices
                             Array.Copy(recBuffer, i, userInfoArray, 0, UserInfoLenght);
                             Zd3000Connection.USER_INFO_EXT newInfo = Utils.BytesToStruct<Zd3000Connection.USER_INFO_EXT>(userInfoArray, 0, UserInfoLenght);
                             for (Int32 j = 0; j < 24; j++)
-                                if ((newInfo.data & (1 << (Int32)j)) != 0)
+                                if ((newInfo.data & (1 << j)) != 0)
                                 {
                                     User user = null;
                                     foreach (User userTmp in users)

@@ -71,7 +71,7 @@ namespace Velnoro.Devices
             DateTime lastTime = DateTime.Now;
             while (iBytesRemaining != 0 && (DateTime.Now - lastTime).TotalMilliseconds < timeout)
             {
-                int X = iBytesRemaining > 1024 ? 1024 : (int)iBytesRemaining;
+                int X = iBytesRemaining > 1024 ? 1024 : iBytesRemaining;
                 _serialPort.Write(bCommBuffer, iBuffOffset, X);//发送数据
                 iBuffOffset += X;
                 iBytesRemaining -= X;

@@ -1437,7 +1437,7 @@ namespace Velnoro.Devices
             {
                 byte[] bPara = new byte[32];
                 byte[] bFileType = BitConverter.GetBytes((int)dwfiletype);
-                byte[] bSize = BitConverter.GetBytes((int)(pData != null ? pData.Length : -1));
+                byte[] bSize = BitConverter.GetBytes(pData != null ? pData.Length : -1);
                 byte[] bFileName = Encoding.ASCII.GetBytes(pfilename);
                 Array.Copy(bFileType, bPara, 4);
                 Array.Copy(bSize, 0, bPara, 4, 4);
@@ -1748,7 +1748,7 @@ namespace Velnoro.Devices
                                 {
                                     GLOG_INFO_EXT_2910 gLog = Utils.BytesToStruct<GLOG_INFO_EXT_2910>(aLogGuide, 0, size);
                                     SecondByteToDateTime(BitConverter.GetBytes((int)gLog.dwSeconds), ref time);
-                                    record.DIN = (ulong)gLog.nID;
+                                    record.DIN = gLog.nID;
                                     record.Verify = gLog.byAction;
                                 }
                                 else
@@ -1757,7 +1757,7 @@ namespace Velnoro.Devices
                                     SecondByteToDateTime(BitConverter.GetBytes(aLog.dwSeconds), ref time);
                                     record.Action = aLog.byAction;
                                     record.Verify = aLog.res[0];
-                                    record.DIN = (ulong)aLog.nID;
+                                    record.DIN = aLog.nID;
                                 }
                                 record.Clock = time;
                                 records.Add(record);
