@@ -11,7 +11,7 @@ namespace Velnoro.Devices
     internal class Zd2910Connection : Zd3000Connection
     {
         #region 连接类指令命令字
-        private const Int32 CMD_DOWN_ROW_WRITE = 1543;
+        private const Int32 CMD_DOWN_ROM_WRITE = 1543;
         private const Int32 CMD_DOWN_RESTART = 1537;
         private const Int32 CMD_DOWN_MAC_WRITE = 1545;
 
@@ -100,11 +100,11 @@ namespace Velnoro.Devices
                                 halfFlag++;
                             }
                         }
-                        byte nameLen = (byte)(res2[res2.Length - 2] & (byte)0xFF);
+                        byte nameLen = (byte)(res2[res2.Length - 2] & 0xFF);
                         int flag = res2[res2.Length - 1];
 
-                        byte[] names = new byte[(int)nameLen];
-                        Array.Copy(names_org, names, (int)nameLen);
+                        byte[] names = new byte[nameLen];
+                        Array.Copy(names_org, names, nameLen);
 
                         user.UserName = GetDecodeName(names, flag);
                     }
@@ -141,7 +141,7 @@ namespace Velnoro.Devices
                 case DeviceProperty.DoorControl:
                     DoorStatus doorStatus = (DoorStatus)extraData;
                     if (doorStatus == DoorStatus.ReStart)
-                        res = DeviceRestar();
+                        res = DeviceRestart();
                     break;
                 default:
                     res = base.SetProperty(property, extraProperty, device, extraData);
@@ -185,10 +185,10 @@ namespace Velnoro.Devices
 
             if (res && count != 0)
             {
-                if (count > 10000)  //ZD2000系列一个设备的用户数肯定是小于6400的
-                    count = 10000;  //如果count大于10000则图像显示会造成很大的时延，影响操作，应限制 
+                if (count > MAX_ENROLL_COUNT)  //ZD2000系列一个设备的用户数肯定是小于6400的
+                    count = MAX_ENROLL_COUNT;  //如果count大于10000则图像显示会造成很大的时延，影响操作，应限制 
 
-                Int32 recBuffer_len = 8 * (Int32)count;
+                Int32 recBuffer_len = UserInfoLenght * (Int32)count;
                 byte[] recBuffer = new byte[recBuffer_len];
 
                 if (DeviceComm.RecData(ref recBuffer, recBuffer_len) == 1)
@@ -197,13 +197,13 @@ namespace Velnoro.Devices
                     for (Int32 i = 0; i < recBuffer_len; i++)
                     {
                         //2912
-                        if (i % 8 == 0)
+                        if (i % UserInfoLenght == 0)
                         {
-                            byte[] userInfoArray = new byte[8];
-                            Array.Copy(recBuffer, i, userInfoArray, 0, 8);
-                            Zd3000Connection.USER_INFO_EXT newInfo = Utils.BytesToStruct<Zd3000Connection.USER_INFO_EXT>(userInfoArray, 0, 8);
+                            byte[] userInfoArray = new byte[UserInfoLenght];
+                            Array.Copy(recBuffer, i, userInfoArray, 0, UserInfoLenght);
+                            Zd3000Connection.USER_INFO_EXT newInfo = Utils.BytesToStruct<Zd3000Connection.USER_INFO_EXT>(userInfoArray, 0, UserInfoLenght);
                             for (Int32 j = 0; j < 24; j++)
-                                if ((newInfo.data & (1 << (Int32)j)) != 0)
+                                if ((newInfo.data & (1 << j)) != 0)
                                 {
                                     User user = null;
                                     foreach (User userTmp in users)
@@ -273,7 +273,7 @@ namespace Velnoro.Devices
             {
                 res = false;
                 // 每个记录的字节大小8byte
-                Int32 lineSize = 8;
+                Int32 lineSize = G2910logLenght;
                 Int32 recBuffer_len = lineSize * (Int32)count;
                 byte[] recBuffer = new byte[recBuffer_len];
                 if (DeviceComm.RecData(ref recBuffer, recBuffer_len) == 1)
@@ -324,7 +324,7 @@ namespace Velnoro.Devices
             UInt64 res = 0;
             bool returnRes = false;
             // *** 通讯流程开始 ***
-            if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_USER_CTRL_SET))
+            if (DeviceComm.SendCommand((ZdDeviceCommand)CMD_DOWN_ROM_WRITE))
                 if (DeviceComm.ReceiveAck(ref res) == ZdDeviceCommBase.ResAckType.ResAck)
                 {
                     byte[] buffer = BitConverter.GetBytes((UInt32)nSize);
@@ -355,9 +355,9 @@ namespace Velnoro.Devices
         /// </summary>
         /// <param name="settings">初始化设置</param>
         /// <param name="setInit">设置还是获取</param>
-        /// <param name="spanData">传递参数(此处无任何意义)</param>
+        /// <param name="splashData">传递参数(此处无任何意义)</param>
         /// <returns>成功返回true，失败返回false</returns>
-        protected override bool InitSettings(ref byte[] settings, bool setInit, byte[] spanData)
+        protected override bool InitSettings(ref byte[] settings, bool setInit, byte[] splashData)
         {
             if (setInit)
             {
@@ -374,10 +374,10 @@ namespace Velnoro.Devices
             return false;
         }
 
-        protected bool DeviceRestar()
+        protected bool DeviceRestart()
         {
             UInt64 res = 0;
-            if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_PASS_TIME_SET))
+            if (DeviceComm.SendCommand((ZdDeviceCommand)CMD_DOWN_RESTART))
                 return DeviceComm.ReceiveAck(ref res) == ZdDeviceCommBase.ResAckType.ResAck;
             else
                 return false;

@@ -239,7 +239,7 @@ namespace Velnoro.Devices
             
             DI_END = 74,
         }
-        private enum Sb300InintalCommand    //系统初始化 命令类型
+        private enum Sb300InitialCommand    //系统初始化 命令类型
         {
             CMD_DOWN_DOWNLOADER_WRITE = 0x0501,
             CMD_DOWN_RESTART = 0x0502,
@@ -1437,7 +1437,7 @@ namespace Velnoro.Devices
             {
                 byte[] bPara = new byte[32];
                 byte[] bFileType = BitConverter.GetBytes((int)dwfiletype);
-                byte[] bSize = BitConverter.GetBytes((int)(pData != null ? pData.Length : -1));
+                byte[] bSize = BitConverter.GetBytes(pData != null ? pData.Length : -1);
                 byte[] bFileName = Encoding.ASCII.GetBytes(pfilename);
                 Array.Copy(bFileType, bPara, 4);
                 Array.Copy(bSize, 0, bPara, 4, 4);
@@ -1618,7 +1618,7 @@ namespace Velnoro.Devices
             if (res && lReturnCode != 0) //请求成功后并有数据时,接收数据
             {
                 res = false;
-                int size = (ZD29XX ? 12 : 24);
+                int size = (ZD29XX ? M2910logLenght : MlogLenght);
                 int Total = size * (int)lReturnCode;
                 byte[] bytes = new byte[Total];
                 if (DeviceComm.RecData(ref bytes, Total) == 1)
@@ -1724,7 +1724,7 @@ namespace Velnoro.Devices
             if (res && lReturnCode != 0) //请求成功后并有数据时,接收数据
             {
                 res = false;
-                int size = ZD29XX ? 8 : 16;
+                int size = ZD29XX ? G2910logLenght : GlogLenght;
                 int Total = size * (int)lReturnCode;
                 byte[] bytes = new byte[Total];
                 if (DeviceComm.RecData(ref bytes, Total) == 1)
@@ -1748,7 +1748,7 @@ namespace Velnoro.Devices
                                 {
                                     GLOG_INFO_EXT_2910 gLog = Utils.BytesToStruct<GLOG_INFO_EXT_2910>(aLogGuide, 0, size);
                                     SecondByteToDateTime(BitConverter.GetBytes((int)gLog.dwSeconds), ref time);
-                                    record.DIN = (ulong)gLog.nID;
+                                    record.DIN = gLog.nID;
                                     record.Verify = gLog.byAction;
                                 }
                                 else
@@ -1757,7 +1757,7 @@ namespace Velnoro.Devices
                                     SecondByteToDateTime(BitConverter.GetBytes(aLog.dwSeconds), ref time);
                                     record.Action = aLog.byAction;
                                     record.Verify = aLog.res[0];
-                                    record.DIN = (ulong)aLog.nID;
+                                    record.DIN = aLog.nID;
                                 }
                                 record.Clock = time;
                                 records.Add(record);
@@ -1778,7 +1778,7 @@ namespace Velnoro.Devices
         {
             ulong bRec = 0;
             //清空记录命令
-            byte[] byType = BitConverter.GetBytes((int)dwDataKind & (int)0x07);
+            byte[] byType = BitConverter.GetBytes((int)dwDataKind & DATA_MASK_ALL);
             if (DeviceComm.SendCommand(ZdDeviceCommand.EmptyData))
             {
                 if (DeviceComm.ReceiveAck(ref bRec) == ZdDeviceCommBase.ResAckType.ResAck)
@@ -1947,12 +1947,12 @@ namespace Velnoro.Devices
         /// </summary>
         /// <param name="settings"></param>
         /// <returns></returns>
-        protected virtual bool InitSettings(ref byte[] settings, bool setInit, byte[] spanshData)
+        protected virtual bool InitSettings(ref byte[] settings, bool setInit, byte[] splashData)
         {
             bool bRes = false;
             ulong lReturnCode;
             byte[] byDat = null;
-            if (DeviceComm.SendCommand((ZdDeviceCommand)(setInit ? Sb300InintalCommand.CMD_DOWN_INIT_SET : Sb300InintalCommand.CMD_DOWN_INIT_GET)))
+            if (DeviceComm.SendCommand((ZdDeviceCommand)(setInit ? Sb300InitialCommand.CMD_DOWN_INIT_SET : Sb300InitialCommand.CMD_DOWN_INIT_GET)))
             {
                 lReturnCode = 0;
                 if (DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck)
@@ -1971,21 +1971,21 @@ namespace Velnoro.Devices
                     }
                 }
             }
-            if (bRes && spanshData != null)
+            if (bRes && splashData != null)
             {
                 bool bSpanres = false;
-                if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_SB_GET_IMAGE_ORG))
+                if (DeviceComm.SendCommand((ZdDeviceCommand)Sb300InitialCommand.CMD_DOWN_BOOTSPLASH))
                 {
                     lReturnCode = 0;
                     if (DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck)
                     {
-                        byDat = BitConverter.GetBytes(spanshData.Length);
+                        byDat = BitConverter.GetBytes(splashData.Length);
                         if (DeviceComm.SendData(ref byDat, 4) == 1)
                         {
 
                             if (DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck)
                             {
-                                if (DeviceComm.SendData(ref spanshData, spanshData.Length) == 1)
+                                if (DeviceComm.SendData(ref splashData, splashData.Length) == 1)
                                 {
                                     bSpanres = DeviceComm.ReceiveAck(ref lReturnCode) == ZdDeviceCommBase.ResAckType.ResAck;
                                 }
