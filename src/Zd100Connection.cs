@@ -15,7 +15,7 @@ namespace Velnoro.Devices
         /// </summary>
         private const int DATA_TYPE_CARD = 3;
 
-        private const int BACKUP_NUMBER_PWD = 2;
+        private const int DATA_TYPE_PWD = 2;
 
         /// <summary>
         /// 该记录为指纹数据（不含密码、卡号）
@@ -1050,7 +1050,7 @@ namespace Velnoro.Devices
             switch (enroll.EnrollType)
             {
                 case EnrollType.Password:
-                    cmd = BACKUP_NUMBER_PWD;
+                    cmd = DATA_TYPE_PWD;
                     break;
 
                 case EnrollType.Card:
@@ -1190,7 +1190,7 @@ namespace Velnoro.Devices
             switch (user.Enrolls[0].EnrollType)
             {
                 case EnrollType.Password:
-                    cmd = BACKUP_NUMBER_PWD | cmd;
+                    cmd = DATA_TYPE_PWD | cmd;
                     bytData = this.Device.ConnectionModel == 2 ? BitConverter.GetBytes(Utils.StringToInt(user.Enrolls[0].Password)) : BitConverter.GetBytes(Convert.ToUInt32(user.Enrolls[0].Password));
                     break;
 
@@ -1248,7 +1248,7 @@ namespace Velnoro.Devices
             switch (enroll.EnrollType)
             {
                 case EnrollType.Password:
-                    backupNumber = BACKUP_NUMBER_PWD;
+                    backupNumber = DATA_TYPE_PWD;
                     break;
 
                 case EnrollType.Card:
