@@ -76,8 +76,8 @@ namespace Velnoro.Devices
             DeviceComm.Device = Device;
             int code = DeviceComm.StartComm();
 
-            ZD2910 = code == 10512;
-            ZD2912 = code == 10514;
+            ZD2910 = code == (int)SB300DeviceModel.ZD2910;
+            ZD2912 = code == (int)SB300DeviceModel.ZD2912;
             ZDS300 = code == 17967458;
             ZD29XX = (ZD2910 | ZD2912 | ZDS300);
 
@@ -960,7 +960,7 @@ namespace Velnoro.Devices
         {
             ulong rtVal = 0;
             ulong rtExe = 0;
-            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << 28));
+            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << FpTypeLShift));
 
             if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_MODIFY_PRIVILIGE, (ulong)user.Privilege, backupNumber) == 1)
             {
@@ -983,20 +983,18 @@ namespace Velnoro.Devices
         {
             ulong rtVal = 0;
             ulong rtPrivilege = 0;
-            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << 28));
-            ulong dataType = 1;
+            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << FpTypeLShift));
+            ulong dataType = DATA_TYPE_FP;
 
             if (user.Enrolls[0].EnrollType == EnrollType.Password)
             {
 
-                //DATA_TYPE_PWD
-                dataType = 2;
+                dataType = DATA_TYPE_PWD;
                 backupNumber = user.DIN;
             }
             else if (user.Enrolls[0].EnrollType == EnrollType.Card)
             {
-                //DATA_TYPE_CARD
-                dataType = 3;
+                dataType = DATA_TYPE_CARD;
                 backupNumber = user.DIN;
             }
 
@@ -1061,7 +1059,7 @@ namespace Velnoro.Devices
                     if (0 <= (Int32)enroll.EnrollType && (Int32)enroll.EnrollType <= 9)
                     {
                         cmd = DATA_TYPE_FP;
-                        enrollData = enroll.DIN | ((ulong)(Int32)enroll.EnrollType << 28);
+                        enrollData = enroll.DIN | ((ulong)(Int32)enroll.EnrollType << FpTypeLShift);
                         bytData = new byte[FingerSize];
                         bFinger = true;
                     }
@@ -1182,7 +1180,7 @@ namespace Velnoro.Devices
             bool bSuccess = true;
             ulong retVal = 0;
             ulong retCommand = 0;
-            ulong cmd = (ulong)user.Privilege << 4;
+            ulong cmd = (ulong)user.Privilege << PrivilegeLShit;
             ulong enrollData = user.DIN;
             byte[] bytData = new byte[4];
             Boolean bFinger = false;
@@ -1202,7 +1200,7 @@ namespace Velnoro.Devices
                 default:
                     if (0 <= (Int32)user.Enrolls[0].EnrollType && (Int32)user.Enrolls[0].EnrollType <= 9)
                     {
-                        enrollData = user.Enrolls[0].DIN | (uint)((Int32)user.Enrolls[0].EnrollType << 28);
+                        enrollData = user.Enrolls[0].DIN | (uint)((Int32)user.Enrolls[0].EnrollType << FpTypeLShift);
                         bytData = GetLongFingerprint(user.Enrolls[0].Fingerprint);
                         bFinger = true;
                         cmd = DATA_TYPE_FP | cmd;
@@ -1266,7 +1264,7 @@ namespace Velnoro.Devices
                 default:
                     if (0 <= (Int32)enroll.EnrollType && (Int32)enroll.EnrollType <= 9)
                     {
-                        enrollData = (ulong)((Int32)enroll.DIN | ((Int32)enroll.EnrollType << 28));
+                        enrollData = (ulong)((Int32)enroll.DIN | ((Int32)enroll.EnrollType << FpTypeLShift));
                     }
                     else
                     {
@@ -1374,7 +1372,7 @@ namespace Velnoro.Devices
                 #region ZD Series
                 PACKED_NAME_INFO_LONG nameDataLong = new PACKED_NAME_INFO_LONG();
                 NameInfo nameData = new NameInfo();
-                int NameLength = ZD2910 ? 24 : 8;
+                int NameLength = ZD2910 ? 24 : NameLenghtNormal;
 
                 nameData.Data = new byte[96];
                 nameData.wId = (ushort)user.DIN;
