@@ -618,7 +618,7 @@ namespace Velnoro.Devices
                             rd.Verify = Info.byResult;
 
                             if (Info.byAction == 7 || Info.byAction == 11)
-                                rd.Verify = BellGroupCount2910;
+                                rd.Verify = 10;
                             if (Info.byAction == 8 || Info.byAction == 12)
                                 rd.Verify = 13;
 
@@ -634,7 +634,7 @@ namespace Velnoro.Devices
 
                             rd.Verify = Info.byResult;
                             if (Info.byAction == 7 || Info.byAction == 11)
-                                rd.Verify = BellGroupCount2910;
+                                rd.Verify = 10;
                             if (Info.byAction == 8 || Info.byAction == 12)
                                 rd.Verify = 13;
 
@@ -1296,7 +1296,7 @@ namespace Velnoro.Devices
             if (ZD2910 && longName)
                 return false;
             ulong din = user.DIN;
-            int structSize = BellGroupCount2910;
+            int structSize = 10;
             if (ZD29XX)
                 structSize = ZD2910 ? 24 : 50;
             if (longName)
@@ -1383,7 +1383,7 @@ namespace Velnoro.Devices
                     nameDataLong.Data = new byte[240];
                     nameDataLong.wId = (ushort)user.DIN;
                     nameDataLong.NameA = new byte[22];
-                    EncodeName(user.UserName, ref nameDataLong.NameA, ref nameDataLong.Data, ConpanyNameLenght);
+                    EncodeName(user.UserName, ref nameDataLong.NameA, ref nameDataLong.Data, LongNameLenght);
                 }
                 else
                 {
@@ -1494,7 +1494,7 @@ namespace Velnoro.Devices
                 }
                 else
                 {
-                    EncodeName(name, ref nameDataLong.NameA, ref nameDataLong.Data, LongNameLenght);
+                    EncodeName(name, ref nameDataLong.NameA, ref nameDataLong.Data, ConpanyNameLenght);
                     sCompanyText = Utils.StructToBytes(nameDataLong, structSize);
                 }
             }
@@ -1900,7 +1900,7 @@ namespace Velnoro.Devices
                 return false;
             }
 
-            for (int i = 0; i < BellGroupCount2910; i++)
+            for (int i = 0; i < 10; i++)
             {
                 groups[i] = 0;
                 groups[i + 310] = 0x1F;
