@@ -502,7 +502,7 @@ namespace Velnoro.Devices
             if (success && alreadyCount > 0)
             {
                 ulong iOne = newRecord ? countRecord : alreadyCount;
-                ulong iCount = (ulong)(newRecord ? alreadyCount - iOne + 1 : 1);
+                ulong iCount = newRecord ? alreadyCount - iOne + 1 : 1;
                 if (iOne != 0)
                 {
                     success = false;
@@ -584,11 +584,10 @@ namespace Velnoro.Devices
                 }
                 else
                 {
-                    int[] SuperLogActionMap_2910 = {
+                    SuperLogActionMap = new int[] {
                         0,3,3,3,4,4,4,5,6,7,8,9,10,
                         11,12,13
                     };
-                    SuperLogActionMap = SuperLogActionMap_2910;
                 }
                 #endregion
 
@@ -676,7 +675,7 @@ namespace Velnoro.Devices
             byte[] byData = new byte[4];
             Boolean success = false;
 
-            ZdDeviceCommand zdLogType = (ZdDeviceCommand)(logType == RecordType.AttRecordLog ? ZdDeviceCommand.CMD_GLOG_COUNT_GET : ZdDeviceCommand.CMD_SLOG_COUNT_GET);
+            ZdDeviceCommand zdLogType = logType == RecordType.AttRecordLog ? ZdDeviceCommand.CMD_GLOG_COUNT_GET : ZdDeviceCommand.CMD_SLOG_COUNT_GET;
 
             // 从设备中获取指定类型的日志总条数及新日志条数
             if (DeviceComm.SendCommand(zdLogType, 0, 0) == 1)
@@ -718,7 +717,7 @@ namespace Velnoro.Devices
             if (retExe && alreadyCount > 0)
             {
                 ulong iOne = newRecord ? totalCount : alreadyCount;
-                ulong iCount = (ulong)(newRecord ? alreadyCount - iOne + 1 : 1);
+                ulong iCount = newRecord ? alreadyCount - iOne + 1 : 1;
                 if (iOne != 0)
                 {
                     retExe = false;
@@ -1721,7 +1720,7 @@ namespace Velnoro.Devices
 
             if (dwStatus == DeviceZD100Status.AllAttendance || dwStatus == DeviceZD100Status.AllManagement)
             {
-                RecordType recordType = (RecordType)(dwStatus == DeviceZD100Status.AllAttendance ? RecordType.AttRecordLog : RecordType.ManagementLog);
+                RecordType recordType = dwStatus == DeviceZD100Status.AllAttendance ? RecordType.AttRecordLog : RecordType.ManagementLog;
                 ulong temp = 0;
                 ulong count = 0;
                 bRes = GetRecordCount(recordType, ref temp, ref count);
