@@ -491,7 +491,7 @@ namespace Velnoro.Devices
         {
             ulong retVal = 0;
             ulong retCommand = 0;
-            ulong Except = 0;
+            ulong retTimes = 0;
             ulong countRecord = 0, alreadyCount = 0;
             int iTotal = 0, iStructSize = 0;
             byte[] byData = null;
@@ -508,7 +508,7 @@ namespace Velnoro.Devices
                     success = false;
                     if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_SLOG_GET, iCount, iOne) == 1)
                     {
-                        if (DeviceComm.RecExeResult(ref retVal, ref Except) == 1 && retVal != 0)
+                        if (DeviceComm.RecExeResult(ref retVal, ref retTimes) == 1 && retVal != 0)
                         {
                             #region
                             if (ZD29XX)
@@ -519,7 +519,7 @@ namespace Velnoro.Devices
                             {
                                 iStructSize = Marshal.SizeOf(typeof(SLOG_INFO));
                             }
-                            iTotal = iStructSize * (int)Except;
+                            iTotal = iStructSize * (int)retTimes;
                             byData = new byte[iTotal];
                             #endregion
 
@@ -528,7 +528,7 @@ namespace Velnoro.Devices
                                 #region
                                 if (ZD29XX)
                                 {
-                                    byte[] byCount = BitConverter.GetBytes((Int32)Except);
+                                    byte[] byCount = BitConverter.GetBytes((Int32)retTimes);
                                     if (DeviceComm.SendData(ref byCount, 4) != 1)
                                         return false;
                                 }
