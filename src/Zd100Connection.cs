@@ -15,7 +15,7 @@ namespace Velnoro.Devices
         /// </summary>
         private const int DATA_TYPE_CARD = 3;
 
-        private const int BACKUP_NUMBER_PWD = 2;
+        private const int DATA_TYPE_PWD = 2;
 
         /// <summary>
         /// 该记录为指纹数据（不含密码、卡号）
@@ -76,8 +76,8 @@ namespace Velnoro.Devices
             DeviceComm.Device = Device;
             int code = DeviceComm.StartComm();
 
-            ZD2910 = code == 10512;
-            ZD2912 = code == 10514;
+            ZD2910 = code == (int)SB300DeviceModel.ZD2910;
+            ZD2912 = code == (int)SB300DeviceModel.ZD2912;
             ZDS300 = code == 17967458;
             ZD29XX = (ZD2910 | ZD2912 | ZDS300);
 
@@ -491,7 +491,7 @@ namespace Velnoro.Devices
         {
             ulong retVal = 0;
             ulong retCommand = 0;
-            ulong Except = 0;
+            ulong retTimes = 0;
             ulong countRecord = 0, alreadyCount = 0;
             int iTotal = 0, iStructSize = 0;
             byte[] byData = null;
@@ -502,13 +502,13 @@ namespace Velnoro.Devices
             if (success && alreadyCount > 0)
             {
                 ulong iOne = newRecord ? countRecord : alreadyCount;
-                ulong iCount = (ulong)(newRecord ? alreadyCount - iOne + 1 : 1);
+                ulong iCount = newRecord ? alreadyCount - iOne + 1 : 1;
                 if (iOne != 0)
                 {
                     success = false;
                     if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_SLOG_GET, iCount, iOne) == 1)
                     {
-                        if (DeviceComm.RecExeResult(ref retVal, ref Except) == 1 && retVal != 0)
+                        if (DeviceComm.RecExeResult(ref retVal, ref retTimes) == 1 && retVal != 0)
                         {
                             #region
                             if (ZD29XX)
@@ -519,7 +519,7 @@ namespace Velnoro.Devices
                             {
                                 iStructSize = Marshal.SizeOf(typeof(SLOG_INFO));
                             }
-                            iTotal = iStructSize * (int)Except;
+                            iTotal = iStructSize * (int)retTimes;
                             byData = new byte[iTotal];
                             #endregion
 
@@ -528,7 +528,7 @@ namespace Velnoro.Devices
                                 #region
                                 if (ZD29XX)
                                 {
-                                    byte[] byCount = BitConverter.GetBytes((Int32)Except);
+                                    byte[] byCount = BitConverter.GetBytes((Int32)retTimes);
                                     if (DeviceComm.SendData(ref byCount, 4) != 1)
                                         return false;
                                 }
@@ -584,11 +584,10 @@ namespace Velnoro.Devices
                 }
                 else
                 {
-                    int[] SuperLogActionMap_2910 = {
+                    SuperLogActionMap = new int[] {
                         0,3,3,3,4,4,4,5,6,7,8,9,10,
                         11,12,13
                     };
-                    SuperLogActionMap = SuperLogActionMap_2910;
                 }
                 #endregion
 
@@ -618,7 +617,7 @@ namespace Velnoro.Devices
                             rd.Verify = Info.byResult;
 
                             if (Info.byAction == 7 || Info.byAction == 11)
-                                rd.Verify = BellGroupCount2910;
+                                rd.Verify = 10;
                             if (Info.byAction == 8 || Info.byAction == 12)
                                 rd.Verify = 13;
 
@@ -634,7 +633,7 @@ namespace Velnoro.Devices
 
                             rd.Verify = Info.byResult;
                             if (Info.byAction == 7 || Info.byAction == 11)
-                                rd.Verify = BellGroupCount2910;
+                                rd.Verify = 10;
                             if (Info.byAction == 8 || Info.byAction == 12)
                                 rd.Verify = 13;
 
@@ -676,7 +675,7 @@ namespace Velnoro.Devices
             byte[] byData = new byte[4];
             Boolean success = false;
 
-            ZdDeviceCommand zdLogType = (ZdDeviceCommand)(logType == RecordType.AttRecordLog ? ZdDeviceCommand.CMD_GLOG_COUNT_GET : ZdDeviceCommand.CMD_SLOG_COUNT_GET);
+            ZdDeviceCommand zdLogType = logType == RecordType.AttRecordLog ? ZdDeviceCommand.CMD_GLOG_COUNT_GET : ZdDeviceCommand.CMD_SLOG_COUNT_GET;
 
             // 从设备中获取指定类型的日志总条数及新日志条数
             if (DeviceComm.SendCommand(zdLogType, 0, 0) == 1)
@@ -718,7 +717,7 @@ namespace Velnoro.Devices
             if (retExe && alreadyCount > 0)
             {
                 ulong iOne = newRecord ? totalCount : alreadyCount;
-                ulong iCount = (ulong)(newRecord ? alreadyCount - iOne + 1 : 1);
+                ulong iCount = newRecord ? alreadyCount - iOne + 1 : 1;
                 if (iOne != 0)
                 {
                     retExe = false;
@@ -960,7 +959,7 @@ namespace Velnoro.Devices
         {
             ulong rtVal = 0;
             ulong rtExe = 0;
-            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << 28));
+            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << FpTypeLShift));
 
             if (DeviceComm.SendCommand(ZdDeviceCommand.CMD_MODIFY_PRIVILIGE, (ulong)user.Privilege, backupNumber) == 1)
             {
@@ -983,20 +982,18 @@ namespace Velnoro.Devices
         {
             ulong rtVal = 0;
             ulong rtPrivilege = 0;
-            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << 28));
-            ulong dataType = 1;
+            ulong backupNumber = (ulong)((Int32)user.DIN | ((Int32)user.Enrolls[0].EnrollType << FpTypeLShift));
+            ulong dataType = DATA_TYPE_FP;
 
             if (user.Enrolls[0].EnrollType == EnrollType.Password)
             {
 
-                //DATA_TYPE_PWD
-                dataType = 2;
+                dataType = DATA_TYPE_PWD;
                 backupNumber = user.DIN;
             }
             else if (user.Enrolls[0].EnrollType == EnrollType.Card)
             {
-                //DATA_TYPE_CARD
-                dataType = 3;
+                dataType = DATA_TYPE_CARD;
                 backupNumber = user.DIN;
             }
 
@@ -1050,7 +1047,7 @@ namespace Velnoro.Devices
             switch (enroll.EnrollType)
             {
                 case EnrollType.Password:
-                    cmd = BACKUP_NUMBER_PWD;
+                    cmd = DATA_TYPE_PWD;
                     break;
 
                 case EnrollType.Card:
@@ -1061,7 +1058,7 @@ namespace Velnoro.Devices
                     if (0 <= (Int32)enroll.EnrollType && (Int32)enroll.EnrollType <= 9)
                     {
                         cmd = DATA_TYPE_FP;
-                        enrollData = enroll.DIN | ((ulong)(Int32)enroll.EnrollType << 28);
+                        enrollData = enroll.DIN | ((ulong)(Int32)enroll.EnrollType << FpTypeLShift);
                         bytData = new byte[FingerSize];
                         bFinger = true;
                     }
@@ -1182,7 +1179,7 @@ namespace Velnoro.Devices
             bool bSuccess = true;
             ulong retVal = 0;
             ulong retCommand = 0;
-            ulong cmd = (ulong)user.Privilege << 4;
+            ulong cmd = (ulong)user.Privilege << PrivilegeLShit;
             ulong enrollData = user.DIN;
             byte[] bytData = new byte[4];
             Boolean bFinger = false;
@@ -1190,7 +1187,7 @@ namespace Velnoro.Devices
             switch (user.Enrolls[0].EnrollType)
             {
                 case EnrollType.Password:
-                    cmd = BACKUP_NUMBER_PWD | cmd;
+                    cmd = DATA_TYPE_PWD | cmd;
                     bytData = this.Device.ConnectionModel == 2 ? BitConverter.GetBytes(Utils.StringToInt(user.Enrolls[0].Password)) : BitConverter.GetBytes(Convert.ToUInt32(user.Enrolls[0].Password));
                     break;
 
@@ -1202,7 +1199,7 @@ namespace Velnoro.Devices
                 default:
                     if (0 <= (Int32)user.Enrolls[0].EnrollType && (Int32)user.Enrolls[0].EnrollType <= 9)
                     {
-                        enrollData = user.Enrolls[0].DIN | (uint)((Int32)user.Enrolls[0].EnrollType << 28);
+                        enrollData = user.Enrolls[0].DIN | (uint)((Int32)user.Enrolls[0].EnrollType << FpTypeLShift);
                         bytData = GetLongFingerprint(user.Enrolls[0].Fingerprint);
                         bFinger = true;
                         cmd = DATA_TYPE_FP | cmd;
@@ -1248,7 +1245,7 @@ namespace Velnoro.Devices
             switch (enroll.EnrollType)
             {
                 case EnrollType.Password:
-                    backupNumber = BACKUP_NUMBER_PWD;
+                    backupNumber = DATA_TYPE_PWD;
                     break;
 
                 case EnrollType.Card:
@@ -1266,7 +1263,7 @@ namespace Velnoro.Devices
                 default:
                     if (0 <= (Int32)enroll.EnrollType && (Int32)enroll.EnrollType <= 9)
                     {
-                        enrollData = (ulong)((Int32)enroll.DIN | ((Int32)enroll.EnrollType << 28));
+                        enrollData = (ulong)((Int32)enroll.DIN | ((Int32)enroll.EnrollType << FpTypeLShift));
                     }
                     else
                     {
@@ -1298,7 +1295,7 @@ namespace Velnoro.Devices
             if (ZD2910 && longName)
                 return false;
             ulong din = user.DIN;
-            int structSize = BellGroupCount2910;
+            int structSize = 10;
             if (ZD29XX)
                 structSize = ZD2910 ? 24 : 50;
             if (longName)
@@ -1374,7 +1371,7 @@ namespace Velnoro.Devices
                 #region ZD Series
                 PACKED_NAME_INFO_LONG nameDataLong = new PACKED_NAME_INFO_LONG();
                 NameInfo nameData = new NameInfo();
-                int NameLength = ZD2910 ? 24 : 8;
+                int NameLength = ZD2910 ? 24 : NameLenghtNormal;
 
                 nameData.Data = new byte[96];
                 nameData.wId = (ushort)user.DIN;
@@ -1385,7 +1382,7 @@ namespace Velnoro.Devices
                     nameDataLong.Data = new byte[240];
                     nameDataLong.wId = (ushort)user.DIN;
                     nameDataLong.NameA = new byte[22];
-                    EncodeName(user.UserName, ref nameDataLong.NameA, ref nameDataLong.Data, ConpanyNameLenght);
+                    EncodeName(user.UserName, ref nameDataLong.NameA, ref nameDataLong.Data, LongNameLenght);
                 }
                 else
                 {
@@ -1496,7 +1493,7 @@ namespace Velnoro.Devices
                 }
                 else
                 {
-                    EncodeName(name, ref nameDataLong.NameA, ref nameDataLong.Data, LongNameLenght);
+                    EncodeName(name, ref nameDataLong.NameA, ref nameDataLong.Data, ConpanyNameLenght);
                     sCompanyText = Utils.StructToBytes(nameDataLong, structSize);
                 }
             }
@@ -1723,7 +1720,7 @@ namespace Velnoro.Devices
 
             if (dwStatus == DeviceZD100Status.AllAttendance || dwStatus == DeviceZD100Status.AllManagement)
             {
-                RecordType recordType = (RecordType)(dwStatus == DeviceZD100Status.AllAttendance ? RecordType.AttRecordLog : RecordType.ManagementLog);
+                RecordType recordType = dwStatus == DeviceZD100Status.AllAttendance ? RecordType.AttRecordLog : RecordType.ManagementLog;
                 ulong temp = 0;
                 ulong count = 0;
                 bRes = GetRecordCount(recordType, ref temp, ref count);
@@ -1902,7 +1899,7 @@ namespace Velnoro.Devices
                 return false;
             }
 
-            for (int i = 0; i < BellGroupCount2910; i++)
+            for (int i = 0; i < 10; i++)
             {
                 groups[i] = 0;
                 groups[i + 310] = 0x1F;
