@@ -15,7 +15,7 @@ namespace Velnoro.Devices
     public class ZdFpReader
     {
         #region Native
-        private enum FuntionCode
+        private enum FunctionCode
         {
             FP_OPEN = 1,
             FP_CLOSE = 2,
@@ -48,7 +48,7 @@ namespace Velnoro.Devices
             FP_GETMATCHDATA = 1000
         }
         [DllImport("Data\\SFE.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        extern static int fp(FuntionCode FuncNo, int Param1, int Param2, int Param3);
+        extern static int fp(FunctionCode FuncNo, int Param1, int Param2, int Param3);
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         internal struct RGBQUAD
         {
@@ -176,7 +176,7 @@ namespace Velnoro.Devices
         {
             IntPtr ptrLibVer = Marshal.AllocHGlobal(4);
             IntPtr ptrSensorInfo = Marshal.AllocHGlobal(4);
-            int inRet = fp(FuntionCode.FP_GETLIBVER, (int)ptrLibVer, (int)ptrSensorInfo, 0);
+            int inRet = fp(FunctionCode.FP_GETLIBVER, (int)ptrLibVer, (int)ptrSensorInfo, 0);
 
             Int32 version = Marshal.ReadInt32(ptrLibVer);
             Int32 sensorInfo = Marshal.ReadInt32(ptrSensorInfo);
@@ -186,11 +186,11 @@ namespace Velnoro.Devices
             RegMax = (int)(sensorInfo) & 0x7FFFFFFF;
             SensorPrepro = (((sensorInfo) & 0x80000000) != 0);
 
-            int ret = fp(FuntionCode.FP_OPEN, nSensorType, 0, 0);
+            int ret = fp(FunctionCode.FP_OPEN, nSensorType, 0, 0);
 
             if (ret != 0) return ret;
 
-            pMatchData = (IntPtr)fp(FuntionCode.FP_GETMATCHDATA, 0, 0, 0);
+            pMatchData = (IntPtr)fp(FunctionCode.FP_GETMATCHDATA, 0, 0, 0);
             FileName = strDBFileName;
 
             if (Database != null && System.IO.File.Exists(strDBFileName)) Database.Close();
@@ -245,7 +245,7 @@ namespace Velnoro.Devices
             int ret = 0;
             try
             {
-                ret = fp(FuntionCode.FP_CLOSE, 0, 0, 0);
+                ret = fp(FunctionCode.FP_CLOSE, 0, 0, 0);
                 // Memory Free
 
                 if (pFeature != IntPtr.Zero) Marshal.FreeHGlobal(pFeature);
@@ -354,7 +354,7 @@ namespace Velnoro.Devices
             if (pos == RegMax)
                 return -3;   // ID Not Found
 
-            fp(FuntionCode.FP_DELETE, pos, 0, 0);
+            fp(FunctionCode.FP_DELETE, pos, 0, 0);
 
             byte[] infodata = new byte[FEATURE_SIZE]; // Finger Data
             Save(pos, infodata);
@@ -373,7 +373,7 @@ namespace Velnoro.Devices
 
             for (int i = 0; i < nIDFingerNum; i++)
             {
-                fp(FuntionCode.FP_DELETE, IDFingers[i], 0, 0);
+                fp(FunctionCode.FP_DELETE, IDFingers[i], 0, 0);
 
                 byte[] infodata = new byte[FEATURE_SIZE]; // Finger Data
                 Save(IDFingers[i], infodata);
@@ -386,7 +386,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public int DeleteAll()
         {
-            fp(FuntionCode.FP_DELETEALL, 0, 0, 0);
+            fp(FunctionCode.FP_DELETEALL, 0, 0, 0);
             Database = File.Open(FileName, FileMode.Open, FileAccess.Write);
             Database.SetLength(0);
             Database.Close();
@@ -400,7 +400,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public int AdjustSensor()
         {
-            int retFP = fp(FuntionCode.FP_SEN_ADJUST, 0, 0, 0);
+            int retFP = fp(FunctionCode.FP_SEN_ADJUST, 0, 0, 0);
             if (retFP < 0) return retFP;
             return 0;
         }
@@ -410,7 +410,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public int Capture()
         {
-            int retFP = fp(FuntionCode.FP_SEN_CAPTURE, 0, 0, 0);
+            int retFP = fp(FunctionCode.FP_SEN_CAPTURE, 0, 0, 0);
             return (retFP < 0) ? retFP : 0;
         }
         /// <summary>
@@ -419,7 +419,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public int IsFinger()
         {
-            int retFP = fp(FuntionCode.FP_SEN_ISFINGER, 0, 0, 0);
+            int retFP = fp(FunctionCode.FP_SEN_ISFINGER, 0, 0, 0);
             if (retFP < 0) return retFP;
             return retFP;
         }
@@ -429,7 +429,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public Bitmap GetImage()
         {
-            int retFP = fp(FuntionCode.FP_SEN_GETIMG, (int)pImage256, 0, 0);
+            int retFP = fp(FunctionCode.FP_SEN_GETIMG, (int)pImage256, 0, 0);
             if (retFP < 0) return null;
             Marshal.Copy(pImage256, Img256, 0, Img256.Length);
 
@@ -499,14 +499,14 @@ namespace Velnoro.Devices
             Marshal.Copy(Img256, 0, pImage256, 65536);
             if (SensorPrepro)   // SFM Type
             {
-                int ret = fp(FuntionCode.FP_SEN_SETIMG, (int)pImage256, 0, 0);
+                int ret = fp(FunctionCode.FP_SEN_SETIMG, (int)pImage256, 0, 0);
                 if (ret < 0) return ret;
-                int retFP = fp(FuntionCode.FP_SEN_ISFINGER, 0, 0, 0);
+                int retFP = fp(FunctionCode.FP_SEN_ISFINGER, 0, 0, 0);
                 if (retFP < 0) return retFP;
             }
             else                // SMP Type
             {
-                int ret = fp(FuntionCode.FP_FPCHECK256, (int)pImage256, 0, 0);
+                int ret = fp(FunctionCode.FP_FPCHECK256, (int)pImage256, 0, 0);
                 if (ret < 0) return ret;
             }
             return 0;
@@ -517,7 +517,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public int EnrollStart()
         {
-            return fp(FuntionCode.FP_ENROLLSTART, 0, 0, 0);
+            return fp(FunctionCode.FP_ENROLLSTART, 0, 0, 0);
         }
         /// <summary>
         /// enroll nth
@@ -528,16 +528,16 @@ namespace Velnoro.Devices
         {
             if (SensorPrepro)   // SFM Type
             {
-                int retFP = fp(FuntionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
+                int retFP = fp(FunctionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
                 if (retFP < 0) return retFP;
 
-                retFP = fp(FuntionCode.FP_ENROLLNTHFPDATA, (int)pFeature, nNth, 0);
+                retFP = fp(FunctionCode.FP_ENROLLNTHFPDATA, (int)pFeature, nNth, 0);
                 if (retFP < 0) return retFP;
                 if (retFP > 0) return -102;   // 0 : Enroll More 1 : Enroll Complete
             }
             else                // SMP Type
             {
-                int retFP = fp(FuntionCode.FP_ENROLLNTH256, (int)pImage256, nNth, 0);
+                int retFP = fp(FunctionCode.FP_ENROLLNTH256, (int)pImage256, nNth, 0);
                 if (retFP < 0) return retFP;
                 if (retFP > 0) return -102;   // 0 : Enroll More 1 : Enroll Complete
             }
@@ -565,7 +565,7 @@ namespace Velnoro.Devices
         /// <returns></returns>
         public int EnrollEnd(uint id, byte fingerNum, byte manager)
         {
-            int retFP = fp(FuntionCode.FP_ENROLLMERGE, (int)pFeature, 0, 0); // Merge
+            int retFP = fp(FunctionCode.FP_ENROLLMERGE, (int)pFeature, 0, 0); // Merge
 
             if (retFP < 0)
                 return retFP;
@@ -611,16 +611,16 @@ namespace Velnoro.Devices
             int retFP;
             if (SensorPrepro)   // SFM Type
             {
-                retFP = fp(FuntionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
+                retFP = fp(FunctionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
                 if (retFP < 0) return retFP;
 
-                retFP = fp(FuntionCode.FP_IDENTIFYFPDATA, (int)pFeature, (int)pSimilarity, 0);
+                retFP = fp(FunctionCode.FP_IDENTIFYFPDATA, (int)pFeature, (int)pSimilarity, 0);
                 if (retFP < 0) return retFP;
                 if (retFP == 0) return -103;   // IDENTIFY Failure
             }
             else                // SMP Type
             {
-                retFP = fp(FuntionCode.FP_IDENTIFYIMAGE256, (int)pImage256, (int)pFeature, (int)pSimilarity);
+                retFP = fp(FunctionCode.FP_IDENTIFYIMAGE256, (int)pImage256, (int)pFeature, (int)pSimilarity);
                 if (retFP < 0) return retFP;
                 if (retFP == 0) return -103;   // IDENTIFY Failure
             }
@@ -657,15 +657,15 @@ namespace Velnoro.Devices
             int retFP;
             if (SensorPrepro)   // SFM Type
             {
-                retFP = fp(FuntionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
+                retFP = fp(FunctionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
                 if (retFP < 0) return retFP;
-                retFP = fp(FuntionCode.FP_VERIFYFPDATA, (int)pFeature, nPos, 0);
+                retFP = fp(FunctionCode.FP_VERIFYFPDATA, (int)pFeature, nPos, 0);
                 if (retFP < 0) return retFP;
                 if (retFP == 0) return -104;   // VERIFY Failure
             }
             else                // SMP Type
             {
-                retFP = fp(FuntionCode.FP_VERIFYIMAGE256, (int)pImage256, nPos, (int)pFeature);
+                retFP = fp(FunctionCode.FP_VERIFYIMAGE256, (int)pImage256, nPos, (int)pFeature);
                 if (retFP < 0) return retFP;
                 if (retFP == 0) return -104;   // VERIFY Failure
             }
@@ -684,16 +684,16 @@ namespace Velnoro.Devices
             int retFP;
             if (SensorPrepro)   // SFM Type
             {
-                retFP = fp(FuntionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
+                retFP = fp(FunctionCode.FP_SEN_GETFEATURE, (int)pFeature, 0, 0);
                 if (retFP < 0) return retFP;
 
-                retFP = fp(FuntionCode.FP_IDENTIFYFPDATA, (int)pFeature, (int)pSimilarity, 0);
+                retFP = fp(FunctionCode.FP_IDENTIFYFPDATA, (int)pFeature, (int)pSimilarity, 0);
                 if (retFP < 0) return retFP;
                 if (retFP == 0 || fpInfos[retFP - 1].ID != nID) return -104;   // VERIFY Failure
             }
             else                // SMP Type
             {
-                retFP = fp(FuntionCode.FP_IDENTIFYIMAGE256, (int)pImage256, (int)pFeature, (int)pSimilarity);
+                retFP = fp(FunctionCode.FP_IDENTIFYIMAGE256, (int)pImage256, (int)pFeature, (int)pSimilarity);
                 if (retFP < 0) return retFP;
                 if (retFP == 0 || fpInfos[retFP - 1].ID != nID) return -104;   // VERIFY Failure
             }
