@@ -821,7 +821,7 @@ namespace Velnoro.Devices
                 {
                     if (GetVolumeInformation(RootPath, volumeNameBuffer, (uint)volumeNameBuffer.Capacity - 1, out serialNo, out serialNoLength, out flags, systemNameBuffer, (uint)systemNameBuffer.Capacity - 1))
                     {
-                        if (CheckDivce(RootPath) == true)
+                        if (CheckDevice(RootPath) == true)
                         {
                             return true;
                         }
@@ -844,7 +844,7 @@ namespace Velnoro.Devices
         }
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
         private static extern bool GetVolumeInformation(string Volume, StringBuilder VolumeName, uint VolumeNameSize, out uint SerialNumber, out uint SerialNumberLength, out uint flags, StringBuilder fs, uint fs_size);
-        private bool CheckDivce(string deviceName)
+        private bool CheckDevice(string deviceName)
         {
             DiskFreeSpace structure = new DiskFreeSpace();
             if (!GetDiskFreeSpaceEx(deviceName, ref structure.FreeBytesAvailable, ref structure.TotalBytes, ref structure.TotalFreeBytes))
