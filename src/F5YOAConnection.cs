@@ -2668,8 +2668,8 @@ namespace Velnoro.Devices
                 byte[] btTemp = new byte[mod + 12];
                 uint iTempLen = (uint)mod;
                 uint iOffset = (uint)(i * mod + offset);
-                byte[] btLen = BitConverter.GetBytes((uint)iTempLen);
-                byte[] btOffSet = BitConverter.GetBytes((uint)iOffset);
+                byte[] btLen = BitConverter.GetBytes(iTempLen);
+                byte[] btOffSet = BitConverter.GetBytes(iOffset);
 
                 Array.Copy(btType, 0, btTemp, 0, 2);
                 Array.Copy(btIndex, 0, btTemp, 2, 2);
@@ -2699,8 +2699,8 @@ namespace Velnoro.Devices
                 byte[] btTemp = new byte[count + 12];
                 uint iTempLen = (uint)count;
                 uint iOffset = (uint)(i * mod + offset);
-                byte[] btLen = BitConverter.GetBytes((uint)iTempLen);
-                byte[] btOffSet = BitConverter.GetBytes((uint)iOffset);
+                byte[] btLen = BitConverter.GetBytes(iTempLen);
+                byte[] btOffSet = BitConverter.GetBytes(iOffset);
 
                 Array.Copy(btType, 0, btTemp, 0, 2);
                 Array.Copy(btIndex, 0, btTemp, 2, 2);

@@ -183,7 +183,7 @@ namespace Velnoro.Devices
             Marshal.FreeHGlobal(ptrLibVer);
             Marshal.FreeHGlobal(ptrSensorInfo);
 
-            RegMax = (int)(sensorInfo) & 0x7FFFFFFF;
+            RegMax = sensorInfo & 0x7FFFFFFF;
             SensorPrepro = (((sensorInfo) & 0x80000000) != 0);
 
             int ret = fp(FunctionCode.FP_OPEN, nSensorType, 0, 0);
