@@ -1179,7 +1179,7 @@ namespace Velnoro.Devices
             bool bSuccess = true;
             ulong retVal = 0;
             ulong retCommand = 0;
-            ulong cmd = (ulong)user.Privilege << PrivilegeLShit;
+            ulong cmd = (ulong)user.Privilege << PrivilegeLShift;
             ulong enrollData = user.DIN;
             byte[] bytData = new byte[4];
             Boolean bFinger = false;
